@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.IO.Compression;
+using System.Threading;
+using TypistCore;
+
+namespace TypistWin.Native;
+
+public sealed partial class WordRichTarget : IRichTypingTarget
+{
+    private sealed partial class PreviewSelectionSite : IWordOwnedPreviewSelectionSite
+    {
+        public WordPreviewRetainedRange ReadRetainedRange(object value)
+        {
+            dynamic range = value;
+            return new WordPreviewRetainedRange(
+                R<object>(() => range.Document),
+                R<int>(() => (int)range.Start),
+                R<int>(() => (int)range.End),
+                R<int>(() => (int)range.StoryType));
+        }
+
+        public WordPreviewOriginalContent ReadOriginalContent()
+        {
+            bqw.CheckDocument(bqx);
+            dynamic content = R<object>(() => bqw._doc.Content);
+            return new WordPreviewOriginalContent(
+                R<string>(() => (string)content.WordOpenXML),
+                R<string>(() => (string)content.Text));
+        }
+
+        public string ReadOriginalMainStoryText()
+        {
+            bqw.CheckDocument(bqx);
+            dynamic content = R<object>(() => bqw._doc.Content);
+            return R<string>(() => (string)content.Text);
+        }
+
+        public RichCompatibilityContext ReadContextAtOriginalAnchor()
+        {
+            string rejection;
+            return bqw.CaptureCompatibilityContextAtOriginalAnchor(
+                bqx,
+                out rejection);
+        }
+
+        public IReadOnlyList<string> ReadNativeScope(
+            RichCompatibilityContext context)
+        {
+            bqw.CheckDocument(bqx);
+            return WordRichCompatibilityPreflight.CaptureNativeScope(
+                bqw._doc,
+                context,
+                bqw._draft,
+                bqw._firstRow,
+                bqw._firstColumn,
+                bqx);
+        }
+
+        public void SetSelectionRange(
+            object originalWindow,
+            int start,
+            int end)
+        {
+            bqw.CheckDocument(bqx);
+            if (R<object>(() => bqw._word.ActiveWindow) != originalWindow)
+            {
+                throw new InvalidOperationException(
+                    Loc.T("Word 不在前台或活动文档已改变，已停止。"));
+            }
+            dynamic window = originalWindow;
+            dynamic selection = R<object>(() => window.Selection);
+            bqx();
+            selection.SetRange(start, end);
+            bqx();
+        }
+    }
+
+    private sealed partial class ParagraphReader : IDocumentReader
+    {
+        private WordRichTarget owner;
+        private int index;
+        private int _failureLogged;
+
+        public ParagraphReader(WordRichTarget owner, int index)
+        {
+            this.owner = owner;
+            this.index = index;
+        }
+
+        public bool ReadsAreFaithful
+        {
+            get { return true; }
+        }
+
+        private ParagraphSnapshot ReadSnapshot(bool includeText)
+        {
+            try
+            {
+                return ParagraphSnapshotReader.Read(
+                    () =>
+                    {
+                        dynamic para = owner._doc.Paragraphs[index];
+                        dynamic range = para.Range;
+                        return ((int)range.Start, (int)range.End);
+                    },
+                    owner._bridge.State,
+                    owner.DocumentId,
+                    includeText
+                        ? () =>
+                        {
+                            dynamic para = owner._doc.Paragraphs[index];
+                            return (string)para.Range.Text;
+                        }
+                        : null,
+                    Revalidate,
+                    6);
+            }
+            catch (InvalidOperationException ex)
+            {
+                ParagraphSnapshotFailureDiagnostic diagnostic =
+                    ex.Data["WordTypist.ParagraphSnapshotFailure"]
+                        as ParagraphSnapshotFailureDiagnostic;
+                if (diagnostic != null &&
+                    Interlocked.CompareExchange(ref _failureLogged, 1, 0) == 0)
+                {
+                    ParagraphSnapshotFailureLog.TryWrite(diagnostic);
+                }
+                throw;
+            }
+        }
+
+        public DocState State()
+        {
+            return ReadSnapshot(false).State;
+        }
+
+        public string ReadAll()
+        {
+            return ReadSnapshot(true).Text;
+        }
+    }
+}

@@ -1,0 +1,3 @@
+namespace TypistWin.Native;
+
+internal sealed record WordTableStyleIdentity(string NameLocal, int Type, bool BuiltIn);
