@@ -36,7 +36,7 @@ public sealed class InFlightWork
         StopAccepting();
         // Duplicates are removed so each session is cancelled and awaited once.
         var admitted = sessions.Distinct().ToArray();
-        foreach (var session in admitted) session.RequestCancel(allowUserRestart: false);
+        foreach (var session in admitted) session.RequestCancel(emergency: true);
 
         // 在后台等待 WhenIdle 与各会话静止，调用线程不被阻塞。
         return Task.Run(async () =>
