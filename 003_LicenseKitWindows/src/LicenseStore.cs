@@ -298,7 +298,7 @@ public sealed class LicenseStore : ILicenseClientStorage, IFreeUseTaskStorage {
     }
 
 
-    IDisposable IFreeUseTaskStorage.GuardDefaultConsume(Action<string> validate)
+    IDisposable IFreeUseTaskStorage.GuardDefaultConsume(Action<string?> validate)
     {
         lock (_sync)
         {
@@ -317,7 +317,7 @@ public sealed class LicenseStore : ILicenseClientStorage, IFreeUseTaskStorage {
         }
     }
 
-    T IFreeUseTaskStorage.Transaction<T>(Func<string, (string NextValue, T Result)> change)
+    T IFreeUseTaskStorage.Transaction<T>(Func<string?, (string NextValue, T Result)> change)
     {
         lock (_sync)
         {
@@ -339,6 +339,6 @@ public sealed class LicenseStore : ILicenseClientStorage, IFreeUseTaskStorage {
 
 internal interface IFreeUseTaskStorage
 {
-    T Transaction<T>(Func<string, (string NextValue, T Result)> change);
-    IDisposable GuardDefaultConsume(Action<string> validate);
+    T Transaction<T>(Func<string?, (string NextValue, T Result)> change);
+    IDisposable GuardDefaultConsume(Action<string?> validate);
 }
