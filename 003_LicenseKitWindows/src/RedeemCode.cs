@@ -29,11 +29,11 @@ public static class RedeemCode
             .Where(c => !char.IsWhiteSpace(c) && char.GetUnicodeCategory(c) != UnicodeCategory.DashPunctuation)
             .ToArray());
         if (compact.Length == 0) return new Parsed.Invalid(LicenseLoc.T("请输入兑换码"));
+        if (compact.Length != prefix.Length + Groups * GroupLength)
+            return new Parsed.Invalid(LicenseLoc.F("兑换码长度不对，应为 {0}", Placeholder(prefix)));
         if (!compact.StartsWith(prefix, StringComparison.Ordinal))
             return new Parsed.Invalid(LicenseLoc.F("这不是本产品的兑换码（应以 {0}- 开头）", prefix));
         var body = compact[prefix.Length..];
-        if (body.Length != Groups * GroupLength)
-            return new Parsed.Invalid(LicenseLoc.F("兑换码长度不对，应为 {0}", Placeholder(prefix)));
         if (body.Any(c => !Alphabet.Contains(c)))
             return new Parsed.Invalid(LicenseLoc.T("兑换码里有无效的字符"));
         return new Parsed.Valid(prefix + "-" + string.Join('-', body.Chunk(GroupLength).Select(g => new string(g))));
