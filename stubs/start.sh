@@ -4,4 +4,17 @@
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 dotnet build "$root/TypistWin/TypistWin.csproj" -v q -nologo >/dev/null
+# Update feed stand-in (stubs/UpdateFeed): a signed release made from this build, version
+# $UPDATE_FEED_VERSION (1.0.1 unless set); the apply script of `install` runs under the PowerShell
+# dotnet tool (installed once into .run/) through the powershell.exe shim.
+feed_port=47613
+dotnet build "$root/stubs/UpdateFeed/UpdateFeed.csproj" -v q -nologo >/dev/null
+mkdir -p "$root/.run" "${XDG_DATA_HOME:-$HOME/.local/share}"
+[ -x "$root/.run/powershell/pwsh" ] \
+  || dotnet tool install PowerShell --version 7.6.10 --tool-path "$root/.run/powershell" >/dev/null || true
+export PATH="$root/stubs/UpdateFeed/shim:$root/.run/powershell:$PATH"
+dotnet "$root/stubs/UpdateFeed/bin/Debug/net10.0/UpdateFeed.dll" "$root/TypistWin/bin/Debug/net10.0" \
+  "${UPDATE_FEED_VERSION:-1.0.1}" "$feed_port" $$ >"$root/.run/update-feed.log" 2>&1 &
+for _ in $(seq 200); do (: <"/dev/tcp/127.0.0.1/$feed_port") 2>/dev/null && break; sleep 0.1; done
+export WORDTYPIST_UPDATE_URL="http://127.0.0.1:$feed_port/"
 exec dotnet "$root/TypistWin/bin/Debug/net10.0/WordTypist.dll"

@@ -18,7 +18,10 @@ public sealed class AppUpdater
     private const string SwapDone = "更新完成";
     private const string SwapFailed = "更新失败";
 
-    private static string UpdatesRoot =>
+    // 测试把更新目录指到临时文件夹
+    internal static string? UpdatesRootOverride { get; set; }
+
+    private static string UpdatesRoot => UpdatesRootOverride ??
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WordTypist", "updates");
 
     // 结论行的格式在 StartSwap 写进脚本的 Say 那里：「更新失败[步骤]：原因」，步骤固定几种
