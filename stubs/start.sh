@@ -16,4 +16,19 @@ for _ in $(seq 100); do grep -q '^listening on ' "$licence_log" && break; sleep 
 export WORDTYPIST_LICENSE_URL="$(sed -n 's/^listening on //p' "$licence_log")"
 [ -n "$WORDTYPIST_LICENSE_URL" ] || { echo "licence server stand-in did not start" >&2; cat "$licence_log" >&2; exit 1; }
 
+# Update feed stand-in (stubs/UpdateFeed): a signed release made from this build, version
+# $UPDATE_FEED_VERSION (1.0.1 unless set); the apply script of `install` runs under the PowerShell
+# dotnet tool (installed once into .run/) through the powershell.exe shim.
+feed_port=47613
+dotnet build "$root/stubs/UpdateFeed/UpdateFeed.csproj" -v q -nologo >/dev/null
+mkdir -p "$root/.run" "${XDG_DATA_HOME:-$HOME/.local/share}"
+[ -x "$root/.run/powershell/pwsh" ] \
+  || dotnet tool install PowerShell --version 7.6.10 --tool-path "$root/.run/powershell" >/dev/null || true
+export PATH="$root/stubs/UpdateFeed/shim:$root/.run/powershell:$PATH"
+dotnet "$root/stubs/UpdateFeed/bin/Debug/net10.0/UpdateFeed.dll" "$root/TypistWin/bin/Debug/net10.0" \
+  "${UPDATE_FEED_VERSION:-1.0.1}" "$feed_port" $$ >"$root/.run/update-feed.log" 2>&1 &
+pids+=($!)
+for _ in $(seq 200); do (: <"/dev/tcp/127.0.0.1/$feed_port") 2>/dev/null && break; sleep 0.1; done
+export WORDTYPIST_UPDATE_URL="http://127.0.0.1:$feed_port/"
+
 dotnet "$root/TypistWin/bin/Debug/net10.0/WordTypist.dll"
