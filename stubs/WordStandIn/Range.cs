@@ -1,0 +1,112 @@
+// Stand-in for Microsoft Word (stubs/WordStandIn, see README.md "Stand-ins"): Range, Selection and
+// Paragraphs with the members the program calls. Ranges are live: they move with edits as Word's do.
+using System.Collections;
+using System.Runtime.InteropServices;
+
+namespace WordStandIn;
+
+public sealed class Range
+{
+    internal readonly Document Doc;
+    internal int S, E;
+
+    internal Range(Document doc, int start, int end)
+    {
+        Doc = doc; S = start; E = end;
+        lock (doc.App.Gate) doc.Track(this);
+    }
+
+    public int Start => S;
+    public int End => E;
+    public string Text => Doc.TextOf(S, E);
+    public int StoryType => 1; // wdMainTextStory
+    public Document Document => Doc;
+    public Range Duplicate => new(Doc, S, E);
+    public Paragraphs Paragraphs => new(this);
+    public Tables Tables => new(Doc, this);
+    public Cells Cells => new(Doc, this);
+
+    public void SetRange(int Start, int End)
+    {
+        lock (Doc.App.Gate)
+        {
+            S = Math.Clamp(Start, 0, Doc.Chars.Length);
+            E = Math.Clamp(End, S, Doc.Chars.Length);
+        }
+    }
+}
+
+public sealed class Selection
+{
+    internal readonly Range Here;
+    internal Selection(Range here) => Here = here;
+
+    public int Start => Here.S;
+    public int End => Here.E;
+    public int StoryType => 1;
+    public Range Range => Here.Duplicate;
+    public Tables Tables => Here.Tables;
+    public Cells Cells => Here.Cells;
+    public Paragraphs Paragraphs => Here.Paragraphs;
+    public Information Information => new(this);
+
+    /// <summary>As in Word, a collapsed selection cannot stand after the last paragraph mark.</summary>
+    public void SetRange(int Start, int End)
+    {
+        lock (Here.Doc.App.Gate)
+        {
+            Here.SetRange(Start, End);
+            if (Here.S == Here.Doc.Chars.Length) Here.S = Here.E = Here.S - 1;
+        }
+        Here.Doc.App.Changed(Here.Doc);
+    }
+}
+
+/// <summary>Selection.Information[type]; the stand-in answers wdWithInTable (12).</summary>
+public sealed class Information
+{
+    private readonly Selection _selection;
+    internal Information(Selection selection) => _selection = selection;
+
+    public object this[int type] => type == 12
+        ? _selection.Here.Doc.TableAt(_selection.Start) is not null
+        : throw new COMException("The stand-in answers Information only for wdWithInTable (12).", unchecked((int)0x80004001));
+}
+
+/// <summary>The paragraphs a range touches; each ends at a paragraph, cell or row mark.</summary>
+public sealed class Paragraphs : IEnumerable
+{
+    private readonly List<Paragraph> _items = [];
+
+    internal Paragraphs(Range range)
+    {
+        var doc = range.Doc;
+        lock (doc.App.Gate)
+        {
+            int start = range.S;
+            while (start > 0 && !IsEnd(doc.Chars[start - 1])) start--;
+            int last = Math.Max(range.S, range.E - 1);
+            for (int i = start; i < doc.Chars.Length; i++)
+            {
+                if (!IsEnd(doc.Chars[i])) continue;
+                _items.Add(new Paragraph(new Range(doc, start, i + 1)));
+                start = i + 1;
+                if (i >= last) break;
+            }
+        }
+    }
+
+    private static bool IsEnd(char c) => c == '\r' || Document.IsMark(c);
+    public int Count => _items.Count;
+    [System.Runtime.CompilerServices.IndexerName("Indexed")] public Paragraph this[int index] => Item(index);
+    public Paragraph Item(int index) => index >= 1 && index <= _items.Count ? _items[index - 1]
+        : throw new COMException("The requested member of the collection does not exist.", unchecked((int)0x800A1735));
+    public IEnumerator GetEnumerator() => _items.GetEnumerator();
+}
+
+public sealed class Paragraph
+{
+    private readonly Range _range;
+    internal Paragraph(Range range) => _range = range;
+    public Range Range => _range.Duplicate;
+}
