@@ -1,6 +1,7 @@
 // Stand-in for Microsoft Word (stubs/WordStandIn, see README.md "Stand-ins"): the control file, in
-// which the person trying the program acts as Word's user. Every 200 ms the stand-in takes the lines
-// written to the file (appended or overwritten), empties it and carries them out:
+// which the person trying the program acts as Word's user. When Word starts and then every 200 ms,
+// the stand-in takes the lines written to the file (appended or overwritten), empties it and carries
+// them out:
 //   caret <start> [<end>]   put the selection at Word character positions
 //   type <text>             type the text as real keyboard input (the activity monitor sees it)
 //   key <name>              press return, shift+return, tab, ctrl+tab or backspace as real input
@@ -19,8 +20,8 @@ internal sealed class Control : IDisposable
     {
         _word = word;
         _file = file;
-        File.WriteAllText(file, "");
-        _timer = new Timer(_ => Poll(), null, 200, Timeout.Infinite);
+        _timer = new Timer(_ => Poll(), null, Timeout.Infinite, Timeout.Infinite);
+        Poll();
     }
 
     public void Dispose() => _timer.Dispose();
@@ -29,7 +30,7 @@ internal sealed class Control : IDisposable
     {
         try
         {
-            var text = File.ReadAllText(_file);
+            var text = File.Exists(_file) ? File.ReadAllText(_file) : "";
             if (text.Length > 0)
             {
                 File.WriteAllText(_file, "");
