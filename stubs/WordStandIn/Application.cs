@@ -91,6 +91,7 @@ public sealed class Application
         {
             if (here.E > here.S) doc.Delete(here.S, here.E);
             int at = here.S;
+            if (doc.Chars[at] == Document.RowMark) return; // the stand-in keeps text out of a row's end mark
             doc.Insert(at, text);
             here.S = here.E = at + text.Length;
         }
@@ -196,6 +197,10 @@ public sealed class AutoCorrect
 /// <summary>The Win32 stand-in's calls (stubs/Win32, loaded as user32.dll from the app folder).</summary>
 internal static class Win32
 {
+    // This assembly is loaded from its own folder; its user32.dll is the one next to the program.
+    static Win32() => NativeLibrary.SetDllImportResolver(typeof(Win32).Assembly, (name, _, _) =>
+        NativeLibrary.TryLoad(Path.Combine(AppContext.BaseDirectory, name), out var library) ? library : IntPtr.Zero);
+
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate void InputSink(ushort vk, ushort scan, uint flags);
 

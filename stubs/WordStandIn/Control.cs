@@ -34,8 +34,8 @@ internal sealed class Control : IDisposable
             if (text.Length > 0)
             {
                 File.WriteAllText(_file, "");
-                foreach (var line in text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                    Run(line);
+                foreach (var line in text.Split('\n').Select(l => l.TrimStart().TrimEnd('\r')).Where(l => l.Trim().Length > 0))
+                    Run(line); // type keeps its text's spaces
             }
         }
         catch (Exception e) when (e is IOException or FormatException or System.Runtime.InteropServices.COMException)
