@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using TypistCore;
 using TypistWin;
@@ -8,7 +7,7 @@ namespace TypistWin.Tests;
 
 /// <summary>The Word layer (detect, document bridge, cursor mover, AutoFormat suspension, table target)
 /// on the Word stand-in, which registers its window with the Win32 stand-in.</summary>
-[Collection("Win32 stand-in")]
+[Collection(Win32StandInCollection.Name)]
 public sealed class WordLayerTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("wordlayer-").FullName;
@@ -144,10 +143,12 @@ public sealed class WordLayerTests : IDisposable
 
         var cell = target.EnterCell(3);
         Assert.Equal(0, cell.State().SelectionStart);
-        Type("xy");
-        Assert.Equal("xy\r", cell.ReadAll());
-        Assert.Equal(["", "", "", "xy"], target.ReadCells());
-        Assert.Equal(word.ActiveDocument.Tables[1].Cell(2, 2).Range.Start + 2, target.AbsoluteCursor(3, 2));
+        var keyboard = new KeyboardInput();
+        keyboard.SetTableContext(true);
+        foreach (var stroke in new[] { KeyStroke.OfText("x"), KeyStroke.TabStroke, KeyStroke.OfText("y") })
+            Assert.Null(keyboard.Send(stroke));
+        Assert.Equal("x\ty\r", cell.ReadAll());
+        Assert.Equal(["", "", "", "x\ty"], target.ReadCells());
 
         var refused = Assert.Throws<InvalidOperationException>(() => target.EnterCell(3));
         Assert.Equal("目标单元格已有内容，已停止，未覆盖。", refused.Message);
@@ -155,13 +156,5 @@ public sealed class WordLayerTests : IDisposable
         refused = Assert.Throws<InvalidOperationException>(() =>
             new WordTableTarget(word, hwnd, word.ActiveDocument.FullName, new TableDraft([["z"]]), create: false));
         Assert.Equal("第 1 行、第 1 列已有内容，未覆盖。请选择空白区域。", refused.Message);
-    }
-
-    private static void Type(string text)
-    {
-        var keyboard = new Win32KeyboardInputBackend();
-        foreach (var c in text)
-            foreach (var flags in new uint[] { 4, 4 | 2 })
-                keyboard.Send(new NativeMethods.INPUT { type = 1, U = new() { ki = new() { wScan = c, dwFlags = flags } } });
     }
 }
