@@ -39,7 +39,11 @@ public sealed class Document
         }
     }
 
-    internal void Track(Range range) => _live.Add(new(range));
+    internal void Track(Range range)
+    {
+        if (_live.Count % 1024 == 1023) _live.RemoveAll(w => !w.TryGetTarget(out _));
+        _live.Add(new(range));
+    }
 
     internal string TextOf(int start, int end)
     {
