@@ -5,7 +5,7 @@ namespace TypistCore.GoogleDocs;
 public sealed record GoogleDocsVerificationState(
     int Protocol,
     string Command,
-    string SessionId)
+    string? SessionId)
 {
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public bool? DiagnosticsEnabled { get; init; }

@@ -4,50 +4,6 @@ using System.Text.Json;
 
 namespace TypistCore.GoogleDocs;
 
-/// <summary>Immutable, single-use typing request. Text is the exact plain body text to enter.</summary>
-public sealed record GoogleDocsJob(
-    string Id, string Text, GoogleDocsDocument Document, string Mode, double CharactersPerMinute,
-    bool Verify, double? TerminalDelaySeconds);
-
-/// <summary>Serializable private-session state returned to the polling extension.</summary>
-public sealed record GoogleDocsState(int Protocol, string Command, GoogleDocsJob Job) {
-    public bool? DiagnosticsEnabled { get; init; }
-}
-
-/// <summary>A bounded latency-diagnostics batch.</summary>
-public sealed record GoogleDocsDiagnosticBatch {
-    public bool DiagnosticsEnabled { get; init; }
-    public string? Focus { get; init; }
-    public GoogleDocsDiagnosticSample[]? Samples { get; init; }
-    public GoogleDocsDiagnosticComparison? Comparison { get; init; }
-
-    [System.Text.Json.Serialization.JsonIgnore]
-    public bool IsValid => Focus is "foreground" or "background" or null &&
-        Samples is { Length: <= GoogleDocsDiagnostics.MaxBatchSamples } &&
-        (Samples?.All(sample => sample.IsValid) ?? true) && (Comparison?.IsValid ?? true) &&
-        (Focus is not null || (Samples is null && Comparison is null));
-}
-
-/// <summary>Verification state returned to the browser client that owns a pending verification.</summary>
-public sealed record GoogleDocsVerificationState(int Protocol, string Command, string? SessionId) {
-    public bool? DiagnosticsEnabled { get; init; }
-}
-
-/// <summary>Content-script event.</summary>
-public sealed record GoogleDocsEvent(
-    int Protocol, string SessionId, string Kind, int? SentCharacters, string? Detail,
-    GoogleDocsDocument? Document, bool? Verified);
-
-/// <summary>Session-to-UI update.</summary>
-public sealed record GoogleDocsUpdate(
-    string Kind, GoogleDocsJob? Job, int SentCharacters, string Detail, bool Verified) {
-    public bool BackgroundVerification { get; init; }
-    public bool InputComplete { get; init; }
-    public bool WriterReleased { get; init; }
-    public int TotalCharacters { get; init; }
-    public long Generation { get; init; }
-}
-
 /// <summary>Core object for the bounded Google Docs browser path.</summary>
 public sealed class GoogleDocsSession : IDisposable
 {
@@ -201,7 +157,7 @@ public sealed class GoogleDocsSession : IDisposable
         text = text.Replace("\r\n", "\n").Replace('\r', '\n');
         var scalars = CharacterCount(text);
         if (string.IsNullOrWhiteSpace(text) || new UTF8Encoding(false, true).GetByteCount(text) > MaximumTextBytes ||
-            scalars > MaximumTextScalars || PlainPaste.Classify(text) != PasteRoute.Plain ||
+            scalars > MaximumTextScalars || PlainPaste.Classify(text) != PlainTableKind.None ||
             text.Any(c => c is '\u2028' or '\u2029' || (char.IsControl(c) && c != '\n')))
             throw new ArgumentException("Google Docs supports bounded plain body text only; tables and control characters are unsupported.");
         if ((mode is not ("steady" or "fast" or "natural")) || !double.IsFinite(charactersPerMinute) ||
