@@ -51,55 +51,64 @@ void Print(string what) { lock (sync) Console.WriteLine($"[extension] {what}\n[e
 
 Console.WriteLine($"[extension] client {clientId}; target {document.url}: {await Send(new { protocol = 1, kind = "target", document })}");
 string? done = null;
-while (true)
+try
 {
-    await Task.Delay(200);
-    var state = await Get("state");
-    var command = Str(state, "command");
-    if (!state.TryGetProperty("job", out var job) || job.ValueKind != JsonValueKind.Object || Str(job, "id") == done) continue;
-    var id = Str(job, "id")!;
-    if (command == "cancel")
-    {
-        // A job refused at admission (or cancelled before it began) is acknowledged so the bridge drains it.
-        done = id;
-        Print($"job {id} cancelled: {await Send(new { protocol = 1, kind = "paused", sessionId = id, sentCharacters = 0 })}");
-        continue;
-    }
-    if (command != "run" || Str(job, "text") is not { Length: > 0 } text) continue;
-    done = id;
-    var runes = text.EnumerateRunes().Select(r => r.ToString()).ToArray();
-    var cpm = job.GetProperty("charactersPerMinute").GetDouble();
-    string baseline;
-    lock (sync) baseline = buffer.ToString();
-    var ready = await Send(new { protocol = 1, kind = "ready", sessionId = id, sentCharacters = 0 });
-    Console.WriteLine($"[extension] job {id}: {runes.Length} characters at {cpm} cpm; ready: {ready}");
-    if (ready != HttpStatusCode.NoContent) { done = null; continue; }
-    var sent = 0;
-    var clock = System.Diagnostics.Stopwatch.StartNew();
-    string? stop = null;
-    while (sent < runes.Length)
+    while (true)
     {
         await Task.Delay(200);
-        var now = Str(await Get("state"), "command");
-        if (now is "pause" or "cancel" or "idle")
+        var state = await Get("state");
+        var command = Str(state, "command");
+        if (!state.TryGetProperty("job", out var job) || job.ValueKind != JsonValueKind.Object || Str(job, "id") == done) continue;
+        var id = Str(job, "id")!;
+        if (command == "cancel")
         {
-            stop = now;
-            Print($"job {id} {now} at {sent}: {await Send(new { protocol = 1, kind = "paused", sessionId = id, sentCharacters = sent })}");
-            while (now == "pause") { await Task.Delay(200); now = Str(await Get("state"), "command"); }
-            break;
+            // A job refused at admission (or cancelled before it began) is acknowledged so the bridge drains it.
+            done = id;
+            Print($"job {id} cancelled: {await Send(new { protocol = 1, kind = "paused", sessionId = id, sentCharacters = 0 })}");
+            continue;
         }
-        var step = Math.Clamp((int)(clock.Elapsed.TotalMinutes * cpm) - sent, 1, runes.Length - sent);
-        lock (sync) buffer.Append(string.Concat(runes[sent..(sent + step)]));
-        sent += step;
-        await Send(new { protocol = 1, kind = "progress", sessionId = id, sentCharacters = sent });
+        if (command != "run" || Str(job, "text") is not { Length: > 0 } text) continue;
+        done = id;
+        var runes = text.EnumerateRunes().Select(r => r.ToString()).ToArray();
+        var cpm = job.GetProperty("charactersPerMinute").GetDouble();
+        string baseline;
+        lock (sync) baseline = buffer.ToString();
+        var ready = await Send(new { protocol = 1, kind = "ready", sessionId = id, sentCharacters = 0 });
+        Console.WriteLine($"[extension] job {id}: {runes.Length} characters at {cpm} cpm; ready: {ready}");
+        if (ready != HttpStatusCode.NoContent) { done = null; continue; }
+        var sent = 0;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        string? stop = null;
+        while (sent < runes.Length)
+        {
+            await Task.Delay(200);
+            var now = Str(await Get("state"), "command");
+            if (now is "pause" or "cancel" or "idle")
+            {
+                stop = now;
+                Print($"job {id} {now} at {sent}: {await Send(new { protocol = 1, kind = "paused", sessionId = id, sentCharacters = sent })}");
+                while (now == "pause") { await Task.Delay(200); now = Str(await Get("state"), "command"); }
+                break;
+            }
+            var step = Math.Clamp((int)(clock.Elapsed.TotalMinutes * cpm) - sent, 1, runes.Length - sent);
+            lock (sync) buffer.Append(string.Concat(runes[sent..(sent + step)]));
+            sent += step;
+            await Send(new { protocol = 1, kind = "progress", sessionId = id, sentCharacters = sent });
+        }
+        if (stop is not null) continue;
+        Console.WriteLine($"[extension] job {id} typed; verifying: {await Send(new { protocol = 1, kind = "verifying", sessionId = id, sentCharacters = sent })}");
+        for (var tries = 0; tries < 200 && Str(await Get("verification"), "sessionId") != id; tries++) await Task.Delay(200);
+        bool same;
+        lock (sync) same = buffer.ToString() == baseline + text;
+        var answer = same
+            ? await Send(new { protocol = 1, kind = "completed", sessionId = id, sentCharacters = sent, verified = true })
+            : await Send(new { protocol = 1, kind = "mismatch", sessionId = id, detail = "The document is not the baseline plus the text." });
+        Print($"job {id} {(same ? "completed" : "mismatch")}: {answer}");
     }
-    if (stop is not null) continue;
-    Console.WriteLine($"[extension] job {id} typed; verifying: {await Send(new { protocol = 1, kind = "verifying", sessionId = id, sentCharacters = sent })}");
-    for (var tries = 0; tries < 200 && Str(await Get("verification"), "sessionId") != id; tries++) await Task.Delay(200);
-    bool same;
-    lock (sync) same = buffer.ToString() == baseline + text;
-    var answer = same
-        ? await Send(new { protocol = 1, kind = "completed", sessionId = id, sentCharacters = sent, verified = true })
-        : await Send(new { protocol = 1, kind = "mismatch", sessionId = id, detail = "The document is not the baseline plus the text." });
-    Print($"job {id} {(same ? "completed" : "mismatch")}: {answer}");
 }
+catch (HttpRequestException e)
+{
+    // The program quit (or its bridge closed): the extension loses its connection.
+    Print($"bridge unreachable ({e.Message}); stopping");
+}
+return 0;
