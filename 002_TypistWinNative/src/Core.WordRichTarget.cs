@@ -101,7 +101,7 @@ public sealed partial class WordRichTarget : IRichTypingTarget
 
         internal void Check()
         {
-            budget.Check();
+            budget.Observe();
             if (owner._readGuard?.ReadOnlyVerificationWasInterrupted() ?? false)
                 throw new OperationCanceledException();
             if (WindowsInterop.GetForegroundWindow() != owner._hwnd)
@@ -128,4 +128,28 @@ public sealed partial class WordRichTarget : IRichTypingTarget
 
         internal int ListType() => (int)((dynamic)list).ListType;
     }
+}
+
+public sealed partial class WordRichTarget
+{
+    private sealed partial class ParagraphReads
+    {
+        public object ps;
+        public object p;
+    }
+
+    // WordRichTarget.9.cs reads through the scope classes above.
+    private SegmentScope? _scope;
+
+    private SegmentScope Scope => _scope ??= new SegmentScope { owner = this };
+
+    private dynamic Document => _doc;
+
+    private T O<T>(Func<T> read) => Scope.Read(read);
+
+    private dynamic Range(int start, int end) => ((dynamic)_doc).Range(start, end);
+
+    private dynamic Paragraph(object range, int paragraph) => Scope.Para(range, paragraph);
+
+    private bool SameAnchor(int block, int start) => Scope.ZeroWidth(block, start);
 }

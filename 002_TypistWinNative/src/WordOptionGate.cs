@@ -50,7 +50,7 @@ internal sealed class ReadOperationBudget
     internal static TimeSpan ForParagraphs(int paragraphs) =>
         TimeSpan.FromSeconds(Math.Max(20, paragraphs * 0.3));
 
-    internal void Check()
+    internal void Observe()
     {
         if (_shouldProceed?.Invoke() == false)
         {

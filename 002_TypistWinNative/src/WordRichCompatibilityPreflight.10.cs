@@ -65,3 +65,14 @@ internal static partial class WordRichCompatibilityPreflight
         public T Read<T>(Func<T> read) => WordRichFormat.Read(check, read);
     }
 }
+
+internal static partial class WordRichCompatibilityPreflight
+{
+    private sealed partial class Table
+    {
+        public object table;
+        public object rows;
+        public object tableColumns;
+        public (int firstRow, int firstColumn) region;
+    }
+}

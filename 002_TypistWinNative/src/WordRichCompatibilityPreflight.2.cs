@@ -16,7 +16,7 @@ internal static partial class WordRichCompatibilityPreflight
         var range = VOperation(() => ((dynamic)anchor).Range);
         if (!context.InExistingTable && draft.TableCount > 0)
         {
-            var chosenStyles = VOperation(() => ((dynamic)doc!).Styles[-106]);
+            var chosenStyles = VOperation(() => ((dynamic)doc!).Styles);
             var style = ReadTableStyleIdentity(document, VOperation<object>(() => ((dynamic)chosenStyles)[-106]), check);
             if (!style.BuiltIn) throw Unknown(93);
             values.Add(style.NameLocal);
@@ -66,7 +66,7 @@ internal static partial class WordRichCompatibilityPreflight
             {
                 for (var column = 0; column < block.Rows[row].Count; column++)
                 {
-                    var cell = VOperation(() => ((dynamic)table).Cell(firstRow + row + 1, firstColumn + column + 1));
+                    var cell = VOperation(() => ((dynamic)table).Cell(firstRow + row, firstColumn + column));
                     var shading = VOperation(() => ((dynamic)cell).Shading);
                     var borders = VOperation(() => ((dynamic)cell).Borders);
                     var ps = VOperation(() => ((dynamic)((dynamic)cell).Range).Paragraphs);

@@ -50,8 +50,8 @@ internal static partial class WordRichCompatibilityPreflight
                 XmlResolver = null,
                 MaxCharactersInDocument = 12_000_000,
             });
-        var xmlDocument = XDocument.Load(xml);
-        XElement[] documentParts = Part("/word/document.xml", "document",
+        var scope = new FlatPackageScope { xml = XDocument.Load(xml), P = p };
+        XElement[] documentParts = scope.GetPartRoot("/word/document.xml", "document",
                 "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml")
             .Elements()
             .Where(e => e.Name.LocalName == "body")
@@ -83,7 +83,7 @@ internal static partial class WordRichCompatibilityPreflight
             throw Unknown(196);
         }
 
-        XElement styleRoot = Part("/word/styles.xml", "styles",
+        XElement styleRoot = scope.GetPartRoot("/word/styles.xml", "styles",
             "application/vnd.openxmlformats-officedocument.wordprocessingml.styles+xml");
         if (styleRoot.Descendants().Any(e => e.Name.LocalName == "docDefaults"))
         {
@@ -120,12 +120,13 @@ internal static partial class WordRichCompatibilityPreflight
         else
         {
             XElement[] defaults = styleRoot.Elements(W + "style")
-                .Where(e => (string?)e.Attribute(W + "type") == "table" && le((string?)e.Attribute(W + "default"))).ToArray();
+                .Where(e => (string?)e.Attribute(W + "type") == "table" && LocalBool((string?)e.Attribute(W + "default"))).ToArray();
             if (defaults.Length != 1 || !ValidDefinition(defaults[0])) throw Unknown(222);
             id = (string?)defaults[0].Attribute(W + "styleId")!;
         }
 
-        XElement[] definitions = styleRoot.Elements(W + "style").Where(e => Matches(e, id)).ToArray();
+        scope.id = id;
+        XElement[] definitions = styleRoot.Elements(W + "style").Where(scope.HasStyleId).ToArray();
         if (definitions.Length != 1 || !ValidDefinition(definitions[0])) throw Unknown(226);
         return id;
 
@@ -133,8 +134,8 @@ internal static partial class WordRichCompatibilityPreflight
             e.Name == W + "style" &&
             (string?)e.Attribute(W + "type") == "table" &&
             !string.IsNullOrWhiteSpace((string?)e.Attribute(W + "styleId")) &&
-            lf((string?)e.Attribute(W + "default")) &&
-            lf((string?)e.Attribute(W + "customStyle")) &&
+            MeasuredBool((string?)e.Attribute(W + "default")) &&
+            MeasuredBool((string?)e.Attribute(W + "customStyle")) &&
             e.Attributes().All(a => a.IsNamespaceDeclaration || a.Name == W + "type" || a.Name == W + "styleId" || a.Name == W + "default" || a.Name == W + "customStyle");
     }
 

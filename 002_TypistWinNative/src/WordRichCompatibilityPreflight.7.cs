@@ -27,7 +27,7 @@ internal static partial class WordRichCompatibilityPreflight
         object? targetNormalStyle,
         ReadOperationBudget budget)
     {
-        void Check() => budget.Check();
+        void Check() => budget.Observe();
         bool CheckedTrue()
         {
             Check();

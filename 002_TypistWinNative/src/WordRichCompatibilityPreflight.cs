@@ -42,7 +42,7 @@ static internal partial class WordRichCompatibilityPreflight
         System.Collections.Generic.IReadOnlyList<string>? nativeScope)
     {
         var budget = new ReadOperationBudget(TimeSpan.FromSeconds(30), shouldProceed);
-        void Throw() => budget.ThrowIfExpired();
+        void Throw() => budget.Observe();
         bool Proceed() { Throw(); return true; }
         T Run<T>(Func<T> read) { Throw(); return read(); }
         var options = Run(() => application.GetType().InvokeMember("Options", System.Reflection.BindingFlags.GetProperty, null, application, null, CultureInfo.InvariantCulture)!);

@@ -14,7 +14,7 @@ public static partial class WordRichFormat
             => (int)((dynamic)f).Italic;
 
         internal string ReadFontName(Func<string> read, string fallback)
-            => lk(
+            => NonEmptyOr(
                 inherited.FontNamesAreAdvisory
                     ? ReadOptionalFontName(read, check)
                     : Read<string>(check, read),
@@ -80,5 +80,15 @@ public static partial class WordRichFormat
 
         internal int ReadRangeEnd()
             => (int)range.End;
+    }
+}
+
+public static partial class WordRichFormat
+{
+    private sealed partial class FontReadContext
+    {
+        public object f;
+        public RichFont inherited;
+        public Action check;
     }
 }

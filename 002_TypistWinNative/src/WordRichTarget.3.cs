@@ -36,12 +36,11 @@ public sealed partial class WordRichTarget : IRichTypingTarget
         object? range = _existing
             ? WordRichFormat.Read(check, () => Word.GetRequired<object>(_doc, "Range")!)
             : WordRichFormat.Read(check, () => (object)((dynamic)_doc).Content);
-        string plainDocument = WordRichFormat.Read(check, () => (string)((dynamic)range!).Text)!;
         string originalXml = WordRichFormat.Read(check,
             () => WordTableCompatibility.BodyXml(_doc, _existing, null, null))!;
         originalFullXml = originalXml;
         object? paragraphs = WordRichFormat.Read(check, () => Word.GetRequired<object>(range!, "Paragraphs")!);
-        object? anchorParagraph = WordRichFormat.Read(check, () => Word.CallRequired<object>(paragraphs!, "Item", WordRichFormat.IndexArgument(_anchor)));
+        object? anchorParagraph = WordRichFormat.Read(check, () => Word.CallRequired<object>(Word.GetRequired<object>(Word.CallRequired<object>(_doc, "Range", _anchor, _anchor)!, "Paragraphs")!, "Item", WordRichFormat.IndexArgument(1)));
         int anchorStart = WordRichFormat.Read(check, () => (int)Word.GetRequired<int>(anchorParagraph!, "Start")!);
         int total = WordRichFormat.Read(check, () => (int)Word.GetRequired<int>(paragraphs!, "Count")!);
         int lo = 1, hi = total, paragraphIndex = 0;
@@ -63,7 +62,7 @@ public sealed partial class WordRichTarget : IRichTypingTarget
             throw new InvalidOperationException(Loc.T("无法可靠预检目标的样式和字体环境，请在普通新文档中重试。") + "（T125）");
         check!();
         var context = RichCompatibilityContext.CreateWithBodyStructure(
-            originalXml, plainDocument, _existing, paragraphIndex, total);
+            originalXml, WordRichFormat.Read(check, () => (string)(_existing ? ((dynamic)anchorParagraph!).Range.Tables[1].Range : ((dynamic)anchorParagraph!).Range).WordOpenXML)!, _existing, paragraphIndex, total);
         check!();
         return context;
     }
@@ -72,15 +71,15 @@ public sealed partial class WordRichTarget : IRichTypingTarget
     {
         var budget = new ReadOperationBudget(TimeSpan.FromSeconds(30), shouldProceed);
         var ownedPreview = WordOwnedPreviewSelection.Capture(
-            new PreviewSelectionSite(this, budget.Check), budget.Check, _doc,
+            new PreviewSelectionSite(this, budget.Observe), budget.Observe, (object)_doc,
             _hwnd.ToInt64(), DocumentId, _anchor);
-        RichCompatibilityContext context = CaptureCompatibilityContext(budget.Check, out string originalFullXml);
+        RichCompatibilityContext context = CaptureCompatibilityContext(budget.Observe, out string originalFullXml);
         IReadOnlyList<string> originalScope = WordRichCompatibilityPreflight.CaptureNativeScope(
-            _doc, context, _draft, _firstRow, _firstColumn, budget.Check);
+            (object)_doc, context, _draft, _firstRow, _firstColumn, budget.Observe);
         object? originalCellBorders = null;
         if (!_existing && _draft.TableCount > 0)
         {
-            originalCellBorders = WordRichFormat.Read(budget.Check,
+            originalCellBorders = WordRichFormat.Read(budget.Observe,
                 () => WordRichFormat.CaptureCellBorderDefaultsFromDocumentRows(_doc));
         }
         ownedPreview.CaptureOriginalProof(context, originalScope, originalFullXml);
@@ -89,13 +88,13 @@ public sealed partial class WordRichTarget : IRichTypingTarget
             _wholeExisting, originalCellBorders, shouldProceed,
             originalScope);
         ownedPreview.AfterSuccessfulPreview();
-        context.RequireEquivalent(CaptureCompatibilityContext(budget.Check));
-        budget.Check();
+        context.RequireEquivalent(CaptureCompatibilityContext(budget.Observe));
+        budget.Observe();
         WordRichCompatibilityPreflight.RequireNativeScope(
             originalScope,
-            WordRichCompatibilityPreflight.CaptureNativeScope(_doc, context, _draft,
-                _firstRow, _firstColumn, budget.Check));
-        budget.Check();
+            WordRichCompatibilityPreflight.CaptureNativeScope((object)_doc, context, _draft,
+                _firstRow, _firstColumn, budget.Observe));
+        budget.Observe();
         _normalTableStyle = normalStyle;
         _compatibilityContext = context;
         _compatibilityNativeScope = originalScope;
@@ -105,12 +104,12 @@ public sealed partial class WordRichTarget : IRichTypingTarget
     {
         var budget = new ReadOperationBudget(TimeSpan.FromSeconds(20), shouldProceed);
         (_compatibilityContext ?? throw new InvalidOperationException(Loc.T("目标格式尚未完成预检，请重新开始。")))
-            .RequireEquivalent(CaptureCompatibilityContext(budget.Check));
-        budget.Check();
+            .RequireEquivalent(CaptureCompatibilityContext(budget.Observe));
+        budget.Observe();
         WordRichCompatibilityPreflight.RequireNativeScope(
             _compatibilityNativeScope ?? throw new InvalidOperationException(Loc.T("目标格式尚未完成预检，请重新开始。")),
-            WordRichCompatibilityPreflight.CaptureNativeScope(_doc, _compatibilityContext,
-                _draft, _firstRow, _firstColumn, budget.Check));
-        budget.Check();
+            WordRichCompatibilityPreflight.CaptureNativeScope((object)_doc, _compatibilityContext,
+                _draft, _firstRow, _firstColumn, budget.Observe));
+        budget.Observe();
     }
 }

@@ -48,7 +48,7 @@ public sealed partial class WordRichTarget : IRichTypingTarget
         if (!shouldProceed()) throw new OperationCanceledException();
         WordRichFormat.ApplyParagraphStyle(para.Range.ParagraphFormat, paragraph.Style, shouldProceed, BeforeMutation);
         if (paragraph.TerminalFont is { } terminal)
-            WordRichTerminalFont.Apply(_doc, para, text, IsFinalCellParagraph(index), terminal, shouldProceed,
+            WordRichTerminalFont.Apply((object)_doc, (object)para, text, IsFinalCellParagraph(index), terminal, shouldProceed,
                 () =>
                 {
                     if (!shouldProceed()) throw new OperationCanceledException();

@@ -46,7 +46,7 @@ public sealed partial class WordRichTarget : IRichTypingTarget {
 				}
 				if (content.TerminalFont is { } terminalFont
 					&& !WordRichTerminalFont.Matches(
-						_doc, paragraph, observedText, IsFinalCellParagraph(paragraphIndex), terminalFont,
+						(object)_doc, paragraph, observedText, IsFinalCellParagraph(paragraphIndex), terminalFont,
 						budget.Observe))
 					problems.Add(Loc.F("{0}：段落结束符字体有差异。", _draft.Location(paragraphIndex)));
 			}
@@ -73,7 +73,7 @@ public sealed partial class WordRichTarget : IRichTypingTarget {
 				problems.Add(Loc.T("表格对齐或单元格内边距有差异。"));
 			for (var row = 0; row < model.Rows.Count; row++)
 				for (var column = 0; column < model.Rows[row].Count; column++) {
-					dynamic cell = WordRichFormat.Read<object>(budget.Observe, () => table.Cell(row + 1, column + 1));
+					dynamic cell = WordRichFormat.Read<object>(budget.Observe, () => table.Cell(row + _firstRow, column + _firstColumn));
 					dynamic shading = WordRichFormat.Read<object>(budget.Observe, () => cell.Shading);
 					dynamic borders = WordRichFormat.Read<object>(budget.Observe, () => cell.Borders);
 					var modelCell = model.Rows[row][column];
@@ -81,7 +81,7 @@ public sealed partial class WordRichTarget : IRichTypingTarget {
 						&& WordRichFormat.Read<int>(budget.Observe, () => Convert.ToInt32(shading.BackgroundPatternColor)) == modelCell.Shading
 						&& WordRichFormat.Read<int>(budget.Observe, () => Convert.ToInt32(cell.VerticalAlignment)) == modelCell.VerticalAlignment;
 					for (var side = 0; side < 4; side++) {
-						dynamic border = WordRichFormat.Read<object>(budget.Observe, () => borders[side + 1]);
+						dynamic border = WordRichFormat.Read<object>(budget.Observe, () => borders[-1 - side]);
 						var expected = modelCell.Borders[side];
 						matches &= WordRichFormat.Read<int>(budget.Observe, () => Convert.ToInt32(border.LineStyle)) == expected.Style
 						&& (expected.Style == 0
@@ -114,7 +114,7 @@ public sealed partial class WordRichTarget : IRichTypingTarget {
 	/// <summary>
 	/// Native Word preview-selection site.
 	/// </summary>
-	private sealed class PreviewSelectionSite : IWordOwnedPreviewSelectionSite {
+	private sealed partial class PreviewSelectionSite : IWordOwnedPreviewSelectionSite {
 		private readonly WordRichTarget owner;
 		private readonly Action check;
 

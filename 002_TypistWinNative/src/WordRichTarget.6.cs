@@ -22,8 +22,8 @@ public sealed partial class WordRichTarget : IRichTypingTarget
 
         public WordPreviewOriginalContent ReadOriginalContent()
         {
-            bqw.CheckDocument(bqx);
-            dynamic content = R<object>(() => bqw._doc.Content);
+            owner.CheckDocument(check);
+            dynamic content = R<object>(() => owner._doc.Content);
             return new WordPreviewOriginalContent(
                 R<string>(() => (string)content.WordOpenXML),
                 R<string>(() => (string)content.Text));
@@ -31,30 +31,30 @@ public sealed partial class WordRichTarget : IRichTypingTarget
 
         public string ReadOriginalMainStoryText()
         {
-            bqw.CheckDocument(bqx);
-            dynamic content = R<object>(() => bqw._doc.Content);
+            owner.CheckDocument(check);
+            dynamic content = R<object>(() => owner._doc.Content);
             return R<string>(() => (string)content.Text);
         }
 
         public RichCompatibilityContext ReadContextAtOriginalAnchor()
         {
             string rejection;
-            return bqw.CaptureCompatibilityContextAtOriginalAnchor(
-                bqx,
+            return owner.CaptureCompatibilityContextAtOriginalAnchor(
+                check,
                 out rejection);
         }
 
         public IReadOnlyList<string> ReadNativeScope(
             RichCompatibilityContext context)
         {
-            bqw.CheckDocument(bqx);
+            owner.CheckDocument(check);
             return WordRichCompatibilityPreflight.CaptureNativeScope(
-                bqw._doc,
+                owner._doc,
                 context,
-                bqw._draft,
-                bqw._firstRow,
-                bqw._firstColumn,
-                bqx);
+                owner._draft,
+                owner._firstRow,
+                owner._firstColumn,
+                check);
         }
 
         public void SetSelectionRange(
@@ -62,17 +62,17 @@ public sealed partial class WordRichTarget : IRichTypingTarget
             int start,
             int end)
         {
-            bqw.CheckDocument(bqx);
-            if (R<object>(() => bqw._word.ActiveWindow) != originalWindow)
+            owner.CheckDocument(check);
+            if (R<object>(() => owner._word.ActiveWindow) != originalWindow)
             {
                 throw new InvalidOperationException(
                     Loc.T("Word 不在前台或活动文档已改变，已停止。"));
             }
             dynamic window = originalWindow;
             dynamic selection = R<object>(() => window.Selection);
-            bqx();
+            check();
             selection.SetRange(start, end);
-            bqx();
+            check();
         }
     }
 
@@ -100,7 +100,7 @@ public sealed partial class WordRichTarget : IRichTypingTarget
                 return ParagraphSnapshotReader.Read(
                     () =>
                     {
-                        dynamic para = owner._doc.Paragraphs[index];
+                        dynamic para = owner.Paragraph(index);
                         dynamic range = para.Range;
                         return ((int)range.Start, (int)range.End);
                     },
@@ -109,11 +109,11 @@ public sealed partial class WordRichTarget : IRichTypingTarget
                     includeText
                         ? () =>
                         {
-                            dynamic para = owner._doc.Paragraphs[index];
+                            dynamic para = owner.Paragraph(index);
                             return (string)para.Range.Text;
                         }
                         : null,
-                    Revalidate,
+                    Guard,
                     6);
             }
             catch (InvalidOperationException ex)

@@ -9,16 +9,16 @@ namespace TypistWin.Native
         {
             public DocState StateForResume()
             {
-                bqy.InvalidateBlockStarts();
+                owner.InvalidateBlockStarts();
                 try { return State(); }
                 catch (InvalidOperationException ex) when (
                     ex.Data["WordTypist.ParagraphSnapshotFailure"] is ParagraphSnapshotFailureDiagnostic diagnostic &&
                     diagnostic.Stage == ParagraphSnapshotFailureDiagnostic.RelocationAnchorUnavailable)
                 {
-                    bqy.CheckDocument();
-                    var conflict = bqy._readGuard?.QuickCheck(new TargetExpectation { DocumentLength = (0, int.MaxValue), Cursor = (0, int.MaxValue) });
+                    owner.CheckDocument();
+                    var conflict = owner._readGuard?.QuickCheck(new TargetExpectation { DocumentLength = (0, int.MaxValue), Cursor = (0, int.MaxValue) });
                     if (conflict is not null) throw new InvalidOperationException(conflict.Message);
-                    dynamic paragraph = bqy.Paragraph(bqz);
+                    dynamic paragraph = owner.Paragraph(index);
                     int start = (int)paragraph.Range.Start;
                     int end = (int)paragraph.Range.End - 1;
 
@@ -29,8 +29,8 @@ namespace TypistWin.Native
                     // maps to the body end.  A genuine selection containing
                     // that mark is stale and must never be reported as a
                     // collapsed cursor.
-                    var live = bqy._bridge.State();
-                    if (live.DocumentId != bqy.DocumentId || !live.InMainStory ||
+                    var live = owner._bridge.State();
+                    if (live.DocumentId != owner.DocumentId || !live.InMainStory ||
                         live.Protected || live.TrackRevisions ||
                         live.SelectionStart < start || live.SelectionEnd > end)
                         throw;
@@ -44,14 +44,14 @@ namespace TypistWin.Native
 
             public string ReadAllForResume()
             {
-                bqy.InvalidateBlockStarts();
+                owner.InvalidateBlockStarts();
                 try { return ReadAll(); }
                 catch (InvalidOperationException ex) when (
                     ex.Data["WordTypist.ParagraphSnapshotFailure"] is ParagraphSnapshotFailureDiagnostic diagnostic &&
                     diagnostic.Stage == ParagraphSnapshotFailureDiagnostic.RelocationAnchorUnavailable)
                 {
-                    bqy.CheckDocument();
-                    object range = ((dynamic)bqy.Paragraph(bqz)).Range;
+                    owner.CheckDocument();
+                    object range = ((dynamic)owner.Paragraph(index)).Range;
                     return WordRichFormat.ParagraphText(range) + "\r";
                 }
             }
@@ -62,14 +62,14 @@ namespace TypistWin.Native
 
             private void Guard()
             {
-                bqy.CheckDocument();
-                var conflict = bqy._readGuard?.QuickCheck(new TargetExpectation { DocumentLength = (0, int.MaxValue), Cursor = (0, int.MaxValue) });
+                owner.CheckDocument();
+                var conflict = owner._readGuard?.QuickCheck(new TargetExpectation { DocumentLength = (0, int.MaxValue), Cursor = (0, int.MaxValue) });
                 if (conflict is not null) throw new InvalidOperationException(conflict.Message);
             }
 
             private (int Start, int End) Span()
             {
-                dynamic paragraph = bqy.Paragraph(bqz);
+                dynamic paragraph = owner.Paragraph(index);
                 int start = (int)paragraph.Range.Start;
                 int end = (int)paragraph.Range.End - 1;
                 return (start, end);
@@ -77,7 +77,7 @@ namespace TypistWin.Native
 
             private string ParagraphText()
             {
-                object range = ((dynamic)bqy.Paragraph(bqz)).Range;
+                object range = ((dynamic)owner.Paragraph(index)).Range;
                 return WordRichFormat.ParagraphText(range) + "\r";
             }
         }

@@ -8,5 +8,5 @@ public sealed partial class WordRichTarget:IRichTypingTarget {
  public RichDocumentDraft Draft=>_draft;public string DocumentId{get;}
  public static string Precheck(dynamic word,IntPtr hwnd,string documentId,RichDocumentDraft draft,int anchor){try{dynamic a=word;if((int)a.ActiveWindow.Hwnd!=hwnd||new WordDocumentBridge(word,hwnd,documentId).State().DocumentId!=documentId)return null;}catch{return null;}try{new WordRichTarget(word,hwnd,documentId,draft,anchor,true);return null;}catch(InvalidOperationException ex)when(ex.Message!=Loc.T("Word 不在前台或活动文档已改变，已停止。"))
  {return ex.Message;}catch(FormatException ex){return ex.Message;}catch{return null;}}
- public WordRichTarget(dynamic word,IntPtr hwnd,string documentId,RichDocumentDraft draft,int anchor):this(word,hwnd,documentId,draft,anchor,false){}
+ public WordRichTarget(dynamic word,IntPtr hwnd,string documentId,RichDocumentDraft draft,int anchor):this((object)word,hwnd,documentId,draft,anchor,false){}
 }
