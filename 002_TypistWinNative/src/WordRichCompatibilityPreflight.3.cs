@@ -83,9 +83,9 @@ internal static partial class WordRichCompatibilityPreflight
             throw Unknown(196);
         }
 
-        XElement styleRoot = scope.GetPartRoot("/word/styles.xml", "styles",
+        XElement styleRoot = scope.styleRoot = scope.GetPartRoot("/word/styles.xml", "styles",
             "application/vnd.openxmlformats-officedocument.wordprocessingml.styles+xml");
-        if (styleRoot.Descendants().Any(e => e.Name.LocalName == "docDefaults"))
+        if (styleRoot.Descendants().Any(scope.IsStrayStyle))
         {
             throw Unknown(198);
         }

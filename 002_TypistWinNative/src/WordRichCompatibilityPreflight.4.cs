@@ -19,7 +19,7 @@ internal static partial class WordRichCompatibilityPreflight
             for (var row = 0; row < model.Rows.Count; row++)
             for (var column = 0; column < model.Rows[row].Count; column++)
             {
-                var cell = Retain(new Func<object>(() => WordRichHostOpening.Cell(table, row, column, scratch)));
+                var cell = Retain(new Func<object>(() => WordRichHostOpening.Cell(table, firstRow + row, firstColumn + column, scratch)));
                 var source = model.Rows[row][column];
                 if (!wholeExisting) WordRichStructureFormat.ApplyCellPresentation(cell, source, proceed);
                 RetainCellRanges(cell, source.Paragraphs.Count);
@@ -119,6 +119,8 @@ internal static partial class WordRichCompatibilityPreflight
         }
         check();
         return style;
+
+        void RetainCellRanges(object cell, int count) => RequireCellProofDominance(scratch, cell, count, proceed, check);
     }
 
     internal static void RequireNewTablePresentation(object document, object value, RichTableBlock model, string expectedStyleName, Action check)

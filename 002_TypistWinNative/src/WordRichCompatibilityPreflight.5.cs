@@ -16,9 +16,9 @@ internal static partial class WordRichCompatibilityPreflight
     {
         dynamic? table = value;
         dynamic? rows = WordRichFormat.Read<object?>(check, () => table?.Rows);
-        if (WordRichFormat.Read<bool>(check, () => table?.Autofit) ||
-            WordRichFormat.Read<int>(check, () => table?.Alignment) != model.Alignment ||
-            Math.Abs(WordRichFormat.Read<double>(check, () => table?.LeftIndent) - model.LeftIndent) >= 0.1 ||
+        if (WordRichFormat.Read<bool>(check, () => table?.AllowAutoFit) ||
+            WordRichFormat.Read<int>(check, () => rows?.Alignment) != model.Alignment ||
+            Math.Abs(WordRichFormat.Read<double>(check, () => rows?.LeftIndent) - model.LeftIndent) >= 0.1 ||
             Math.Abs(WordRichFormat.Read<double>(check, () => table?.TopPadding) - model.TopPadding) >= 0.1 ||
             Math.Abs(WordRichFormat.Read<double>(check, () => table?.BottomPadding) - model.BottomPadding) >= 0.1 ||
             Math.Abs(WordRichFormat.Read<double>(check, () => table?.LeftPadding) - model.LeftPadding) >= 0.1 ||

@@ -67,9 +67,9 @@ static internal partial class WordRichCompatibilityPreflight
             var documents = Run(() => application.GetType().InvokeMember("Documents", System.Reflection.BindingFlags.GetProperty, null, application, null, CultureInfo.InvariantCulture)!);
             OwnedCompatibilityPreview.Run(
                 Throw,
-                () => Run(() => documents.GetType().InvokeMember("Open", System.Reflection.BindingFlags.InvokeMethod, null, documents, [
-                    file, false, false, false, string.Empty, string.Empty, false, string.Empty, string.Empty, 14L, false, true, 0, true], CultureInfo.InvariantCulture)!),
-                _ => { },
+                () => Run(() => (object)((dynamic)documents).Open(FileName: file, ConfirmConversions: false, ReadOnly: false,
+                    AddToRecentFiles: false, Visible: false, NoEncodingDialog: true)),
+                owned => mapped = StrictlyPreview(owned, context, draft, nativeScope, firstRow, firstColumn, wholeExisting, targetNormalStyle, budget),
                 owned => ((dynamic)owned).Close(0));
         }
         catch (Exception error)

@@ -76,16 +76,16 @@ public sealed partial class WordRichTarget : IRichTypingTarget
         RichCompatibilityContext context = CaptureCompatibilityContext(budget.Observe, out string originalFullXml);
         IReadOnlyList<string> originalScope = WordRichCompatibilityPreflight.CaptureNativeScope(
             (object)_doc, context, _draft, _firstRow, _firstColumn, budget.Observe);
-        object? originalCellBorders = null;
+        object? targetNormalStyle = null;
         if (!_existing && _draft.TableCount > 0)
         {
-            originalCellBorders = WordRichFormat.Read(budget.Observe,
-                () => WordRichFormat.CaptureCellBorderDefaultsFromDocumentRows(_doc));
+            targetNormalStyle = WordRichFormat.Read(budget.Observe,
+                () => (object)((dynamic)_doc).Styles[-106]);
         }
         ownedPreview.CaptureOriginalProof(context, originalScope, originalFullXml);
         WordCompatibilityStyle normalStyle = WordRichCompatibilityPreflight.Run(_word, context,
             _draft, _firstRow, _firstColumn,
-            _wholeExisting, originalCellBorders, shouldProceed,
+            _wholeExisting, targetNormalStyle, shouldProceed,
             originalScope);
         ownedPreview.AfterSuccessfulPreview();
         context.RequireEquivalent(CaptureCompatibilityContext(budget.Observe));
