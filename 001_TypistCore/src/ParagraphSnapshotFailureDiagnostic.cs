@@ -33,6 +33,9 @@ public sealed record ParagraphSnapshotFailureDiagnostic(
 {
     public const string DataKey = "WordTypist.ParagraphSnapshotFailure";
 
+    /// <summary>Stage of a failure to find the paragraph again from its anchor (read only on resume).</summary>
+    public const int RelocationAnchorUnavailable = 4;
+
     public string ToInvariantString() =>
         string.Create(
             CultureInfo.InvariantCulture,

@@ -104,7 +104,7 @@ public static partial class WordRichImporter
                         var range = Safely(() => source.Range(cursor, cursor));
                         var paragraphs = Safely(() => range.Paragraphs);
                         var p = Safely(() => paragraphs.Item(1));
-                        blocks.Add(new RichParagraphBlock(ReadParagraph(source, p, sourceBlock, routing, ThrowIfStopped,
+                        blocks.Add(new RichParagraphBlock(ReadParagraph((object)source, (object)p, sourceBlock, routing, ThrowIfStopped,
                             copiedMarks.Contains(sourceBlock))));
                         var pRange = Safely(() => p.Range);
                         cursor = Safely(() => (int)pRange.End);
@@ -144,7 +144,7 @@ public static partial class WordRichImporter
                                 {
                                     int paragraphIndex = paragraphNumber++;
                                     var p = Safely(() => cellParagraphs.Item(paragraphIndex));
-                                    paragraphs.Add(ReadParagraph(source, p, sourceParagraph, routing,
+                                    paragraphs.Add(ReadParagraph((object)source, (object)p, sourceParagraph, routing,
                                         ThrowIfStopped, copiedMarks.Contains(sourceParagraph)));
                                 }
                                 const int wdBorderTop = -1, wdBorderLeft = -2, wdBorderBottom = -3, wdBorderRight = -4;
@@ -160,18 +160,18 @@ public static partial class WordRichImporter
                                 if (Safely(() => (int)shading.Texture) != 0)
                                     warnings.Add(Loc.T("表格纹理填充不会复制；将保留可读取的纯色底纹。"));
                                 cellsInRow.Add(new RichCell(paragraphs,
-                                    Safely(() => (double)cellRange.Font.Size),
-                                    Safely(() => unchecked((int)(uint)(int)cellRange.Font.Color)),
-                                    Safely(() => unchecked((int)(uint)(int)shading.BackgroundPatternColor)), borders));
+                                    Safely(() => (double)cell.Width),
+                                    Safely(() => unchecked((int)(uint)(int)shading.BackgroundPatternColor)),
+                                    Safely(() => (int)cell.VerticalAlignment), borders));
                             }
                             tableRows.Add(cellsInRow);
                         }
-                        blocks.Add(new RichTableBlock(tableRows, Safely(() => (int)columns.Alignment),
-                            Safely(() => (double)nativeTable.LeftPadding),
-                            Safely(() => (double)nativeTable.RightPadding),
+                        blocks.Add(new RichTableBlock(tableRows, Safely(() => (int)nativeRows.Alignment),
+                            Safely(() => (double)nativeRows.LeftIndent),
                             Safely(() => (double)nativeTable.TopPadding),
                             Safely(() => (double)nativeTable.BottomPadding),
-                            Safely(() => (double)nativeRows.LeftIndent)));
+                            Safely(() => (double)nativeTable.LeftPadding),
+                            Safely(() => (double)nativeTable.RightPadding)));
                         cursor = Safely(() => (int)tableRange.End);
                     }
                     else throw new FormatException(Loc.T("正文包含暂不支持的结构，请先转换为普通段落和矩形表格。"));
@@ -220,6 +220,45 @@ public static partial class WordRichImporter
                     }
                 }
                 if (completed && restoreError != null) throw restoreError;
+            }
+
+            void ThrowIfStopped() => sourceBudget.Observe();
+
+            T Safely<T>(Func<T> read) => WordRichFormat.Read(ThrowIfStopped, read);
+
+            bool HasAny(Func<object> collection)
+            {
+                dynamic items = Safely(collection);
+                return Safely(() => (int)items.Count) > 0;
+            }
+
+            // Ownership of the opened copy, published the moment Word hands it over, so the
+            // finally below closes it whatever happens next.
+            void Close(object document) => imported = document;
+
+            bool SelectionStillOwned()
+            {
+                try
+                {
+                    return originalDocument != null && originalWindow != null && ImportSelectionOwnership.MayRestore(
+                        mayProceed?.Invoke() ?? true,
+                        ownershipActivity.IsHealthy,
+                        ownershipActivity.HasRealActivitySince(ownershipBaseline),
+                        NativeMethods.GetForegroundWindow() == originalForeground,
+                        (object)application.ActiveDocument == originalDocument,
+                        (int)originalWindow.Selection.Range.Start == originalStart
+                        && (int)originalWindow.Selection.Range.End == originalEnd);
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }
+
+            void RestoreApplicationOwnedState(Action restore)
+            {
+                try { restore(); }
+                catch (Exception error) { restoreError ??= error; }
             }
         }
         finally { ownershipActivity?.Dispose(); }
