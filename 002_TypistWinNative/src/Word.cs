@@ -5,12 +5,14 @@ using TypistCore;
 namespace TypistWin.Native;
 
 /// <summary>
-/// Late-bound Word calls by member name, as Visual Basic makes them (property or method alike);
+/// Late-bound Word calls by member name, as Visual Basic makes them (property or method alike,
+/// optional parameters left out);
 /// a call that answers nothing, or something of another type, fails.
 /// </summary>
 internal static class Word
 {
-    private const BindingFlags ByName = BindingFlags.GetProperty | BindingFlags.InvokeMethod;
+    private const BindingFlags ByName =
+        BindingFlags.GetProperty | BindingFlags.InvokeMethod | BindingFlags.OptionalParamBinding;
 
     internal static T GetRequired<T>(object target, string member) => CallRequired<T>(target, member);
 
