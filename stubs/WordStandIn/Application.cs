@@ -9,7 +9,7 @@ using System.Runtime.InteropServices;
 
 namespace WordStandIn;
 
-public sealed class Application
+public sealed partial class Application
 {
     internal readonly object Gate = new();
     private readonly Documents _documents = new();
@@ -24,6 +24,7 @@ public sealed class Application
     public Application(string? documentFile, string? outputFile = null, string? controlFile = null)
     {
         _output = outputFile;
+        _documents.App = this;
         Document? doc = null;
         int caret = 0;
         if (documentFile is not null)
@@ -58,7 +59,7 @@ public sealed class Application
     /// <summary>Writes the document, with '|' at the selection, to the output file.</summary>
     internal void Changed(Document doc)
     {
-        if (_output is null || _window?.Selection is not { } selection) return;
+        if (_output is null || _window?.Selection is not { } selection || !ReferenceEquals(doc, _window.Shown)) return;
         lock (Gate) File.WriteAllText(_output, doc.Render(selection.Start, selection.End));
     }
 
@@ -124,7 +125,7 @@ public sealed class Application
     }
 }
 
-public sealed class Documents : IEnumerable
+public sealed partial class Documents : IEnumerable
 {
     internal readonly List<Document> Items = [];
     public int Count => Items.Count;
@@ -133,7 +134,7 @@ public sealed class Documents : IEnumerable
     public IEnumerator GetEnumerator() => Items.GetEnumerator();
 }
 
-public sealed class Window
+public sealed partial class Window
 {
     private readonly Document? _document;
     private readonly Selection? _selection;
@@ -154,7 +155,7 @@ public sealed class Window
 }
 
 /// <summary>Word's Options: the AutoFormat-as-you-type switches, Overtype and TabIndentKey, as bool.</summary>
-public sealed class Options
+public sealed partial class Options
 {
     public bool AutoFormatAsYouTypeApplyBorders { get; set; } = true;
     public bool AutoFormatAsYouTypeApplyBulletedLists { get; set; } = true;

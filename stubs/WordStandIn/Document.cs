@@ -7,7 +7,7 @@ using System.Text;
 
 namespace WordStandIn;
 
-public sealed class Document
+public sealed partial class Document
 {
     internal const char CellMark = '\a', RowMark = '\uE000';
     internal readonly Application App;
@@ -61,6 +61,7 @@ public sealed class Document
     /// <summary>Inserts text at a position; ranges after it move, a range that starts or ends there stays.</summary>
     internal void Insert(int at, string text)
     {
+        OnInsert(at, text);
         Chars.Insert(at, text);
         Adjust(p => p > at ? p + text.Length : p);
         App.Changed(this);
@@ -73,6 +74,7 @@ public sealed class Document
         for (int i = Math.Min(end, Chars.Length) - 1; i >= start; i--)
         {
             if (!CanDelete(i)) continue;
+            OnDelete(i);
             Chars.Remove(i, 1);
             int at = i;
             Adjust(p => p > at ? p - 1 : p);

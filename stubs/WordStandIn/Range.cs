@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace WordStandIn;
 
-public sealed class Range
+public sealed partial class Range
 {
     internal readonly Document Doc;
     internal int S, E;

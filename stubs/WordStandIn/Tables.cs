@@ -30,7 +30,7 @@ public sealed class Tables : IEnumerable
         => new("The requested member of the collection does not exist.", unchecked((int)0x800A1735));
 }
 
-public sealed class Table
+public sealed partial class Table
 {
     private readonly Document _doc;
     internal readonly Range Extent;
@@ -38,7 +38,7 @@ public sealed class Table
     internal Table(Document doc, Range extent) { _doc = doc; Extent = extent; }
 
     public Range Range => Extent.Duplicate;
-    public Rows Rows => new(_doc.RowsOf(Extent).Count);
+    public Rows Rows => new(_doc.RowsOf(Extent).Count) { Owner = this };
     public Columns Columns => new(_doc.RowsOf(Extent).Max(r => r.Count));
     public int NestingLevel => 1;
     public bool Uniform => _doc.RowsOf(Extent).Select(r => r.Count).Distinct().Count() == 1;
@@ -55,7 +55,7 @@ public sealed class Table
     }
 }
 
-public sealed class Rows
+public sealed partial class Rows
 {
     internal Rows(int count) => Count = count;
     public int Count { get; }
@@ -68,7 +68,7 @@ public sealed class Columns
 }
 
 /// <summary>The cells a range touches, row by row.</summary>
-public sealed class Cells : IEnumerable
+public sealed partial class Cells : IEnumerable
 {
     private readonly List<Cell> _items = [];
 
@@ -98,7 +98,7 @@ public sealed class Cells : IEnumerable
     public IEnumerator GetEnumerator() => _items.GetEnumerator();
 }
 
-public sealed class Cell
+public sealed partial class Cell
 {
     private readonly Range _range;
 

@@ -1,0 +1,83 @@
+// Stand-in for Microsoft Word (stubs/WordStandIn, see README.md "Stand-ins"): Documents.Open, with
+// Word's named optional arguments and with its first fourteen positional ones (as Type.InvokeMember
+// passes them), of a flat-OPC .xml package (FlatOpcReader.cs), an .rtf or .html file
+// (HtmlReader.cs) or plain text, recognised by content as Word does; and the application settings
+// that opening honours: AutomationSecurity, DisplayAlerts, Options.UpdateLinksAtOpen. A document
+// opened with Visible false gets a hidden window and leaves the active document as it was.
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Xml;
+using System.Xml.Linq;
+
+namespace WordStandIn;
+
+public sealed partial class Application
+{
+    /// <summary>MsoAutomationSecurity: low 1 (by UI) ... force disable 3.</summary>
+    public int AutomationSecurity { get; set; } = 1;
+    /// <summary>WdAlertLevel: all -1, messages -2, none 0.</summary>
+    public int DisplayAlerts { get; set; } = -1;
+    internal Window? MainWindow => _window;
+}
+
+public sealed partial class Options
+{
+    public bool UpdateLinksAtOpen { get; set; } = true;
+}
+
+public sealed partial class Documents
+{
+    internal Application? App { get; set; }
+
+    public Document Open(object FileName, object? ConfirmConversions = null, object? ReadOnly = null, object? AddToRecentFiles = null,
+        object? PasswordDocument = null, object? PasswordTemplate = null, object? Revert = null, object? WritePasswordDocument = null,
+        object? WritePasswordTemplate = null, object? Format = null, object? Encoding = null, object? Visible = null,
+        object? OpenAndRepair = null, object? DocumentDirection = null, object? NoEncodingDialog = null, object? XMLTransform = null)
+    {
+        var app = App ?? throw new COMException("Word is not running.", unchecked((int)0x800401E3));
+        string path = Path.GetFullPath(Convert.ToString(FileName) ?? "");
+        if (!File.Exists(path)) throw new COMException($"Sorry, we couldn't find your file. ({path})", unchecked((int)0x800A1436));
+        var doc = new Document(app, path) { ReadOnly = ReadOnly is not null && Convert.ToBoolean(ReadOnly) };
+        lock (app.Gate)
+        {
+            var bytes = File.ReadAllBytes(path);
+            var latin1 = System.Text.Encoding.Latin1.GetString(bytes);
+            if (latin1.TrimStart().StartsWith("{\\rtf", StringComparison.Ordinal)) HtmlReader.ReadRtf(doc, latin1);
+            else
+            {
+                string text = Decode(bytes);
+                if (text.Contains("http://schemas.microsoft.com/office/2006/xmlPackage", StringComparison.Ordinal)) FlatOpcReader.Read(doc, Xml(text));
+                else if (text.TrimStart().StartsWith('<')) HtmlReader.ReadHtml(doc, text);
+                else Blocks.Build(doc, text.Replace("\r\n", "\n").Split('\n').Select(line => new PBlock { Runs = { (line, Fmt.Empty) } }));
+            }
+            doc.Saved = true;
+            Items.Add(doc);
+        }
+        return doc;
+    }
+
+    /// <summary>Open as Type.InvokeMember calls it: FileName, ConfirmConversions, ReadOnly,
+    /// AddToRecentFiles, PasswordDocument, PasswordTemplate, Revert, WritePasswordDocument,
+    /// WritePasswordTemplate, Format, Encoding, Visible, positionally.</summary>
+    public Document Open(object FileName, object ConfirmConversions, object ReadOnly, object AddToRecentFiles,
+        object PasswordDocument, object PasswordTemplate, object Revert, object WritePasswordDocument,
+        object WritePasswordTemplate, object Format, object Encoding, object Visible, object OpenAndRepair, object DocumentDirection)
+        => Open(FileName, ConfirmConversions, ReadOnly, AddToRecentFiles, PasswordDocument, PasswordTemplate, Revert,
+            WritePasswordDocument, WritePasswordTemplate, Format, Encoding, Visible, OpenAndRepair, DocumentDirection, null, null);
+
+    private static string Decode(byte[] bytes)
+    {
+        using var reader = new StreamReader(new MemoryStream(bytes), new UTF8Encoding(false), detectEncodingFromByteOrderMarks: true);
+        return reader.ReadToEnd();
+    }
+
+    private static XDocument Xml(string text)
+    {
+        try
+        {
+            using var reader = XmlReader.Create(new StringReader(text), new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
+            return XDocument.Load(reader, LoadOptions.PreserveWhitespace);
+        }
+        catch (XmlException e) { throw new COMException("Word found unreadable content in the file. " + e.Message, unchecked((int)0x800A1066)); }
+    }
+}
