@@ -26,6 +26,8 @@ internal sealed partial class HtmlReader
     private List<object> _container = [];
     private readonly List<object> _body;
     private PBlock? _current;
+    /// <summary>The run format of the block being read, which its paragraph mark takes.</summary>
+    private Fmt _blockRun = Fmt.Empty;
     private readonly List<string[]> _lists = [];
 
     private HtmlReader(Document doc, bool count) { _doc = doc; _count = count; _body = _container; }
@@ -114,8 +116,12 @@ internal sealed partial class HtmlReader
         {
             EndParagraph(false);
             int before = _container.Count;
-            Walk(node, run, Block(name, node, css, para, run));
-            EndParagraph(name != "div" && _container.Count == before);
+            var outer = _blockRun;
+            _blockRun = run;
+            var blockPara = Block(name, node, css, para, run);
+            Walk(node, run, blockPara);
+            EndParagraph(name != "div" && _container.Count == before, blockPara);
+            _blockRun = outer;
         }
         else Walk(node, run, para);
     }
@@ -145,11 +151,10 @@ internal sealed partial class HtmlReader
 
     private void Append(string text, Fmt run, Fmt para)
     {
-        if (_current is null) { _current = new PBlock { Para = para }; _container.Add(_current); }
+        if (_current is null) { _current = new PBlock { Para = para, Mark = _blockRun }; _container.Add(_current); }
         if (_current.Runs.Count > 0 && Wd.Same(_current.Runs[^1].Run, run))
             _current.Runs[^1] = (_current.Runs[^1].Text + text, run);
         else _current.Runs.Add((text, run));
-        _current.Mark = run;
     }
 
     /// <summary>Ends the paragraph being filled; with <paramref name="always"/>, makes an empty one
@@ -158,13 +163,17 @@ internal sealed partial class HtmlReader
     {
         if (_current is null)
         {
-            if (always) _container.Add(new PBlock { Para = para ?? Fmt.Empty });
+            if (always) _container.Add(new PBlock { Para = para ?? Fmt.Empty, Mark = _blockRun });
             return;
         }
         if (_current.Runs.Count > 0)
         {
+            // A block's closing <br> ends its line, as a browser shows it, and adds no break of its own.
             var (text, run) = _current.Runs[^1];
-            _current.Runs[^1] = (text.TrimEnd(' '), run);
+            text = text.TrimEnd(' ');
+            if (text.EndsWith('\v')) text = text[..^1];
+            if (text.Length > 0) _current.Runs[^1] = (text, run);
+            else _current.Runs.RemoveAt(_current.Runs.Count - 1);
         }
         _current = null;
     }
@@ -355,6 +364,8 @@ internal sealed partial class HtmlReader
             var itemRun = Inline("li", item, css, run);
             EndParagraph(false);
             int before = _container.Count;
+            var outer = _blockRun;
+            _blockRun = itemRun;
             foreach (var child in item.ChildNodes)
             {
                 if (child.NodeType == HtmlNodeType.Element && child.Name.ToLowerInvariant() is "ul" or "ol")
@@ -363,6 +374,7 @@ internal sealed partial class HtmlReader
             }
             if (_container.Count == before) EndParagraph(true, itemPara);
             EndParagraph(false);
+            _blockRun = outer;
         }
     }
 
@@ -408,6 +420,7 @@ internal sealed partial class HtmlReader
         if ((Alignment(node.GetAttributeValue("align", "")) ?? (css.GetValueOrDefault("margin-left") == "auto" ? 1 : null)) is { } jc) table.Table = table.Table.SetItem("jc", jc);
         if (css.GetValueOrDefault("margin-left") is { } indent && Length(indent, 12) is { } ind && indent != "auto") table.Table = table.Table.SetItem("ind", Wd.Points(ind));
         var pending = new Dictionary<int, (int Rows, Fmt Cell)>();
+        var columns = node.Descendants("col").Select(c => Length(Css(c.GetAttributeValue("style", "")).GetValueOrDefault("width") ?? c.GetAttributeValue("width", "x"), 12)).ToList();
         var rows = node.ChildNodes.Where(n => n.Name is "tr").Select(r => (Row: r, Head: false))
             .Concat(node.ChildNodes.Where(n => n.Name is "thead" or "tbody" or "tfoot").SelectMany(g => g.ChildNodes.Where(r => r.Name == "tr").Select(r => (Row: r, Head: g.Name == "thead"))));
         foreach (var (tr, head) in rows)
@@ -429,7 +442,7 @@ internal sealed partial class HtmlReader
             foreach (var td in tr.ChildNodes.Where(n => n.Name is "td" or "th"))
             {
                 Continue();
-                var cell = Cell(td, run, para);
+                var cell = Cell(td, run, para, columns.ElementAtOrDefault(column));
                 int rowSpan = td.GetAttributeValue("rowspan", 1);
                 if (rowSpan > 1)
                 {
@@ -445,11 +458,11 @@ internal sealed partial class HtmlReader
         _body.Add(table);
     }
 
-    private CBlock Cell(HtmlNode td, Fmt run, Fmt para)
+    private CBlock Cell(HtmlNode td, Fmt run, Fmt para, float? columnWidth)
     {
         var css = Css(td.GetAttributeValue("style", ""));
         var cell = new CBlock();
-        if ((Length(td.GetAttributeValue("width", "x"), 12) ?? (css.TryGetValue("width", out var w) ? Length(w, 12) : null)) is { } width)
+        if ((Length(td.GetAttributeValue("width", "x"), 12) ?? (css.TryGetValue("width", out var w) ? Length(w, 12) : null) ?? columnWidth) is { } width)
             cell.Cell = cell.Cell.SetItem("width", Wd.Points(width));
         var background = css.GetValueOrDefault("background-color") ?? css.GetValueOrDefault("background");
         if ((ColorValue(td.GetAttributeValue("bgcolor", "")) ?? (background is null ? null : ColorValue(background.Split(' ')[0]))) is { } fill)
@@ -462,11 +475,14 @@ internal sealed partial class HtmlReader
             if (css.TryGetValue("border-" + side, out var one) && BorderValue(one) is { } border) cell.Cell = cell.Cell.SetItem("b" + side, border);
         if (td.GetAttributeValue("colspan", 1) is var span and > 1) cell.Cell = cell.Cell.SetItem("gridSpan", span);
         var outer = _container;
+        var outerRun = _blockRun;
         _container = [];
         var cellPara = Block(td.Name, td, css, para, run);
         if (td.Name == "th" && !cellPara.ContainsKey("jc")) cellPara = cellPara.SetItem("jc", 1);
-        Walk(td, Inline(td.Name, td, css, run), cellPara);
+        _blockRun = Inline(td.Name, td, css, run);
+        Walk(td, _blockRun, cellPara);
         EndParagraph(false);
+        _blockRun = outerRun;
         if (_container.OfType<TBlock>().Any()) throw Blocks.Nested();
         cell.Paragraphs.AddRange(_container.OfType<PBlock>());
         _container = outer;

@@ -8,6 +8,13 @@ using System.Runtime.InteropServices;
 
 namespace WordStandIn;
 
+public sealed partial class Tables
+{
+    /// <summary>Add as through IDispatch, where the range comes as a VARIANT.</summary>
+    public Table Add(object Range, int NumRows, int NumColumns, object? DefaultTableBehavior = null, object? AutoFitBehavior = null)
+        => Add(Range as Range ?? throw new COMException("Type mismatch.", unchecked((int)0x80020005)), NumRows, NumColumns, DefaultTableBehavior, AutoFitBehavior);
+}
+
 public sealed partial class Table
 {
     private Fmt Effective { get { lock (_doc.App.Gate) return _doc.TableEffective(Extent); } }

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace WordStandIn;
 
-public sealed class Tables : IEnumerable
+public sealed partial class Tables : IEnumerable
 {
     private readonly Document _doc;
     private readonly List<Table> _items;
