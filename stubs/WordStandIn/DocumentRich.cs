@@ -1,7 +1,7 @@
 // Stand-in for Microsoft Word (stubs/WordStandIn, see README.md "Stand-ins"): the Document members
-// of rich typing, preview and import: Saved, Windows, WordOpenXML, Sections[1].PageSetup, Close, a
-// whole-story Range(), and the counted collections (InlineShapes, Shapes, OMaths, Fields,
-// Comments, Revisions, Footnotes, Endnotes, ContentControls) of what an opened file holds.
+// of rich typing, preview and import: Saved, Windows, WordOpenXML, Sections[1].PageSetup, Close,
+// and the counted collections (InlineShapes, Shapes, OMaths, Fields, Comments, Revisions,
+// Footnotes, Endnotes, ContentControls) of what an opened file holds.
 using System.Collections;
 
 namespace WordStandIn;
@@ -16,9 +16,6 @@ public sealed partial class Document
     /// <summary>False once the document changes, as Word's dirty flag.</summary>
     public bool Saved { get; set; } = true;
     public bool ReadOnly { get; internal set; }
-
-    /// <summary>The whole main story (Document.Range with no arguments).</summary>
-    public Range Range() => Range(0, int.MaxValue);
 
     /// <summary>The document as a flat-OPC package.</summary>
     public string WordOpenXML
