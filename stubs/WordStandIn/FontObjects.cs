@@ -162,7 +162,8 @@ public sealed class ListFormat
 
     private (int NumId, int Level) Numbering()
     {
-        var f = _doc.EffectivePara(_end);
+        Fmt f;
+        lock (_doc.App.Gate) f = _doc.EffectivePara(_end);
         return (f.GetValueOrDefault("numId") as int? ?? 0, f.GetValueOrDefault("ilvl") as int? ?? 0);
     }
 

@@ -86,8 +86,11 @@ public sealed partial class Rows : IEnumerable
     {
         get
         {
-            var values = Marks().Select(m => Table.Doc.At(m).Cell.GetValueOrDefault("header") as int? ?? 0).Distinct().ToList();
-            return values.Count == 1 ? values[0] : Wd.Undefined;
+            lock (Table.Doc.App.Gate)
+            {
+                var values = Marks().Select(m => Table.Doc.At(m).Cell.GetValueOrDefault("header") as int? ?? 0).Distinct().ToList();
+                return values.Count == 1 ? values[0] : Wd.Undefined;
+            }
         }
         set
         {
