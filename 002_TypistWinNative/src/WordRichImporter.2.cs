@@ -121,7 +121,7 @@ public static partial class WordRichImporter
                         int rowCount = Safely(() => (int)nativeTable.Rows.Count);
                         int columnCount = Safely(() => (int)nativeTable.Columns.Count);
                         if (!Safely(() => (bool)nativeTable.Uniform) ||
-                            Safely(() => (int)cells.RowHeightRule) != 1 ||
+                            Safely(() => (int)cells.NestingLevel) != 1 ||
                             Safely(() => (int)cells.Count) != rowCount * columnCount)
                             throw new FormatException(Loc.T("暂不支持合并、拆分或嵌套表格。"));
                         var tableRows = new List<IReadOnlyList<RichCell>>();
