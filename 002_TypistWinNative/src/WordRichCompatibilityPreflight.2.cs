@@ -25,7 +25,7 @@ internal static partial class WordRichCompatibilityPreflight
         }
         var section = VOperation(() => ((dynamic)doc!).Sections[1]);
         var page = VOperation(() => ((dynamic)section).PageSetup);
-        var columns = VOperation(() => ((dynamic)section).Columns);
+        var columns = VOperation(() => ((dynamic)page).TextColumns);
         VOperation(() => Convert.ToInt32(((dynamic)columns).EvenlySpaced));
         VOperation(() => Convert.ToDouble(((dynamic)columns).Spacing));
         VOperation(() => Convert.ToDouble(((dynamic)page).LeftMargin));
@@ -44,7 +44,7 @@ internal static partial class WordRichCompatibilityPreflight
         }
         if (!context.InExistingTable)
         {
-            VOperation(() => Convert.ToString(((dynamic)anchor).StyleName));
+            VOperation(() => Convert.ToString(((dynamic)anchor).Range.Style.NameLocal));
         }
         else
         {
@@ -87,7 +87,7 @@ internal static partial class WordRichCompatibilityPreflight
                     for (var p = 1; p <= paragraphCount; p++)
                     {
                         var n = p;
-                        VOperation(() => Convert.ToString(((dynamic)ps)[n].StyleName));
+                        VOperation(() => Convert.ToString(((dynamic)ps)[n].Range.Style.NameLocal));
                     }
                 }
             }
