@@ -56,7 +56,7 @@ internal static partial class WordRichCompatibilityPreflight
             VOperation(() => Convert.ToInt32(((dynamic)tableColumns).Count));
             VOperation(() => Convert.ToBoolean(((dynamic)table).AllowAutoFit));
             VOperation(() => Convert.ToBoolean(((dynamic)table).ApplyStyleHeadingRows));
-            VOperation(() => Convert.ToInt32(((dynamic)table).FirstColumn));
+            VOperation(() => Convert.ToInt32(((dynamic)table).ApplyStyleFirstColumn));
             VOperation(() => Convert.ToDouble(((dynamic)table).Spacing));
             VOperation(() => Convert.ToDouble(((dynamic)table).LeftPadding));
             VOperation(() => Convert.ToDouble(((dynamic)table).RightPadding));
