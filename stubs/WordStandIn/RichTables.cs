@@ -126,6 +126,9 @@ public sealed class Row
 
 public sealed partial class Cells
 {
+    /// <summary>The nesting level of these cells' table; the stand-in has no nested tables.</summary>
+    public int NestingLevel => 1;
+
     /// <summary>WdRowHeightRule of the rows of these cells: auto 0, at least 1, exactly 2;
     /// wdUndefined where they differ.</summary>
     public int HeightRule
