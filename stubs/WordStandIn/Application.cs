@@ -48,6 +48,10 @@ public sealed partial class Application
     public Options Options { get; } = new();
     public AutoCorrect AutoCorrect { get; } = new();
 
+    /// <summary>A switch for tests: opening a document puts the person's selection at the start of the shown one, as
+    /// Word may do when it opens a hidden document (the importer and the preview put it back).</summary>
+    public bool ResetsSelectionOnOpen { get; set; }
+
     /// <summary>Word quits: its window goes and the document with it.</summary>
     internal void Quit()
     {

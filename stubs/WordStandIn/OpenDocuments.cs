@@ -52,6 +52,7 @@ public sealed partial class Documents
             }
             doc.Saved = true;
             Items.Add(doc);
+            if (app.ResetsSelectionOnOpen) app.Selection.SetRange(0, 0);
         }
         return doc;
     }

@@ -114,16 +114,17 @@ public sealed class RichTypingTests : IDisposable
     public async Task Refusals_TextAtTheCaret_AComment_EachWithItsMessage_AndTheSelectionAsBefore()
     {
         Open("前|后\n");
+        _word.ResetsSelectionOnOpen = true;
         await Type(Rtf, ".rtf");
         Assert.True(Printed("请在新的 Word 文档或空白正文段落中开始，以免改变已有文字的格式。"), AllPrinted());
         Assert.Equal((1, 1, 1), (_word.Selection.Start, _word.Selection.End, _word.Documents.Count));
 
-        _word.Selection.SetRange(0, 1);
+        _word.Selection.SetRange(1, 2);
         await Type(Html.Replace("<p>End.</p>", "<div style='mso-element:comment'><p>批注</p></div><p>End.</p>"), ".html");
         Assert.True(Printed("暂不支持图片、公式、域、批注、修订、脚注或内容控件。请移除后重新复制。"), AllPrinted());
         await Type(Rtf.Replace(@"bold\b0", @"bold\b0{\*\atnid x}{\*\annotation 批注}"), ".rtf");
         Assert.True(Printed("暂不支持图片、公式、对象、域、脚注、批注或修订，请先移除后重新复制。"));
-        Assert.Equal((0, 1, 1), (_word.Selection.Start, _word.Selection.End, _word.Documents.Count));
+        Assert.Equal((1, 2, 1), (_word.Selection.Start, _word.Selection.End, _word.Documents.Count));
         Assert.Empty(_requests);
         Assert.Null(_jobs.Session);
         Assert.Equal("前后\r", Content);
@@ -156,6 +157,7 @@ public sealed class RichTypingTests : IDisposable
         var hwnd = (IntPtr)_word.ActiveWindow.Hwnd;
         string id = _word.ActiveDocument.FullName;
         bool saved = _word.ActiveDocument.Saved;
+        _word.ResetsSelectionOnOpen = true;
         Assert.Null(WordRichTarget.Precheck(_word, hwnd, id, draft, 2));
         var target = new WordRichTarget(_word, hwnd, id, draft, 2);
         target.PreflightCompatibility(() => true);
