@@ -103,8 +103,6 @@ public sealed class PageSetup
     private object Get(string key) { lock (_doc.App.Gate) return _doc.Page[key]; }
     private void Set(string key, object value) { lock (_doc.App.Gate) { _doc.Page = _doc.Page.SetItem(key, Wd.Points(value)); _doc.Saved = false; } }
 
-    public object PageWidth { get => Get("width"); set => Set("width", value); }
-    public object PageHeight { get => Get("height"); set => Set("height", value); }
     public object TopMargin { get => Get("top"); set => Set("top", value); }
     public object BottomMargin { get => Get("bottom"); set => Set("bottom", value); }
     public object LeftMargin { get => Get("left"); set => Set("left", value); }

@@ -50,9 +50,7 @@ public sealed class Font
 
     public string Name { get => FontName("ascii"); set { Write("ascii", value); Write("hAnsi", value); } }
     public string NameAscii { get => FontName("ascii"); set => Write("ascii", value); }
-    public string NameOther { get => FontName("hAnsi"); set => Write("hAnsi", value); }
     public string NameFarEast { get => FontName("eastAsia"); set => Write("eastAsia", value); }
-    public string NameBi { get => FontName("cs"); set => Write("cs", value); }
     public object Size { get => Float("size"); set => Write("size", Wd.HalfPoints(value)); }
     public int Bold { get => On("b"); set => SetOn("b", value); }
     public int Italic { get => On("i"); set => SetOn("i", value); }
@@ -261,7 +259,6 @@ public sealed class ListLevel
 
     private Fmt Para => Ox.ReadPara(_level.Element(Ox.W + "pPr"));
 
-    public string NumberFormat => Ox.LevelNumbering(_level).Text;
     /// <summary>WdListNumberStyle: arabic 0, upper roman 1, lower roman 2, upper letter 3, lower letter 4, bullet 23.</summary>
     public int NumberStyle => Ox.LevelNumbering(_level).Format switch
     {

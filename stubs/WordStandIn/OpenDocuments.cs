@@ -1,6 +1,5 @@
 // Stand-in for Microsoft Word (stubs/WordStandIn, see README.md "Stand-ins"): Documents.Open, with
-// Word's named optional arguments and with its first fourteen positional ones (as Type.InvokeMember
-// passes them), of a flat-OPC .xml package (FlatOpcReader.cs), an .rtf or .html file
+// Word's named optional arguments, of a flat-OPC .xml package (FlatOpcReader.cs), an .rtf or .html file
 // (HtmlReader.cs) or plain text, recognised by content as Word does; and the application settings
 // that opening honours: AutomationSecurity, DisplayAlerts, Options.UpdateLinksAtOpen. A document
 // opened with Visible false gets a hidden window and leaves the active document as it was.
@@ -56,15 +55,6 @@ public sealed partial class Documents
         }
         return doc;
     }
-
-    /// <summary>Open as Type.InvokeMember calls it: FileName, ConfirmConversions, ReadOnly,
-    /// AddToRecentFiles, PasswordDocument, PasswordTemplate, Revert, WritePasswordDocument,
-    /// WritePasswordTemplate, Format, Encoding, Visible, positionally.</summary>
-    public Document Open(object FileName, object ConfirmConversions, object ReadOnly, object AddToRecentFiles,
-        object PasswordDocument, object PasswordTemplate, object Revert, object WritePasswordDocument,
-        object WritePasswordTemplate, object Format, object Encoding, object Visible, object OpenAndRepair, object DocumentDirection)
-        => Open(FileName, ConfirmConversions, ReadOnly, AddToRecentFiles, PasswordDocument, PasswordTemplate, Revert,
-            WritePasswordDocument, WritePasswordTemplate, Format, Encoding, Visible, OpenAndRepair, DocumentDirection, null, null);
 
     private static string Decode(byte[] bytes)
     {

@@ -197,14 +197,13 @@ public sealed partial class Cell
     internal Border Side(string side) => Format.GetValueOrDefault("b" + side) as Border ?? Owner.DefaultBorder;
 }
 
-/// <summary>A cell's shading: WdTextureIndex (none 0, solid 1000, n percent n*10) and colours.</summary>
+/// <summary>A cell's shading: WdTextureIndex (none 0, solid 1000, n percent n*10) and its background colour.</summary>
 public sealed class Shading
 {
     private readonly Cell _cell;
     internal Shading(Cell cell) => _cell = cell;
     public int Texture { get => (int)_cell.CellValue("texture"); set => _cell.Set("texture", value); }
     public int BackgroundPatternColor { get => (int)_cell.CellValue("shd"); set => _cell.Set("shd", value); }
-    public int ForegroundPatternColor { get => (int)_cell.CellValue("shdColor"); set => _cell.Set("shdColor", value); }
 }
 
 /// <summary>A cell's borders by WdBorderType: top -1, left -2, bottom -3, right -4.</summary>
