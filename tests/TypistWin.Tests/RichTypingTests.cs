@@ -49,7 +49,7 @@ public sealed class RichTypingTests : IDisposable
         _jobs = new WordJobs(() => _word, line => { lock (_lines) _lines.Add(line); }, (request, _) =>
         {
             _requests.Add(request);
-            return Task.FromResult(new TypingAdmission(new Gate(), null, 7));
+            return Task.FromResult(new TypingAdmission(new TestGate(), null, 7));
         }, new WordAutoFormatSuspension(Path.Combine(_dir, "word-options.json")));
         _loop = new CommandLoop(TextReader.Null, new Lines(_lines));
         _jobs.Register(_loop);
@@ -172,7 +172,7 @@ public sealed class RichTypingTests : IDisposable
             Assert.Throws<FormatException>(() => target.ValidateCompatibilityStillCurrent(() => true)).Message);
         Doc.Range(2, 2).ParagraphFormat.Alignment = 0;
 
-        var engine = new TypingEngine(draft, target, new KeyboardInput(), new Guard(), new Gate(), null, new ModeSettings(TypingMode.Fast, 60000, false))
+        var engine = new TypingEngine(draft, target, new KeyboardInput(), new Guard(), new TestGate(), null, new ModeSettings(TypingMode.Fast, 60000, false))
         {
             BeforeResume = target.ValidateCompatibilityStillCurrent,
         };
@@ -191,11 +191,6 @@ public sealed class RichTypingTests : IDisposable
         public void BeginReadOnlyVerification() { }
         public bool ReadOnlyVerificationWasInterrupted() => false;
         public StopReason? QuickCheck(TargetExpectation expect) => null;
-    }
-
-    private sealed class Gate : ILicenseGate
-    {
-        public bool AllowsTyping(DateTimeOffset now) => true;
     }
 
     /// <summary>The command loop's output (a crash text from a command, too) into the printed lines.</summary>

@@ -65,11 +65,6 @@ public class TypingEngineTests
             => StopEvery > 0 && ++Checks % StopEvery == 0 ? new StopReason.UserActivity("键盘操作") : null;
     }
 
-    private sealed class Gate(bool allow) : ILicenseGate
-    {
-        public bool AllowsTyping(DateTimeOffset now) => allow;
-    }
-
     /// <summary>每次读数都向前跳，节奏等待因此为零。</summary>
     private sealed class Clock : IEngineClock
     {
@@ -81,7 +76,7 @@ public class TypingEngineTests
 
     private static TypingEngine Plain(Doc doc, string text, Guard guard, TypingMode mode = TypingMode.Stable,
         bool allow = true, IEngineClock? clock = null, double cpm = 600)
-        => new(TextPreparer.Prepare(text), doc, doc.State(), doc.ReadAll(), doc, guard, new Gate(allow), null,
+        => new(TextPreparer.Prepare(text), doc, doc.State(), doc.ReadAll(), doc, guard, new TestGate(allow), null,
             Mode(mode, cpm), seed: 7, clock: clock ?? new Clock());
 
     private static EngineSnapshot Run(TypingEngine engine, Action action)
@@ -220,8 +215,8 @@ public class TypingEngineTests
         var cells = new Cells(4);
         var guard = new Guard { StopEvery = 3 };
         var engine = rich
-            ? new TypingEngine(RichDocumentDraft.FromPlainTable(table), cells, cells, guard, new Gate(true), null, Mode(TypingMode.Stable), 1, new Clock())
-            : new TypingEngine(table, cells, cells, guard, new Gate(true), null, Mode(TypingMode.Fast), 1, new Clock());
+            ? new TypingEngine(RichDocumentDraft.FromPlainTable(table), cells, cells, guard, new TestGate(true), null, Mode(TypingMode.Stable), 1, new Clock())
+            : new TypingEngine(table, cells, cells, guard, new TestGate(true), null, Mode(TypingMode.Fast), 1, new Clock());
 
         var s = ResumeUntilDone(engine, Run(engine, engine.Start));
 

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Runtime.InteropServices;
 using TypistCore;
 using TypistWin.Native;
 
@@ -20,7 +19,7 @@ public sealed class TypingJobTests : IDisposable
     private WordStandIn.Application _word = null!;
     private WordJobs _jobs = null!;
     private CommandLoop _loop = null!;
-    private Func<ILicenseGate> _admit = () => new Gate(true);
+    private Func<ILicenseGate> _admit = () => new TestGate();
 
     private string Receipt => Path.Combine(_dir, "word-options.json");
     private string Content => _word.ActiveDocument.Content.Text;
@@ -116,7 +115,7 @@ public sealed class TypingJobTests : IDisposable
         Open("|\n");
         await Type(Long, cpm: 6000);
         Until(() => Snapshot.UnitsTyped >= 5);
-        StandIn.StandInSimulateMouse((uint)NativeMethods.WM_LBUTTONDOWN);
+        Win32StandIn.StandInSimulateMouse((uint)NativeMethods.WM_LBUTTONDOWN);
         var s = await Quiet();
         Assert.IsType<StopReason.UserActivity>(s.Reason);
         Assert.True(Printed("已暂停") && Printed("检测到真实的键盘或鼠标操作"));
@@ -127,7 +126,7 @@ public sealed class TypingJobTests : IDisposable
 
         s = await Command("reverify");
         Assert.Equal(EngineState.Finished, s.State);
-        StandIn.TypeReally("Z");
+        Win32StandIn.TypeReally("Z");
         s = await Command("reverify");
         Assert.IsType<StopReason.ContentMismatch>(s.Reason);
         Assert.True(Printed("发现 1 处差异"));
@@ -149,15 +148,15 @@ public sealed class TypingJobTests : IDisposable
         await Run("resume");
 
         var s = await PauseAfter(Snapshot.UnitsTyped + 5);
-        StandIn.TypeReally("X");
+        Win32StandIn.TypeReally("X");
         s = await Command("resume");
         Assert.IsType<StopReason.ContentMismatch>(s.Reason);
         Assert.True(Printed("文档内容与预期不一致：发现 1 处差异") && Printed("accept"));
         await Run("accept");
 
         s = await PauseAfter(s.UnitsTyped + 5);
-        StandIn.Press(NativeMethods.VK_BACK);
-        StandIn.Press(NativeMethods.VK_BACK);
+        Win32StandIn.Press(NativeMethods.VK_BACK);
+        Win32StandIn.Press(NativeMethods.VK_BACK);
         Assert.IsType<StopReason.ContentMismatch>((await Command("resume")).Reason);
         s = await Command("continue");
 
@@ -176,7 +175,7 @@ public sealed class TypingJobTests : IDisposable
         Assert.True(Printed("授权或免费次数未通过，输入没有开始：本地授权服务替身不提供授权"));
         Assert.True(_word.Options.AutoFormatAsYouTypeReplaceQuotes);
 
-        _admit = () => new Gate(false);
+        _admit = () => new TestGate(false);
         await Type(Sample);
         var s = await Quiet();
         Assert.Equal((EngineState.Paused, 0), (s.State, s.UnitsTyped));
@@ -252,7 +251,7 @@ public sealed class TypingJobTests : IDisposable
         await Command("pause");
         var first = _word.ActiveDocument.Tables[1].Cell(1, 1).Range.Start;
         _word.Selection.SetRange(first, first);
-        StandIn.TypeReally("X");
+        Win32StandIn.TypeReally("X");
 
         var s = await Command("resume");
         Assert.IsType<StopReason.ContentMismatch>(s.Reason);
@@ -260,34 +259,10 @@ public sealed class TypingJobTests : IDisposable
         Assert.True(Printed("（表格第 1 行、第 1 列）"));
         Assert.Equal("日月盈昃辰宿列张\r\a", _word.ActiveDocument.Tables[1].Cell(2, 2).Range.Text);
     }
+}
 
-    private sealed class Gate(bool allow) : ILicenseGate
-    {
-        public bool AllowsTyping(DateTimeOffset now) => allow;
-    }
-
-    /// <summary>Real (not injected) input through the Win32 stand-in, as a person at the keyboard and mouse.</summary>
-    private static class StandIn
-    {
-        [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void StandInSimulateKeyboard(ushort vk, ushort scan, uint flags);
-
-        [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void StandInSimulateMouse(uint message);
-
-        public static void TypeReally(string text)
-        {
-            foreach (var c in text)
-            {
-                StandInSimulateKeyboard(0, c, NativeMethods.KEYEVENTF_UNICODE);
-                StandInSimulateKeyboard(0, c, NativeMethods.KEYEVENTF_UNICODE | NativeMethods.KEYEVENTF_KEYUP);
-            }
-        }
-
-        public static void Press(ushort vk)
-        {
-            StandInSimulateKeyboard(vk, 0, 0);
-            StandInSimulateKeyboard(vk, 0, NativeMethods.KEYEVENTF_KEYUP);
-        }
-    }
+/// <summary>The tests' own licence gate (the program's admission reaches the real licence client): it allows typing or refuses it.</summary>
+internal sealed class TestGate(bool allow = true) : ILicenseGate
+{
+    public bool AllowsTyping(DateTimeOffset now) => allow;
 }

@@ -15,6 +15,47 @@ public sealed class Win32StandInCollection
     public const string Name = "Win32 stand-in";
 }
 
+/// <summary>The Win32 stand-in's own calls (stubs/Win32, loaded as user32.dll): its windows, and real (not
+/// injected) input, as a person at the keyboard and mouse.</summary>
+internal static class Win32StandIn
+{
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void InputSink(ushort vk, ushort scan, uint flags);
+
+    [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern nint StandInRegisterWindow(uint processId, InputSink sink);
+
+    [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern void StandInUnregisterWindow(nint hwnd);
+
+    [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern int StandInBringToFront(nint hwnd);
+
+    [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern nint StandInOtherWindow();
+
+    [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern void StandInSimulateKeyboard(ushort vk, ushort scan, uint flags);
+
+    [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern void StandInSimulateMouse(uint message);
+
+    public static void TypeReally(string text)
+    {
+        foreach (var c in text)
+        {
+            StandInSimulateKeyboard(0, c, NativeMethods.KEYEVENTF_UNICODE);
+            StandInSimulateKeyboard(0, c, NativeMethods.KEYEVENTF_UNICODE | NativeMethods.KEYEVENTF_KEYUP);
+        }
+    }
+
+    public static void Press(ushort vk)
+    {
+        StandInSimulateKeyboard(vk, 0, 0);
+        StandInSimulateKeyboard(vk, 0, NativeMethods.KEYEVENTF_KEYUP);
+    }
+}
+
 [Collection(Win32StandInCollection.Name)]
 public sealed class WindowsLayerTests
 {
@@ -35,7 +76,7 @@ public sealed class WindowsLayerTests
         Assert.Equal(["0:E9:4", "0:E9:6", "D:0:0", "D:0:2"], word.Received);
         Assert.Null(guard.QuickCheck(Anywhere));
 
-        StandIn.StandInSimulateKeyboard(NativeMethods.VK_SHIFT, 0, 0);
+        Win32StandIn.StandInSimulateKeyboard(NativeMethods.VK_SHIFT, 0, 0);
         try
         {
             var held = keyboard.Send(KeyStroke.OfText("x"));
@@ -46,7 +87,7 @@ public sealed class WindowsLayerTests
         }
         finally
         {
-            StandIn.StandInSimulateKeyboard(NativeMethods.VK_SHIFT, 0, NativeMethods.KEYEVENTF_KEYUP);
+            Win32StandIn.StandInSimulateKeyboard(NativeMethods.VK_SHIFT, 0, NativeMethods.KEYEVENTF_KEYUP);
         }
     }
 
@@ -86,11 +127,11 @@ public sealed class WindowsLayerTests
         new KeyboardInput().Send(KeyStroke.TabStroke);
         Assert.False(monitor.HasRealActivitySince(baseline));
 
-        StandIn.StandInSimulateMouse((uint)NativeMethods.WM_RBUTTONDOWN);
+        Win32StandIn.StandInSimulateMouse((uint)NativeMethods.WM_RBUTTONDOWN);
         Assert.True(monitor.HasRealActivitySince(baseline));
         var afterClick = UserActivityMonitor.Now;
-        StandIn.StandInSimulateKeyboard(0x41, 0, 0);
-        StandIn.StandInSimulateKeyboard(0x41, 0, NativeMethods.KEYEVENTF_KEYUP);
+        Win32StandIn.StandInSimulateKeyboard(0x41, 0, 0);
+        Win32StandIn.StandInSimulateKeyboard(0x41, 0, NativeMethods.KEYEVENTF_KEYUP);
         Assert.True(monitor.HasRealActivitySince(afterClick));
 
         monitor.Dispose();
@@ -112,7 +153,7 @@ public sealed class WindowsLayerTests
         var guard = new WordTargetGuard(word.Hwnd, Process.GetCurrentProcess(), monitor);
         guard.BeginSending();
 
-        StandIn.StandInBringToFront(StandIn.StandInOtherWindow());
+        Win32StandIn.StandInBringToFront(Win32StandIn.StandInOtherWindow());
         Assert.IsType<StopReason.TargetNotFrontmost>(guard.QuickCheck(Anywhere));
         Assert.True(WindowsInterop.SetForegroundWindow(word.Hwnd));
         Assert.Equal((uint)Environment.ProcessId, WindowsInterop.GetWindowProcessId(word.Hwnd));
@@ -131,44 +172,20 @@ public sealed class WindowsLayerTests
         Assert.IsType<StopReason.ReadbackFailed>(guard.QuickCheck(Anywhere));
     }
 
-    private static class StandIn
-    {
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        public delegate void InputSink(ushort vk, ushort scan, uint flags);
-
-        [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern nint StandInRegisterWindow(uint processId, InputSink sink);
-
-        [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void StandInUnregisterWindow(nint hwnd);
-
-        [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern int StandInBringToFront(nint hwnd);
-
-        [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern nint StandInOtherWindow();
-
-        [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void StandInSimulateKeyboard(ushort vk, ushort scan, uint flags);
-
-        [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void StandInSimulateMouse(uint message);
-    }
-
     /// <summary>A window registered with the stand-in, recording what reaches it as "vk:scan:flags" (hex).</summary>
     private sealed class StandInWindow : IDisposable
     {
-        private readonly StandIn.InputSink _sink;
+        private readonly Win32StandIn.InputSink _sink;
 
         public StandInWindow(uint processId)
         {
             _sink = (vk, scan, flags) => Received.Add($"{vk:X}:{scan:X}:{flags:X}");
-            Hwnd = StandIn.StandInRegisterWindow(processId, _sink);
+            Hwnd = Win32StandIn.StandInRegisterWindow(processId, _sink);
         }
 
         public nint Hwnd { get; }
         public List<string> Received { get; } = [];
-        public void Dispose() => StandIn.StandInUnregisterWindow(Hwnd);
+        public void Dispose() => Win32StandIn.StandInUnregisterWindow(Hwnd);
     }
 
     private sealed class RecordingKeyboard : IKeyboardInputBackend
