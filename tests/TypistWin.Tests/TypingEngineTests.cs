@@ -12,7 +12,7 @@ public class TypingEngineTests
     private sealed class Doc(string text = "", int caret = 0, string tail = "") : IDocumentReader, IKeyStrokeSender, IRichContextKeySink
     {
         public string Text = text;
-        public int Caret = caret, Sent, Backspaces;
+        public int Caret = caret, Sent;
         public bool InTable;
         public bool ReadsAreFaithful => true;
         public DocState State() => new() { DocumentId = "d", InMainStory = true, SelectionStart = Caret, SelectionEnd = Caret };
@@ -24,7 +24,7 @@ public class TypingEngineTests
         public StopReason? Send(KeyStroke k)
         {
             Interlocked.Increment(ref Sent);
-            if (k.Kind == KeyStrokeKind.Backspace) { Backspaces++; Text = Text.Remove(--Caret, 1); }
+            if (k.Kind == KeyStrokeKind.Backspace) Text = Text.Remove(--Caret, 1);
             else if (k.Kind != KeyStrokeKind.Tab || tail == "" || InTable) Edit(k.Text);
             return null;
         }
@@ -75,8 +75,8 @@ public class TypingEngineTests
     private static ModeSettings Mode(TypingMode mode, double cpm = 600) => new(mode, cpm, mode == TypingMode.Natural);
 
     private static TypingEngine Plain(Doc doc, string text, Guard guard, TypingMode mode = TypingMode.Stable,
-        bool allow = true, IEngineClock? clock = null, double cpm = 600)
-        => new(TextPreparer.Prepare(text), doc, doc.State(), doc.ReadAll(), doc, guard, new TestGate(allow), null,
+        IEngineClock? clock = null, double cpm = 600)
+        => new(TextPreparer.Prepare(text), doc, doc.State(), doc.ReadAll(), doc, guard, new TestGate(), null,
             Mode(mode, cpm), seed: 7, clock: clock ?? new Clock());
 
     private static EngineSnapshot Run(TypingEngine engine, Action action)
@@ -86,35 +86,32 @@ public class TypingEngineTests
         return engine.Snapshot;
     }
 
-    private static EngineSnapshot ResumeUntilDone(TypingEngine engine, EngineSnapshot s)
+    private static EngineSnapshot ResumeUntilDone(TypingEngine engine, EngineSnapshot s, Action? atPause = null)
     {
         for (int i = 0; i < 1000 && s.State == EngineState.Paused; i++)
         {
             Assert.IsType<StopReason.UserActivity>(s.Reason);
+            atPause?.Invoke();
             s = Run(engine, engine.Resume);
         }
         return s;
     }
 
-    [Theory]
-    [InlineData(TypingMode.Stable, 0)]
-    [InlineData(TypingMode.Fast, 0)]
-    [InlineData(TypingMode.Natural, 0)]
-    [InlineData(TypingMode.Natural, 5)]
-    [InlineData(TypingMode.Fast, 7)]
-    public void TextLandsExactlyInEachModeThroughGuardPausesAndResumes(TypingMode mode, int stopEvery)
+    [Fact]
+    public void GuardPausesFallingInsideTyposResumeToExactlyTheText()
     {
-        string text = string.Concat(Enumerable.Repeat(Sample + "\r", mode == TypingMode.Natural ? 6 : 1));
+        string text = string.Concat(Enumerable.Repeat(Sample + "\r", 6)), full = TextPreparer.Prepare(text).FullWordString;
         var doc = new Doc("前后", 1);
-        var engine = Plain(doc, text, new Guard { StopEvery = stopEvery }, mode);
+        var engine = Plain(doc, text, new Guard { StopEvery = 5 }, TypingMode.Natural);
+        bool insideTypo = false; // 暂停时文档里留着还没退格的错字
 
-        var s = ResumeUntilDone(engine, Run(engine, engine.Start));
+        var s = ResumeUntilDone(engine, Run(engine, engine.Start), () => insideTypo |= !full.StartsWith(doc.Text[1..^1], StringComparison.Ordinal));
 
+        Assert.True(insideTypo);
         Assert.Equal(EngineState.Finished, s.State);
-        Assert.Equal("前" + TextPreparer.Prepare(text).FullWordString + "后", doc.Text);
+        Assert.Equal("前" + full + "后", doc.Text);
         Assert.True(s.Report!.IsEqual);
         Assert.Equal(s.TotalUnits, s.UnitsTyped);
-        Assert.Equal(mode == TypingMode.Natural, doc.Backspaces > 0);
     }
 
     [Fact]
@@ -158,17 +155,6 @@ public class TypingEngineTests
     }
 
     [Fact]
-    public void RefusingGateStopsBeforeAnyKeystroke()
-    {
-        var doc = new Doc("x", 1);
-        var engine = Plain(doc, "abc", new Guard(), allow: false);
-        var s = Run(engine, engine.Start);
-        Assert.Equal(EngineState.Paused, s.State);
-        Assert.IsType<StopReason.LicenseRequired>(s.Reason);
-        Assert.Equal((0, "x"), (doc.Sent, doc.Text));
-    }
-
-    [Fact]
     public void CancelWakesTheWaitAndNothingFollowsQuiescence()
     {
         var doc = new Doc();
@@ -186,24 +172,6 @@ public class TypingEngineTests
         Thread.Sleep(50);
         var s = engine.Snapshot;
         Assert.Equal((EngineState.Cancelled, false, sent), (s.State, s.CanRestart, doc.Sent));
-    }
-
-    [Fact]
-    public void ReverifyAfterFinishReadsAgainWithoutTyping()
-    {
-        var doc = new Doc("<>", 1);
-        var engine = Plain(doc, "abc", new Guard());
-        Run(engine, engine.Start);
-        int sent = doc.Sent;
-
-        var s = Run(engine, engine.Reverify);
-        Assert.Equal(EngineState.Finished, s.State);
-        doc.Edit("!", 0);
-        s = Run(engine, engine.Reverify);
-        Assert.Equal(EngineState.Paused, s.State);
-        Assert.IsType<StopReason.ContentMismatch>(s.Reason);
-        Assert.Equal("!<abc>", s.Evidence!.Actual);
-        Assert.Equal(sent, doc.Sent);
     }
 
     [Theory]

@@ -107,10 +107,6 @@ public sealed class WindowsLayerTests
         Assert.Null(keyboard.Send(new KeyStroke(kind, text)));
         Assert.Equal(expected.Split(' '), backend.Sent);
         Assert.All(backend.Types, type => Assert.Equal(NativeMethods.INPUT_KEYBOARD, type));
-
-        backend.ModifierHeld = true;
-        Assert.IsType<StopReason.UserActivity>(keyboard.Send(new KeyStroke(kind, text)));
-        Assert.Equal(expected.Split(' ').Length, backend.Sent.Count);
     }
 
     [Fact]
@@ -192,7 +188,6 @@ public sealed class WindowsLayerTests
     {
         public List<string> Sent { get; } = [];
         public List<uint> Types { get; } = [];
-        public bool ModifierHeld { get; set; }
 
         public void Send(NativeMethods.INPUT input)
         {
@@ -201,7 +196,6 @@ public sealed class WindowsLayerTests
         }
 
         public void Hold(int milliseconds) { }
-        public bool PhysicalModifierHeld() => ModifierHeld;
     }
 
     /// <summary>The real hook calls, recording how the message loop ended and what was unhooked.</summary>

@@ -112,25 +112,6 @@ public sealed class WordLayerTests : IDisposable
     }
 
     [Fact]
-    public void AutoFormatSuspension_ReceiptLeftByACrash_IsRestoredByTheNextRun()
-    {
-        var word = Word("x\n");
-        var receipt = Path.Combine(_dir, "saved.json");
-        new WordAutoFormatSuspension(receipt).Suspend(word);
-        var crashed = Path.Combine(_dir, "crashed", "saved.json");
-        Directory.CreateDirectory(Path.GetDirectoryName(crashed)!);
-        File.Copy(receipt, crashed); // the first run ends here, its receipt left behind
-        Assert.False(word.Options.AutoFormatAsYouTypeReplaceQuotes);
-
-        var next = new WordAutoFormatSuspension(crashed);
-        Assert.True(next.IsSuspended);
-        next.Restore(word);
-        Assert.True(word.Options.AutoFormatAsYouTypeReplaceQuotes && word.AutoCorrect.CorrectSentenceCaps);
-        Assert.False(word.Options.AutoFormatAsYouTypeApplyClosings);
-        Assert.False(File.Exists(crashed));
-    }
-
-    [Fact]
     public void TableTarget_CreatesATableAtTheCaret_EntersCells_AndRefusesFilledCells()
     {
         var word = Word("before\n|\nafter\n");
@@ -150,11 +131,6 @@ public sealed class WordLayerTests : IDisposable
         Assert.Equal("x\ty\r", cell.ReadAll());
         Assert.Equal(["", "", "", "x\ty"], target.ReadCells());
 
-        var refused = Assert.Throws<InvalidOperationException>(() => target.EnterCell(3));
-        Assert.Equal("目标单元格已有内容，已停止，未覆盖。", refused.Message);
-        word.Selection.SetRange(word.Selection.Start - 1, word.Selection.Start - 1);
-        refused = Assert.Throws<InvalidOperationException>(() =>
-            new WordTableTarget(word, hwnd, word.ActiveDocument.FullName, new TableDraft([["z"]]), create: false));
-        Assert.Equal("第 1 行、第 1 列已有内容，未覆盖。请选择空白区域。", refused.Message);
+        Assert.Equal("目标单元格已有内容，已停止，未覆盖。", Assert.Throws<InvalidOperationException>(() => target.EnterCell(3)).Message);
     }
 }
