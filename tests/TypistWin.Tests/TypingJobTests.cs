@@ -1,4 +1,3 @@
-using System.Globalization;
 using TypistCore;
 using TypistWin.Native;
 
@@ -19,7 +18,8 @@ public sealed class TypingJobTests : IDisposable
     private WordStandIn.Application _word = null!;
     private WordJobs _jobs = null!;
     private CommandLoop _loop = null!;
-    private Func<ILicenseGate> _admit = () => new TestGate();
+    private readonly TestGate _gate = new();
+    private Func<ILicenseGate>? _admit;
 
     private string Receipt => Path.Combine(_dir, "word-options.json");
     private string Content => _word.ActiveDocument.Content.Text;
@@ -46,7 +46,7 @@ public sealed class TypingJobTests : IDisposable
         _jobs = new WordJobs(() => _word, line => { lock (_lines) _lines.Add(line); }, (request, _) =>
         {
             _requests.Add(request);
-            return Task.FromResult(new TypingAdmission(_admit(), null, 7));
+            return Task.FromResult(new TypingAdmission(_admit?.Invoke() ?? _gate, null, 7));
         }, new WordAutoFormatSuspension(Receipt));
         _loop = new CommandLoop(TextReader.Null, TextWriter.Null);
         _jobs.Register(_loop);
@@ -54,11 +54,11 @@ public sealed class TypingJobTests : IDisposable
 
     private Task Run(params string[] words) => _loop.ExecuteAsync(words);
 
-    private Task Type(string text, string mode = "stable", int cpm = 60000)
+    private Task Type(string text, string mode = "stable")
     {
         var file = Path.Combine(_dir, "text.txt");
         File.WriteAllText(file, text);
-        return Run("type", file, mode, cpm.ToString(CultureInfo.InvariantCulture));
+        return Run("type", file, mode, "60000");
     }
 
     /// <summary>Waits until the engine is still and the end of the job (free use, Word's options) is done.</summary>
@@ -75,12 +75,19 @@ public sealed class TypingJobTests : IDisposable
         return await Quiet();
     }
 
-    /// <summary>Polls on this thread: the test host keeps the pool's few threads busy, so a Task.Delay may come late.</summary>
-    private static void Until(Func<bool> condition)
+    /// <summary>Starts or restarts the engine with the gate holding it at its `checks`-th question (about one a unit),
+    /// acts on the job there, lets it go on and waits until it is still.</summary>
+    private async Task<EngineSnapshot> Held(Func<Task> start, Func<Task> act, int checks = 5)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!condition()) { Assert.True(DateTime.UtcNow < deadline); Thread.Sleep(5); }
+        _gate.Hold(checks);
+        await start();
+        _gate.WaitHeld();
+        await act();
+        _gate.Release();
+        return await Quiet();
     }
+
+    private Task<EngineSnapshot> PausedAt(Func<Task> start, int checks = 5) => Held(start, () => Run("pause"), checks);
 
     private bool Printed(string part) { lock (_lines) return _lines.Any(l => l.Contains(part)); }
 
@@ -113,10 +120,11 @@ public sealed class TypingJobTests : IDisposable
     public async Task RealInputPausesIt_ResumeFinishesIt_AndReverifyLaterSeesAChange()
     {
         Open("|\n");
-        await Type(Long, cpm: 6000);
-        Until(() => Snapshot.UnitsTyped >= 5);
-        Win32StandIn.StandInSimulateMouse((uint)NativeMethods.WM_LBUTTONDOWN);
-        var s = await Quiet();
+        var s = await Held(() => Type(Long), () =>
+        {
+            Win32StandIn.StandInSimulateMouse((uint)NativeMethods.WM_LBUTTONDOWN);
+            return Task.CompletedTask;
+        });
         Assert.IsType<StopReason.UserActivity>(s.Reason);
         Assert.True(Printed("已暂停") && Printed("检测到真实的键盘或鼠标操作"));
 
@@ -136,25 +144,15 @@ public sealed class TypingJobTests : IDisposable
     public async Task Paused_ResumePutsTheCaretBack_AChangeStopsItWithItsDifferencesAndAcceptContinues_ContinueFromTheCaret()
     {
         Open("前|后\n");
-        await Type(Long, cpm: 6000);
-        async Task<EngineSnapshot> PauseAfter(int units)
-        {
-            Until(() => Snapshot.UnitsTyped >= units);
-            return await Command("pause");
-        }
-
-        Assert.IsType<StopReason.UserPaused>((await PauseAfter(5)).Reason);
+        Assert.IsType<StopReason.UserPaused>((await PausedAt(() => Type(Long))).Reason);
         _word.Selection.SetRange(0, 0);
-        await Run("resume");
+        await PausedAt(() => Run("resume"));
 
-        var s = await PauseAfter(Snapshot.UnitsTyped + 5);
         Win32StandIn.TypeReally("X");
-        s = await Command("resume");
+        var s = await Command("resume");
         Assert.IsType<StopReason.ContentMismatch>(s.Reason);
         Assert.True(Printed("文档内容与预期不一致：发现 1 处差异") && Printed("accept"));
-        await Run("accept");
-
-        s = await PauseAfter(s.UnitsTyped + 5);
+        await PausedAt(() => Run("accept"));
         Win32StandIn.Press(NativeMethods.VK_BACK);
         Win32StandIn.Press(NativeMethods.VK_BACK);
         Assert.IsType<StopReason.ContentMismatch>((await Command("resume")).Reason);
@@ -192,17 +190,19 @@ public sealed class TypingJobTests : IDisposable
         Assert.True(Printed("已还原上次输入中断时没有还原的 Word 选项"));
         AssertOptionsRestored();
 
-        await Type(Long, cpm: 3000);
-        Until(() => Snapshot.UnitsTyped >= 3);
-        var s = await Command("cancel");
+        var s = await Held(() => Type(Long), () => Run("cancel"));
         Assert.Equal(EngineState.Cancelled, s.State);
         Assert.StartsWith(Content.TrimEnd('\r'), Long);
         AssertOptionsRestored();
 
-        await Type(Long, cpm: 3000);
-        Until(() => Snapshot.UnitsTyped >= 3);
-        Assert.True(File.Exists(Receipt));
-        await _jobs.QuitAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        var quit = Task.CompletedTask;
+        await Held(() => Type(Long), () =>
+        {
+            Assert.True(File.Exists(Receipt));
+            quit = _jobs.QuitAsync();
+            return Task.CompletedTask;
+        });
+        await quit.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(EngineState.Cancelled, Snapshot.State);
         Assert.False(Snapshot.CanRestart);
         AssertOptionsRestored();
@@ -246,9 +246,7 @@ public sealed class TypingJobTests : IDisposable
     public async Task ACellChangedWhilePaused_IsReportedWithItsPlace()
     {
         Open("|\n");
-        await Type("甲乙丙丁戊己庚辛\t子丑寅卯辰巳午未\n天地玄黄宇宙洪荒\t日月盈昃辰宿列张\n", cpm: 3000);
-        Until(() => Snapshot.Segment >= 2);
-        await Command("pause");
+        await PausedAt(() => Type("甲乙丙丁戊己庚辛\t子丑寅卯辰巳午未\n天地玄黄宇宙洪荒\t日月盈昃辰宿列张\n"), checks: 20); // in the third cell
         var first = _word.ActiveDocument.Tables[1].Cell(1, 1).Range.Start;
         _word.Selection.SetRange(first, first);
         Win32StandIn.TypeReally("X");
@@ -261,8 +259,29 @@ public sealed class TypingJobTests : IDisposable
     }
 }
 
-/// <summary>The tests' own licence gate (the program's admission reaches the real licence client): it allows typing or refuses it.</summary>
+/// <summary>
+/// The tests' own licence gate (the program's admission reaches the real licence client): it allows typing or refuses it.
+/// The engine asks it before each unit; after Hold(n), the n-th question from then on waits until Release, so that a test
+/// acts on a job at a known point however slowly this machine runs.
+/// </summary>
 internal sealed class TestGate(bool allow = true) : ILicenseGate
 {
-    public bool AllowsTyping(DateTimeOffset now) => allow;
+    private readonly SemaphoreSlim _held = new(0), _released = new(0);
+    private int _checks, _holdAt = int.MaxValue;
+
+    public bool AllowsTyping(DateTimeOffset now)
+    {
+        if (Interlocked.Increment(ref _checks) >= Volatile.Read(ref _holdAt) && Interlocked.Exchange(ref _holdAt, int.MaxValue) != int.MaxValue)
+        {
+            _held.Release();
+            _released.Wait(TimeSpan.FromSeconds(10));
+        }
+        return allow;
+    }
+
+    public void Hold(int n) => Volatile.Write(ref _holdAt, Volatile.Read(ref _checks) + n);
+
+    public void WaitHeld() => Assert.True(_held.Wait(TimeSpan.FromSeconds(10)));
+
+    public void Release() => _released.Release();
 }
