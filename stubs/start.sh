@@ -19,17 +19,20 @@ export WORDTYPIST_LICENSE_URL="$(sed -n 's/^listening on //p' "$licence_log")"
 # Update feed stand-in (stubs/UpdateFeed): a signed release made from this build, version
 # $UPDATE_FEED_VERSION (1.0.1 unless set); the apply script of `install` runs under the PowerShell
 # dotnet tool (installed once into .run/) through the powershell.exe shim.
-feed_port=47613
 dotnet build "$root/stubs/UpdateFeed/UpdateFeed.csproj" -v q -nologo >/dev/null
 mkdir -p "$root/.run" "${XDG_DATA_HOME:-$HOME/.local/share}"
+feed_log="$root/.run/update-feed.log"
+: >"$feed_log"
 [ -x "$root/.run/powershell/pwsh" ] \
-  || dotnet tool install PowerShell --version 7.6.10 --tool-path "$root/.run/powershell" >/dev/null || true
+  || dotnet tool install PowerShell --version 7.6.10 --tool-path "$root/.run/powershell" >/dev/null \
+  || echo "warning: the PowerShell dotnet tool did not install; install cannot run its apply script" >&2
 export PATH="$root/stubs/UpdateFeed/shim:$root/.run/powershell:$PATH"
 dotnet "$root/stubs/UpdateFeed/bin/Debug/net10.0/UpdateFeed.dll" "$root/TypistWin/bin/Debug/net10.0" \
-  "${UPDATE_FEED_VERSION:-1.0.1}" "$feed_port" $$ >"$root/.run/update-feed.log" 2>&1 &
+  "${UPDATE_FEED_VERSION:-1.0.1}" 0 $$ >"$feed_log" 2>&1 &
 pids+=($!)
-for _ in $(seq 200); do (: <"/dev/tcp/127.0.0.1/$feed_port") 2>/dev/null && break; sleep 0.1; done
-export WORDTYPIST_UPDATE_URL="http://127.0.0.1:$feed_port/"
+for _ in $(seq 200); do grep -q '^listening on ' "$feed_log" && break; sleep 0.1; done
+export WORDTYPIST_UPDATE_URL="$(sed -n 's/^listening on //p' "$feed_log")"
+[ -n "$WORDTYPIST_UPDATE_URL" ] || { echo "update feed stand-in did not start" >&2; cat "$feed_log" >&2; exit 1; }
 
 # Word (stubs/WordStandIn): a sample document in .run/word/, the document as it is now in
 # .run/word/output.txt, and .run/word/control for acting as Word's user (see README.md).

@@ -8,9 +8,11 @@
 //   GET /releases/<zip name>  the zip
 // and 404 for anything else.
 // Usage: UpdateFeed <program folder> <version> <port> [pid: exit when that process has ended]
+// (port 0 picks a free one). It prints "listening on <base url>" when ready.
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -76,10 +78,18 @@ if (args.Length > 3)
     });
 }
 
+if (port == 0)
+{
+    var probe = new TcpListener(IPAddress.Loopback, 0);
+    probe.Start();
+    port = ((IPEndPoint)probe.LocalEndpoint).Port;
+    probe.Stop();
+}
 var listener = new HttpListener();
 listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 listener.Start();
-Console.WriteLine($"update feed: {zipName}, {release.Length} bytes, on http://127.0.0.1:{port}/");
+Console.WriteLine($"update feed: {zipName}, {release.Length} bytes");
+Console.WriteLine($"listening on http://127.0.0.1:{port}/");
 while (true)
 {
     var context = await listener.GetContextAsync();
