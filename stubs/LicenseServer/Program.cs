@@ -4,22 +4,11 @@
 // reads the (chunked) JSON body to say what it refused, and never issues a token, code, URL or count.
 // Usage: LicenseServer <port>   (0 picks a free port). It prints "listening on <base url>" when ready.
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 
-var port = args.Length > 0 && int.TryParse(args[0], out var p) ? p : 0;
-if (port == 0)
-{
-    var probe = new TcpListener(IPAddress.Loopback, 0);
-    probe.Start();
-    port = ((IPEndPoint)probe.LocalEndpoint).Port;
-    probe.Stop();
-}
-var listener = new HttpListener();
-listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-listener.Start();
-Console.WriteLine($"listening on http://127.0.0.1:{port}/api/");
+var listener = Loopback.Listen(args.Length > 0 && int.TryParse(args[0], out var p) ? p : 0, out var url);
+Console.WriteLine($"listening on {url}api/");
 
 string[] paths = ["redeem", "request-code", "verify-code", "refresh", "free-use", "purchase", "order", "checkout"];
 while (true)

@@ -12,7 +12,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -78,18 +77,9 @@ if (args.Length > 3)
     });
 }
 
-if (port == 0)
-{
-    var probe = new TcpListener(IPAddress.Loopback, 0);
-    probe.Start();
-    port = ((IPEndPoint)probe.LocalEndpoint).Port;
-    probe.Stop();
-}
-var listener = new HttpListener();
-listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-listener.Start();
+var listener = Loopback.Listen(port, out var url);
 Console.WriteLine($"update feed: {zipName}, {release.Length} bytes");
-Console.WriteLine($"listening on http://127.0.0.1:{port}/");
+Console.WriteLine($"listening on {url}");
 while (true)
 {
     var context = await listener.GetContextAsync();
