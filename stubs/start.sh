@@ -6,15 +6,19 @@ root="$(cd "$(dirname "$0")/.." && pwd)"
 dotnet build "$root/TypistWin/TypistWin.csproj" -v q -nologo >/dev/null
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
+# The base URL a stand-in prints as "listening on <url>" into its log ($1, named $2), once it is ready.
+listening() {
+  for _ in $(seq 200); do grep -q '^listening on ' "$1" && break; sleep 0.1; done
+  sed -n 's/^listening on //p' "$1" | grep . || { echo "$2 stand-in did not start" >&2; cat "$1" >&2; exit 1; }
+}
 
 # Licence server stand-in (stubs/LicenseServer): refuses every call; free port on 127.0.0.1.
 dotnet build "$root/stubs/LicenseServer/LicenseServer.csproj" -v q -nologo >/dev/null
 licence_log="$(mktemp)"
 dotnet "$root/stubs/LicenseServer/bin/Debug/net10.0/LicenseServer.dll" 0 >"$licence_log" 2>&1 &
 pids+=($!)
-for _ in $(seq 100); do grep -q '^listening on ' "$licence_log" && break; sleep 0.1; done
-export WORDTYPIST_LICENSE_URL="$(sed -n 's/^listening on //p' "$licence_log")"
-[ -n "$WORDTYPIST_LICENSE_URL" ] || { echo "licence server stand-in did not start" >&2; cat "$licence_log" >&2; exit 1; }
+WORDTYPIST_LICENSE_URL="$(listening "$licence_log" "licence server")"
+export WORDTYPIST_LICENSE_URL
 
 # Update feed stand-in (stubs/UpdateFeed): a signed release made from this build, version
 # $UPDATE_FEED_VERSION (1.0.1 unless set); the apply script of `install` runs under the PowerShell
@@ -30,9 +34,8 @@ export PATH="$root/stubs/UpdateFeed/shim:$root/.run/powershell:$PATH"
 dotnet "$root/stubs/UpdateFeed/bin/Debug/net10.0/UpdateFeed.dll" "$root/TypistWin/bin/Debug/net10.0" \
   "${UPDATE_FEED_VERSION:-1.0.1}" 0 $$ >"$feed_log" 2>&1 &
 pids+=($!)
-for _ in $(seq 200); do grep -q '^listening on ' "$feed_log" && break; sleep 0.1; done
-export WORDTYPIST_UPDATE_URL="$(sed -n 's/^listening on //p' "$feed_log")"
-[ -n "$WORDTYPIST_UPDATE_URL" ] || { echo "update feed stand-in did not start" >&2; cat "$feed_log" >&2; exit 1; }
+WORDTYPIST_UPDATE_URL="$(listening "$feed_log" "update feed")"
+export WORDTYPIST_UPDATE_URL
 
 # Word (stubs/WordStandIn): a sample document in .run/word/, the document as it is now in
 # .run/word/output.txt, and .run/word/control for acting as Word's user (see README.md).
