@@ -43,7 +43,7 @@ dotnet build "$root/stubs/WordStandIn/WordStandIn.csproj" -v q -nologo >/dev/nul
 word="$root/.run/word"
 mkdir -p "$word"
 : >"$word/control"
-[ -f "$word/document.txt" ] || printf '%s\n' 'TypistWin 试用文档' '这是 Word 替身里的文档，光标在这里：|' '姓名¤城市¤¤' '张三¤北京¤¤' '最后一段。' >"$word/document.txt"
+[ -f "$word/document.txt" ] || printf '%s\n' 'TypistWin 试用文档' '这是 Word 替身里的文档，光标在下面的空段落里：' '|' '姓名¤城市¤¤' '张三¤北京¤¤' '最后一段。' >"$word/document.txt"
 export TYPISTWIN_WORD="$root/stubs/WordStandIn/bin/Debug/net10.0/WordStandIn.dll"
 export TYPISTWIN_WORD_DOCUMENT="$word/document.txt" TYPISTWIN_WORD_OUTPUT="$word/output.txt" TYPISTWIN_WORD_CONTROL="$word/control"
 
