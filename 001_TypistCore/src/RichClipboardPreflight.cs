@@ -11,6 +11,9 @@ public static class RichClipboardPreflight
             throw new FormatException(Loc.T("剪贴板没有富文本。"));
         if ((rtf?.Length ?? 0) + (html?.Length ?? 0) > 12_000_000)
             throw new FormatException(Loc.T("剪贴板内容太大，请分段复制。"));
+        // An HTML-only clipboard cannot preserve formatting safely.
+        if (rtf == null)
+            throw new FormatException(Loc.T("这次剪贴板只有 HTML，无法安全保留格式。请从 Word 重新复制，确保带有 RTF 格式。"));
         try
         {
             const string Forbidden = @"\\(?:object|objdata|pict|shp|shppict|nonshppict|field|mmath|footnote|annotation|revised|deleted|filetbl|fontemb|fontfile|datafield|htmltag)(?![A-Za-z])";

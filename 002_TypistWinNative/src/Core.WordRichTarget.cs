@@ -101,7 +101,7 @@ public sealed partial class WordRichTarget : IRichTypingTarget
 
         internal void Check()
         {
-            budget.Observe();
+            budget.Check();
             if (owner._readGuard?.ReadOnlyVerificationWasInterrupted() ?? false)
                 throw new OperationCanceledException();
             if (WindowsInterop.GetForegroundWindow() != owner._hwnd)

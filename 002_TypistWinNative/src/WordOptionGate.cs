@@ -50,12 +50,23 @@ internal sealed class ReadOperationBudget
     internal static TimeSpan ForParagraphs(int paragraphs) =>
         TimeSpan.FromSeconds(Math.Max(20, paragraphs * 0.3));
 
-    internal void Observe()
+    internal void Check()
     {
         if (_shouldProceed?.Invoke() == false)
         {
             throw new OperationCanceledException();
         }
+        if (_elapsed() >= _budget)
+        {
+            throw new TimeoutException(Loc.T("本次格式读取超时，暂未取得完整核对结果，可稍后重试。"));
+        }
+    }
+
+    internal void Observe() => Check();
+
+    /// <summary>只在时间用完时停下（用户取消不算）。</summary>
+    internal void ThrowIfExpired()
+    {
         if (_elapsed() >= _budget)
         {
             throw new TimeoutException(Loc.T("本次格式读取超时，暂未取得完整核对结果，可稍后重试。"));

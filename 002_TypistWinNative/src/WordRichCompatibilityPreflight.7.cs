@@ -23,7 +23,7 @@ internal static partial class WordRichCompatibilityPreflight
         object? targetNormalStyle,
         ReadOperationBudget budget)
     {
-        void Check() => budget.Observe();
+        void Check() => budget.Check();
         bool CheckedTrue()
         {
             Check();

@@ -42,7 +42,7 @@ static internal partial class WordRichCompatibilityPreflight
         System.Collections.Generic.IReadOnlyList<string>? nativeScope)
     {
         var budget = new ReadOperationBudget(TimeSpan.FromSeconds(30), shouldProceed);
-        void Throw() => budget.Observe();
+        void Throw() => budget.ThrowIfExpired();
         bool Proceed() { Throw(); return true; }
         T Run<T>(Func<T> read) { Throw(); return read(); }
         var options = Run(() => application.GetType().InvokeMember("Options", System.Reflection.BindingFlags.GetProperty, null, application, null, CultureInfo.InvariantCulture)!);
@@ -68,7 +68,9 @@ static internal partial class WordRichCompatibilityPreflight
             OwnedCompatibilityPreview.Run(
                 Throw,
                 () => Run(() => (object)((dynamic)documents).Open(FileName: file, ConfirmConversions: false, ReadOnly: false,
-                    AddToRecentFiles: false, Visible: false, NoEncodingDialog: true)),
+                    AddToRecentFiles: false, PasswordDocument: string.Empty, PasswordTemplate: string.Empty, Revert: false,
+                    WritePasswordDocument: string.Empty, WritePasswordTemplate: string.Empty, Format: 14L, Visible: false,
+                    OpenAndRepair: true, DocumentDirection: 0, NoEncodingDialog: true)),
                 owned => mapped = StrictlyPreview(owned, context, draft, nativeScope, firstRow, firstColumn, wholeExisting, targetNormalStyle, budget),
                 owned => ((dynamic)owned).Close(0));
         }

@@ -71,15 +71,15 @@ public sealed partial class WordRichTarget : IRichTypingTarget
     {
         var budget = new ReadOperationBudget(TimeSpan.FromSeconds(30), shouldProceed);
         var ownedPreview = WordOwnedPreviewSelection.Capture(
-            new PreviewSelectionSite(this, budget.Observe), budget.Observe, (object)_doc,
+            new PreviewSelectionSite(this, budget.Check), budget.Check, (object)_doc,
             _hwnd.ToInt64(), DocumentId, _anchor);
-        RichCompatibilityContext context = CaptureCompatibilityContext(budget.Observe, out string originalFullXml);
+        RichCompatibilityContext context = CaptureCompatibilityContext(budget.Check, out string originalFullXml);
         IReadOnlyList<string> originalScope = WordRichCompatibilityPreflight.CaptureNativeScope(
-            (object)_doc, context, _draft, _firstRow, _firstColumn, budget.Observe);
+            (object)_doc, context, _draft, _firstRow, _firstColumn, budget.Check);
         object? targetNormalStyle = null;
         if (!_existing && _draft.TableCount > 0)
         {
-            targetNormalStyle = WordRichFormat.Read(budget.Observe,
+            targetNormalStyle = WordRichFormat.Read(budget.Check,
                 () => (object)((dynamic)_doc).Styles[-106]);
         }
         ownedPreview.CaptureOriginalProof(context, originalScope, originalFullXml);
@@ -88,13 +88,13 @@ public sealed partial class WordRichTarget : IRichTypingTarget
             _wholeExisting, targetNormalStyle, shouldProceed,
             originalScope);
         ownedPreview.AfterSuccessfulPreview();
-        context.RequireEquivalent(CaptureCompatibilityContext(budget.Observe));
-        budget.Observe();
+        context.RequireEquivalent(CaptureCompatibilityContext(budget.Check));
+        budget.Check();
         WordRichCompatibilityPreflight.RequireNativeScope(
             originalScope,
             WordRichCompatibilityPreflight.CaptureNativeScope((object)_doc, context, _draft,
-                _firstRow, _firstColumn, budget.Observe));
-        budget.Observe();
+                _firstRow, _firstColumn, budget.Check));
+        budget.Check();
         _normalTableStyle = normalStyle;
         _compatibilityContext = context;
         _compatibilityNativeScope = originalScope;
@@ -104,12 +104,12 @@ public sealed partial class WordRichTarget : IRichTypingTarget
     {
         var budget = new ReadOperationBudget(TimeSpan.FromSeconds(20), shouldProceed);
         (_compatibilityContext ?? throw new InvalidOperationException(Loc.T("目标格式尚未完成预检，请重新开始。")))
-            .RequireEquivalent(CaptureCompatibilityContext(budget.Observe));
-        budget.Observe();
+            .RequireEquivalent(CaptureCompatibilityContext(budget.Check));
+        budget.Check();
         WordRichCompatibilityPreflight.RequireNativeScope(
             _compatibilityNativeScope ?? throw new InvalidOperationException(Loc.T("目标格式尚未完成预检，请重新开始。")),
             WordRichCompatibilityPreflight.CaptureNativeScope((object)_doc, _compatibilityContext,
-                _draft, _firstRow, _firstColumn, budget.Observe));
-        budget.Observe();
+                _draft, _firstRow, _firstColumn, budget.Check));
+        budget.Check();
     }
 }

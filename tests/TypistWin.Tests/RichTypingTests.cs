@@ -5,9 +5,10 @@ using TypistWin.Native;
 namespace TypistWin.Tests;
 
 /// <summary>
-/// Rich content: `type` of an .rtf / .html file (the clipboard's RTF or HTML) through the program's own WordJobs on the Word
-/// and Win32 stand-ins — import, precheck, compatibility preflight, the engine's rich run, read-back — behind the test's own
-/// licence gate; and WordRichTarget itself: its preflight, the table style it maps, a context that changed.
+/// Rich content: `type` of an .rtf file (the clipboard's RTF) through the program's own WordJobs on the Word and Win32
+/// stand-ins — import, precheck, compatibility preflight, the engine's rich run, read-back — behind the test's own licence
+/// gate, and the refusal of an .html file (HTML and no RTF); and WordRichTarget itself: its preflight, the table style it
+/// maps, a context that changed, a preflight cancelled while its copy is open.
 /// </summary>
 [Collection(Win32StandInCollection.Name)]
 public sealed class RichTypingTests : IDisposable
@@ -18,11 +19,6 @@ public sealed class RichTypingTests : IDisposable
     private const string Rtf = @"{\rtf1\ansi\deff0{\fonttbl{\f0 Calibri;}{\f1 Arial;}}" + "\n"
         + @"\pard\plain\f0\fs22 Hello \b bold\b0  and \i italic\i0 .\par" + "\n" + @"\pard\plain\f1\fs32 Big text\par" + "\n"
         + RtfTable + @"\pard\plain\f0\fs22 End.\par" + "\n}";
-    private const string Cell = "border:solid windowtext 1.0pt;width:100pt";
-    private const string Html = "<html><body><p style='font-family:Calibri;font-size:11pt'>Hello <b>bold</b> and <i>italic</i>.</p>"
-        + "<p style='font-family:Arial;font-size:16pt'>Big text</p><table>"
-        + $"<tr><td style='{Cell}'><p>A1</p></td><td style='{Cell}'><p>B1</p></td></tr>"
-        + $"<tr><td style='{Cell}'><p>A2</p></td><td style='{Cell}'><p>B2</p></td></tr></table><p>End.</p></body></html>";
 
     private readonly string _dir = Directory.CreateTempSubdirectory("richjob-").FullName;
     private readonly List<string> _lines = [];
@@ -74,13 +70,11 @@ public sealed class RichTypingTests : IDisposable
 
     private string AllPrinted() { lock (_lines) return string.Join("\n", _lines); }
 
-    [Theory]
-    [InlineData(".rtf")]
-    [InlineData(".html")]
-    public async Task TheFile_ImportsIntoTheDraft_LandsWithItsFormats_AndAFontChangedAfterwardsIsReported(string extension)
+    [Fact]
+    public async Task TheFile_ImportsIntoTheDraft_LandsWithItsFormats_AndAFontChangedAfterwardsIsReported()
     {
         Open("|\n");
-        await Type(extension == ".rtf" ? Rtf : Html, extension);
+        await Type(Rtf, ".rtf");
         Assert.True(_jobs.Session is not null, AllPrinted());
         var s = await Quiet();
         Assert.True(s.State == EngineState.Finished, AllPrinted());
@@ -111,7 +105,7 @@ public sealed class RichTypingTests : IDisposable
     }
 
     [Fact]
-    public async Task Refusals_TextAtTheCaret_AComment_EachWithItsMessage_AndTheSelectionAsBefore()
+    public async Task Refusals_TextAtTheCaret_HtmlOnly_AComment_EachWithItsMessage_AndTheSelectionAsBefore()
     {
         Open("前|后\n");
         _word.ResetsSelectionOnOpen = true;
@@ -120,8 +114,8 @@ public sealed class RichTypingTests : IDisposable
         Assert.Equal((1, 1, 1), (_word.Selection.Start, _word.Selection.End, _word.Documents.Count));
 
         _word.Selection.SetRange(1, 2);
-        await Type(Html.Replace("<p>End.</p>", "<div style='mso-element:comment'><p>批注</p></div><p>End.</p>"), ".html");
-        Assert.True(Printed("暂不支持图片、公式、域、批注、修订、脚注或内容控件。请移除后重新复制。"), AllPrinted());
+        await Type("<html><body><p>Hello <b>bold</b></p></body></html>", ".html");
+        Assert.True(Printed("这次剪贴板只有 HTML，无法安全保留格式。请从 Word 重新复制，确保带有 RTF 格式。"), AllPrinted());
         await Type(Rtf.Replace(@"bold\b0", @"bold\b0{\*\atnid x}{\*\annotation 批注}"), ".rtf");
         Assert.True(Printed("暂不支持图片、公式、对象、域、脚注、批注或修订，请先移除后重新复制。"));
         Assert.Equal((1, 2, 1), (_word.Selection.Start, _word.Selection.End, _word.Documents.Count));
@@ -183,6 +177,17 @@ public sealed class RichTypingTests : IDisposable
         Assert.Equal("前\rHello bold\r名称\r\a数量\r\a\r\a苹果\r\a3\r\a\r\a\r", Content);
         Assert.Equal((string)Doc.Styles[-106].NameLocal, (string)Doc.Tables[1].Style.NameLocal);
         Assert.Equal(1, (int)Doc.Tables[1].Cell(1, 1).Borders[-1].LineStyle);
+    }
+
+    [Fact]
+    public void Target_PreflightCancelledWhileItsCopyIsOpen_PutsWordsOpenSettingsBack()
+    {
+        Open("|\n");
+        var draft = new RichDocumentDraft([new RichParagraphBlock(new RichParagraph([new RichRun("Hello", Font)], Plain, Font))]);
+        var target = new WordRichTarget(_word, (IntPtr)_word.ActiveWindow.Hwnd, _word.ActiveDocument.FullName, draft, 0);
+        // The person cancels once the preflight has opened its copy with macros force-disabled.
+        Assert.Throws<OperationCanceledException>(() => target.PreflightCompatibility(() => _word.AutomationSecurity != 3));
+        Assert.Equal((1, -1, true, 1), (_word.AutomationSecurity, _word.DisplayAlerts, _word.Options.UpdateLinksAtOpen, _word.Documents.Count));
     }
 
     private sealed class Guard : ITargetGuard
