@@ -371,13 +371,12 @@ public sealed partial class TypingEngine
         Check();
         if (_guard.ReadOnlyVerificationWasInterrupted())
             throw new Halt(new StopReason.VerificationIncomplete(Loc.T("核对期间检测到键盘或鼠标操作，本次核对暂未完成，请重新核对。")));
-        var evidence = new FinalVerificationEvidence(expected, actual, report);
         bool equal = report.Hunks.Count == 0;
         Update(s => s with
         {
             State = equal ? EngineState.Finished : s.State,
             Activity = equal ? EngineActivity.Idle : s.Activity,
-            Reason = null, Report = report, Evidence = evidence, Location = location, FormatDifferences = formats,
+            Reason = null, Report = report, Location = location, FormatDifferences = formats,
         });
         if (!equal) throw new Halt(new StopReason.ContentMismatch(report));
     }
@@ -404,10 +403,9 @@ public sealed partial class TypingEngine
             : _progress.Measurement;
         int typed = _unitsBefore[Math.Min(_segment, _texts.Length)] + _unit;
         var estimate = new FastProgressEstimate(measured, _unitsBefore[^1] - typed);
-        int segment = Math.Min(_segment, _texts.Length - 1);
         Update(s => s with
         {
-            Activity = activity, UnitsTyped = typed, Segment = segment,
+            Activity = activity, UnitsTyped = typed,
             UnitsPerSecond = estimate.UnitsPerSecond, EtaSeconds = estimate.EtaSeconds,
         });
     }

@@ -93,10 +93,7 @@ public sealed partial class TypingEngine : ITypingSession
         _clock = clock ?? new StopwatchEngineClock();
         _random = seed is ulong s ? new Random(unchecked((int)(s ^ (s >> 32)))) : new Random();
         _anchor = DocumentAnchor.Initial("", 0);
-        _snapshot = new EngineSnapshot
-        {
-            Mode = settings.Mode, TotalUnits = _unitsBefore[^1], SegmentCount = texts.Length,
-        };
+        _snapshot = new EngineSnapshot { TotalUnits = _unitsBefore[^1] };
     }
 
     /// <summary>输入中的核对方式；纯文本缺省为 Checkpoints（每段结束时比对），表格为 TableCellDeferred，富文本为 AfterTyping。</summary>

@@ -7,7 +7,6 @@ namespace TypistWin.Native;
 /// </summary>
 internal static class NativeMethods
 {
-    public const uint INPUT_MOUSE = 0;
     public const uint INPUT_KEYBOARD = 1;
 
     public const uint KEYEVENTF_KEYUP = 0x0002;
@@ -48,7 +47,6 @@ internal static class NativeMethods
     {
         [FieldOffset(0)] public MOUSEINPUT mi;
         [FieldOffset(0)] public KEYBDINPUT ki;
-        [FieldOffset(0)] public HARDWAREINPUT hi;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -70,14 +68,6 @@ internal static class NativeMethods
         public uint dwFlags;
         public uint time;
         public IntPtr dwExtraInfo;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    public struct HARDWAREINPUT
-    {
-        public uint uMsg;
-        public ushort wParamL;
-        public ushort wParamH;
     }
 
     [StructLayout(LayoutKind.Sequential)]

@@ -3,14 +3,11 @@ using System.Globalization;
 namespace LicenseKit;
 
 /// <summary>
-/// Localised text for LicenseKit, the portable twin of the program's Loc: without a Lookup, or on a
-/// miss, the source text is used as it is.
+/// Text for LicenseKit, the portable twin of the program's Loc: the source text is used as it is.
 /// </summary>
 public static class LicenseLoc
 {
-    public static Func<string, string?>? Lookup { get; set; }
-
-    public static string T(string source) => Lookup?.Invoke(source) ?? source;
+    public static string T(string source) => source;
 
     public static string F(string source, params object[] args)
         => string.Format(CultureInfo.CurrentCulture, T(source), args);

@@ -53,17 +53,8 @@ public static class LicenseVerifier
             || signature.Length != 64 || payload.ValueKind != JsonValueKind.Object)
             throw Malformed();
 
-        bool valid;
-        try
-        {
-            var signer = new Ed25519Signer();
-            signer.Init(false, new Ed25519PublicKeyParameters(publicKey, 0));
-            var signed = Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]);
-            signer.BlockUpdate(signed, 0, signed.Length);
-            valid = signer.VerifySignature(signature);
-        }
-        catch (Exception) { valid = false; }
-        if (!valid) throw new LicenseException(LicenseLoc.T("授权签名不对"));
+        if (!Signed(publicKey, Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), signature))
+            throw new LicenseException(LicenseLoc.T("授权签名不对"));
 
         if (Text(payload, "product") != product) throw new LicenseException(LicenseLoc.T("授权不属于本产品"));
         if (Text(payload, "deviceHash") != deviceHash) throw new LicenseException(LicenseLoc.T("授权不属于这台电脑"));
@@ -85,7 +76,20 @@ public static class LicenseVerifier
 
     private static LicenseException Malformed() => new(LicenseLoc.T("授权信息格式不对"));
 
-    private static string? Text(JsonElement e, string name) =>
+    /// <summary>An Ed25519 signature over data with the 32-byte public key (update manifests too).</summary>
+    internal static bool Signed(byte[] publicKey, byte[] data, byte[] signature)
+    {
+        try
+        {
+            var signer = new Ed25519Signer();
+            signer.Init(false, new Ed25519PublicKeyParameters(publicKey, 0));
+            signer.BlockUpdate(data, 0, data.Length);
+            return signer.VerifySignature(signature);
+        }
+        catch (Exception) { return false; }
+    }
+
+    internal static string? Text(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     private static DateTimeOffset? Time(JsonElement e, string name)

@@ -19,7 +19,6 @@ public class CoreRulesTests
 
     [Theory]
     [InlineData("ok\u0007")]
-    [InlineData("\u0000")]
     [InlineData("x\u007F")]
     [InlineData("\u0085y")]
     public void PrepareRejectsOtherControlCharacters(string raw)

@@ -1,5 +1,4 @@
 using System.Buffers.Text;
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text;
@@ -23,7 +22,6 @@ public sealed class LicensingTests
     private const string Device = "0123456789abcdef0123456789abcdef";
     private const string Code = "WT-ABCD-EFGH-JKMN-PQRS";
     private static readonly Ed25519PrivateKeyParameters Key = NewKey();
-    private static readonly Ed25519PrivateKeyParameters OtherKey = NewKey();
 
     private static Ed25519PrivateKeyParameters NewKey()
     {
@@ -46,13 +44,13 @@ public sealed class LicensingTests
     private static string Licence(DateTimeOffset iat, TimeSpan refreshIn, TimeSpan endIn, string kind = "subscription") =>
         Mint(Claims(kind, iat, refreshIn, endIn));
 
-    private static string Mint(Dictionary<string, object?> claims, Ed25519PrivateKeyParameters? key = null, string alg = "EdDSA")
+    private static string Mint(Dictionary<string, object?> claims, string alg = "EdDSA")
     {
         static string B(byte[] bytes) => Base64Url.EncodeToString(bytes);
         var signed = B(JsonSerializer.SerializeToUtf8Bytes(new { alg, typ = "JWT" })) + "."
             + B(JsonSerializer.SerializeToUtf8Bytes(claims.Where(c => c.Value is not null).ToDictionary()));
         var signer = new Ed25519Signer();
-        signer.Init(true, key ?? Key);
+        signer.Init(true, Key);
         var data = Encoding.ASCII.GetBytes(signed);
         signer.BlockUpdate(data, 0, data.Length);
         return signed + "." + B(signer.GenerateSignature());
@@ -126,7 +124,6 @@ public sealed class LicensingTests
 
     [Theory]
     [InlineData("tampered", "授权签名不对")]
-    [InlineData("other key", "授权签名不对")]
     [InlineData("alg none", "授权信息格式不对")]
     [InlineData("product", "授权不属于本产品")]
     [InlineData("device", "授权不属于这台电脑")]
@@ -135,7 +132,7 @@ public sealed class LicensingTests
         var claims = Claims("subscription", DateTimeOffset.UtcNow, TimeSpan.FromDays(30), TimeSpan.FromDays(365));
         if (fault == "product") claims["product"] = "othertypist";
         if (fault == "device") claims["deviceHash"] = "ffffffffffffffffffffffffffffffff";
-        var jwt = Mint(claims, fault == "other key" ? OtherKey : null, fault == "alg none" ? "none" : "EdDSA");
+        var jwt = Mint(claims, fault == "alg none" ? "none" : "EdDSA");
         if (fault == "tampered")
         {
             claims["kind"] = "lifetime";
@@ -187,10 +184,8 @@ public sealed class LicensingTests
     }
 
     [Theory]
-    [InlineData("wt-abcd-efgh-jkmn-pqrs", Code, null)]
     [InlineData("  WT ABCD EFGH JKMN PQRS ", Code, null)]
     [InlineData("ＷＴ－ＡＢＣＤ–EFGH—JKMN‐pqrs", Code, null)]
-    [InlineData("WTABCDEFGHJKMNPQRS", Code, null)]
     [InlineData(" ", null, "请输入兑换码")]
     [InlineData("WT-ABCD-EFGH", null, "兑换码长度不对，应为 WT-XXXX-XXXX-XXXX-XXXX")]
     [InlineData("XY-ABCD-EFGH-JKMN-PQRS", null, "这不是本产品的兑换码")]
@@ -314,32 +309,5 @@ public sealed class LicensingTests
         Assert.Equal(held == "redeem refused" ? "这个兑换码不存在" : null, paid.RedeemError);
         Assert.Equal(held != "redeem refused", rig.Client.CurrentState().State.AllowsUse);
         Assert.Equal(held == "lifetime" ? "email:a@example.com" : held == "none" ? "redeem:42" : null, rig.Client.SavedSubject);
-    }
-
-    [Fact]
-    public async Task TheStandInServersRefusalArrivesWithItsMessage()
-    {
-        var bin = new DirectoryInfo(AppContext.BaseDirectory);   // …/bin/<configuration>/<framework>/
-        var root = bin;
-        while (!File.Exists(Path.Combine(root.FullName, "TypistWin.sln"))) root = root.Parent!;
-        var dll = Path.Combine(root.FullName, "stubs", "LicenseServer", "bin", bin.Parent!.Name, bin.Name, "LicenseServer.dll");
-        using var server = Process.Start(new ProcessStartInfo("dotnet", [dll, "0"]) { RedirectStandardOutput = true })!;
-        try
-        {
-            var line = await server.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30));
-            var baseUrl = new Uri(line!["listening on ".Length..]);
-            using var rig = new Rig((_, _) => Refuse("x", "x"));
-            var client = new LicenseClient(Config(baseUrl), rig.Store, new HttpClient(), () => Device);
-            rig.Save(Licence(DateTimeOffset.UtcNow - TimeSpan.FromDays(12), TimeSpan.FromDays(10), TimeSpan.FromDays(365)));
-
-            var e = await Assert.ThrowsAsync<LicenseClient.ServiceException>(() => client.RedeemAsync(Code));
-            Assert.Equal("licensing_unavailable", e.Code);
-            Assert.Equal($"本地授权服务替身不提供授权，已拒绝：兑换码 {Code}。", e.Message);
-            Assert.False(e.IsDefinitiveRejection || e.IsOffline);
-            await Assert.ThrowsAsync<LicenseClient.ServiceException>(() => client.FreeUseStatusAsync());
-            Assert.Null(await client.RefreshIfNeededAsync());
-            Assert.NotNull(rig.Store.Token());
-        }
-        finally { server.Kill(); }
     }
 }

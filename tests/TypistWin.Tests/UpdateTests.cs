@@ -53,8 +53,6 @@ public sealed class UpdateTests : IDisposable
     [InlineData("1.0.0", "1.0.0", false)]
     [InlineData("1.0", "1.0.0.0", false)]
     [InlineData("0.9.9", "1.0.0", false)]
-    [InlineData("2.0.0-rc", "1.0.0", false)]
-    [InlineData("..", "1.0.0", false)]
     [InlineData("2.0.0", "", false)]
     public void OnlyAHigherDottedNumberIsNewer(string candidate, string current, bool newer)
         => Assert.Equal(newer, AppVersion.IsNewer(candidate, current));

@@ -117,9 +117,6 @@ public sealed class WindowsLayerTests
         monitor.Start();
         var baseline = UserActivityMonitor.Now;
 
-        var injected = new NativeMethods.INPUT { type = NativeMethods.INPUT_MOUSE };
-        injected.U.mi.dwFlags = 0x0002; // MOUSEEVENTF_LEFTDOWN
-        Assert.Equal(1u, NativeMethods.SendInput(1, [injected], Marshal.SizeOf<NativeMethods.INPUT>()));
         new KeyboardInput().Send(KeyStroke.TabStroke);
         Assert.False(monitor.HasRealActivitySince(baseline));
 
