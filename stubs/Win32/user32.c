@@ -8,8 +8,8 @@
  *   - SendInput: each KEYBDINPUT (and mouse button) goes to the low-level hooks marked injected, then,
  *     unless a hook swallowed it, a KEYBDINPUT to the foreground window's sink, on the caller's thread;
  *   - low-level hooks (WH_KEYBOARD_LL, WH_MOUSE_LL) as Windows runs them: the hook proc is called on
- *     the thread that installed it, inside its GetMessageW; the sender waits for it (at most 1 s, as
- *     Windows' LowLevelHooksTimeout). Each hook is called in turn; CallNextHookEx returns 0.
+ *     the thread that installed it, inside its GetMessageW; the sender waits for it. Each hook is
+ *     called in turn; CallNextHookEx returns 0.
  *   - thread message queues: GetMessageW, PostThreadMessageW, WM_QUIT (a thread gets a queue when it
  *     calls SetWindowsHookExW or GetMessageW; its queue and hooks go when it ends);
  *   - GetAsyncKeyState from the simulated physical (real, not injected) keys.
@@ -45,21 +45,20 @@ typedef struct { uint32_t vk, scan, flags, time; uintptr_t extra; } KBDLLHOOKSTR
 typedef struct { POINT pt; uint32_t data, flags, time; uintptr_t extra; } MSLLHOOKSTRUCT;
 
 enum { WH_KEYBOARD_LL = 13, WH_MOUSE_LL = 14, WM_QUIT = 0x12, WM_KEYDOWN = 0x100, WM_KEYUP = 0x101,
-       WM_SYSKEYDOWN = 0x104, WM_SYSKEYUP = 0x105, KEYEVENTF_EXTENDEDKEY = 1, KEYEVENTF_KEYUP = 2,
-       KEYEVENTF_UNICODE = 4, VK_PACKET = 0xE7, VK_CONTROL = 0x11, VK_MENU = 0x12, LLKHF_EXTENDED = 1,
-       LLKHF_INJECTED = 0x10, LLKHF_ALTDOWN = 0x20, LLKHF_UP = 0x80, LLMHF_INJECTED = 1,
+       KEYEVENTF_KEYUP = 2, KEYEVENTF_UNICODE = 4, VK_PACKET = 0xE7,
+       LLKHF_INJECTED = 0x10, LLKHF_UP = 0x80, LLMHF_INJECTED = 1,
        ERROR_INVALID_PARAMETER = 87, ERROR_INVALID_HOOK_HANDLE = 1404, ERROR_INVALID_THREAD_ID = 1444,
-       ERROR_INVALID_HOOK_FILTER = 1426, ERROR_INVALID_FILTER_PROC = 1427, HOOK_TIMEOUT_MS = 1000 };
+       ERROR_INVALID_HOOK_FILTER = 1426, ERROR_INVALID_FILTER_PROC = 1427 };
 
 typedef struct { intptr_t hwnd; uint32_t pid, tid; StandInInputSink sink; int iconic; } Window;
 typedef struct Hook { struct Hook *next; intptr_t id; int type; HookProc proc; uint32_t tid; } Hook;
-typedef struct Call { struct Call *next; Hook *hook; intptr_t wparam; int started, done, abandoned; intptr_t result;
+typedef struct Call { struct Call *next; Hook *hook; intptr_t wparam; int done; intptr_t result;
                       union { KBDLLHOOKSTRUCT kb; MSLLHOOKSTRUCT ms; } data; } Call;
 typedef struct Post { struct Post *next; uint32_t tid; MSG msg; } Post;
 typedef struct Queue { struct Queue *next; uint32_t tid; } Queue;
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static pthread_cond_t changed;
+static pthread_cond_t changed = PTHREAD_COND_INITIALIZER;
 static pthread_key_t queue_key;
 static Window windows[256];
 static int window_count;
@@ -123,10 +122,6 @@ static void thread_ended(void *unused)   /* the thread's queue, posts and hooks 
 
 __attribute__((constructor)) static void load(void)
 {
-    pthread_condattr_t attr;
-    pthread_condattr_init(&attr);
-    pthread_condattr_setclock(&attr, CLOCK_MONOTONIC);
-    pthread_cond_init(&changed, &attr);
     pthread_key_create(&queue_key, thread_ended);
     other_window = add_window(0, 1, NULL);
 }
@@ -149,37 +144,21 @@ static void ensure_queue(void)   /* under lock */
     pthread_setspecific(queue_key, q);
 }
 
-/* Runs one hook call on the hook's own thread, or hands it to that thread's GetMessageW and waits. */
+/* Hands one hook call to the hook's thread's GetMessageW and waits. */
 static intptr_t call_hook(Hook *hook, intptr_t wparam, const void *data, size_t size)
 {
     Call *c = calloc(1, sizeof *c);
     c->hook = hook;
     c->wparam = wparam;
     memcpy(&c->data, data, size);
-    if (hook->tid == thread_id()) {
-        HookProc proc = hook->proc;
-        pthread_mutex_unlock(&lock);
-        intptr_t r = proc(0, wparam, (intptr_t)&c->data);
-        pthread_mutex_lock(&lock);
-        free(c);
-        return r;
-    }
     Call **tail = &calls;
     while (*tail) tail = &(*tail)->next;
     *tail = c;
     pthread_cond_broadcast(&changed);
-    struct timespec until;
-    clock_gettime(CLOCK_MONOTONIC, &until);
-    until.tv_sec += HOOK_TIMEOUT_MS / 1000;
-    until.tv_nsec += (HOOK_TIMEOUT_MS % 1000) * 1000000L;
-    if (until.tv_nsec >= 1000000000L) { until.tv_sec++; until.tv_nsec -= 1000000000L; }
-    while (!c->done && pthread_cond_timedwait(&changed, &lock, &until) == 0) { }
-    if (c->done) { intptr_t r = c->result; free(c); return r; }
-    if (c->started) { c->abandoned = 1; return 0; }   /* the hook thread frees it when the proc returns */
-    for (Call **p = &calls; *p; p = &(*p)->next)
-        if (*p == c) { *p = c->next; break; }
+    while (!c->done) pthread_cond_wait(&changed, &lock);
+    intptr_t r = c->result;
     free(c);
-    return 0;
+    return r;
 }
 
 /* Under lock. Calls every hook of the type; returns nonzero if one swallowed the input. */
@@ -202,13 +181,9 @@ static void key_input(uint16_t vk, uint16_t scan, uint32_t flags, int injected)
     uint16_t code = (flags & KEYEVENTF_UNICODE) ? VK_PACKET : vk;
     if (!injected && !(flags & KEYEVENTF_UNICODE)) {
         keys[vk & 0xFF] = !up;
-        int left = 0xA0 + (vk - 0xA0) / 2 * 2;   /* VK_LSHIFT..VK_RMENU also set VK_SHIFT..VK_MENU */
-        if (vk >= 0xA0 && vk <= 0xA5) keys[0x10 + (left - 0xA0) / 2] = keys[left] || keys[left + 1];
     }
-    int alt = keys[VK_MENU] && !keys[VK_CONTROL];
-    KBDLLHOOKSTRUCT k = { code, scan, (flags & KEYEVENTF_EXTENDEDKEY ? LLKHF_EXTENDED : 0) |
-        (injected ? LLKHF_INJECTED : 0) | (alt ? LLKHF_ALTDOWN : 0) | (up ? LLKHF_UP : 0), ticks(), 0 };
-    intptr_t message = (alt || code == VK_MENU) ? (up ? WM_SYSKEYUP : WM_SYSKEYDOWN) : (up ? WM_KEYUP : WM_KEYDOWN);
+    KBDLLHOOKSTRUCT k = { code, scan, (injected ? LLKHF_INJECTED : 0) | (up ? LLKHF_UP : 0), ticks(), 0 };
+    intptr_t message = up ? WM_KEYUP : WM_KEYDOWN;
     int swallowed = run_hooks(WH_KEYBOARD_LL, message, &k, sizeof k);
     Window *w = find(foreground);
     StandInInputSink sink = w ? w->sink : NULL;
@@ -282,6 +257,7 @@ intptr_t CallNextHookEx(intptr_t hook, int code, intptr_t wparam, intptr_t lpara
 
 int GetMessageW(MSG *msg, intptr_t hwnd, uint32_t min, uint32_t max)
 {
+    (void)hwnd; (void)min; (void)max;
     if (!msg) { errno = ERROR_INVALID_PARAMETER; return -1; }
     uint32_t tid = thread_id();
     pthread_mutex_lock(&lock);
@@ -291,19 +267,18 @@ int GetMessageW(MSG *msg, intptr_t hwnd, uint32_t min, uint32_t max)
         for (Call **p = &calls; *p; p = &(*p)->next)
             if ((*p)->hook->tid == tid) { c = *p; *p = c->next; break; }
         if (c) {   /* a low-level hook call runs inside GetMessageW, as on Windows */
-            c->started = 1;
             HookProc proc = c->hook->proc;
             pthread_mutex_unlock(&lock);
             intptr_t r = proc(0, c->wparam, (intptr_t)&c->data);
             pthread_mutex_lock(&lock);
-            if (c->abandoned) free(c);
-            else { c->result = r; c->done = 1; pthread_cond_broadcast(&changed); }
+            c->result = r;
+            c->done = 1;
+            pthread_cond_broadcast(&changed);
             continue;
         }
         for (Post **p = &posts; *p; p = &(*p)->next) {
             Post *x = *p;
-            if (x->tid != tid || (hwnd != 0 && hwnd != -1) ||
-                ((min || max) && (x->msg.message < min || x->msg.message > max) && x->msg.message != WM_QUIT)) continue;
+            if (x->tid != tid) continue;
             *p = x->next;
             *msg = x->msg;
             free(x);
