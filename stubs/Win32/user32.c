@@ -5,7 +5,7 @@
  *   - a window table (hwnd, process id, thread id, input sink, minimized) and a foreground window;
  *     IsWindow, GetForegroundWindow, SetForegroundWindow, BringWindowToTop, IsIconic, ShowWindow,
  *     GetWindowThreadProcessId, AttachThreadInput, GetClipboardSequenceNumber (no clipboard: constant);
- *   - SendInput: each KEYBDINPUT (and mouse button) goes to the low-level hooks marked injected, then,
+ *   - SendInput: each KEYBDINPUT goes to the low-level hooks marked injected, then,
  *     unless a hook swallowed it, a KEYBDINPUT to the foreground window's sink, on the caller's thread;
  *   - low-level hooks (WH_KEYBOARD_LL, WH_MOUSE_LL) as Windows runs them: the hook proc is called on
  *     the thread that installed it, inside its GetMessageW; the sender waits for it. Each hook is
@@ -46,7 +46,7 @@ typedef struct { POINT pt; uint32_t data, flags, time; uintptr_t extra; } MSLLHO
 
 enum { WH_KEYBOARD_LL = 13, WH_MOUSE_LL = 14, WM_QUIT = 0x12, WM_KEYDOWN = 0x100, WM_KEYUP = 0x101,
        KEYEVENTF_KEYUP = 2, KEYEVENTF_UNICODE = 4, VK_PACKET = 0xE7,
-       LLKHF_INJECTED = 0x10, LLKHF_UP = 0x80, LLMHF_INJECTED = 1,
+       LLKHF_INJECTED = 0x10, LLKHF_UP = 0x80,
        ERROR_INVALID_PARAMETER = 87, ERROR_INVALID_HOOK_HANDLE = 1404, ERROR_INVALID_THREAD_ID = 1444,
        ERROR_INVALID_HOOK_FILTER = 1426, ERROR_INVALID_FILTER_PROC = 1427 };
 
@@ -191,10 +191,10 @@ static void key_input(uint16_t vk, uint16_t scan, uint32_t flags, int injected)
     if (!swallowed && sink) sink(vk, scan, flags);
 }
 
-static void mouse_input(uint32_t message, int injected)
+static void mouse_input(uint32_t message)
 {
     pthread_mutex_lock(&lock);
-    MSLLHOOKSTRUCT m = { { 0, 0 }, 0, injected ? LLMHF_INJECTED : 0, ticks(), 0 };
+    MSLLHOOKSTRUCT m = { { 0, 0 }, 0, 0, ticks(), 0 };
     run_hooks(WH_MOUSE_LL, message, &m, sizeof m);
     pthread_mutex_unlock(&lock);
 }
@@ -202,14 +202,8 @@ static void mouse_input(uint32_t message, int injected)
 uint32_t SendInput(uint32_t count, const INPUT *inputs, int size)
 {
     if (size != (int)sizeof(INPUT) || (count && !inputs)) { errno = ERROR_INVALID_PARAMETER; return 0; }
-    static const uint32_t buttons[][2] = { { 0x2, 0x201 }, { 0x4, 0x202 }, { 0x8, 0x204 }, { 0x10, 0x205 },
-                                           { 0x20, 0x207 }, { 0x40, 0x208 } };
-    for (uint32_t i = 0; i < count; i++) {
+    for (uint32_t i = 0; i < count; i++)
         if (inputs[i].type == 1) key_input(inputs[i].u.ki.vk, inputs[i].u.ki.scan, inputs[i].u.ki.flags, 1);
-        else if (inputs[i].type == 0)
-            for (size_t b = 0; b < sizeof buttons / sizeof buttons[0]; b++)
-                if (inputs[i].u.mi.flags & buttons[b][0]) mouse_input(buttons[b][1], 1);
-    }
     return count;
 }
 
@@ -402,4 +396,4 @@ void StandInUnregisterWindow(intptr_t hwnd)
 int StandInBringToFront(intptr_t hwnd) { return to_front(hwnd); }
 intptr_t StandInOtherWindow(void) { return other_window; }
 void StandInSimulateKeyboard(uint16_t vk, uint16_t scan, uint32_t flags) { key_input(vk, scan, flags, 0); }
-void StandInSimulateMouse(uint32_t message) { mouse_input(message, 0); }
+void StandInSimulateMouse(uint32_t message) { mouse_input(message); }
