@@ -4,7 +4,6 @@
 // keystrokes that window receives are applied at the selection as Word applies them.
 // Settings: TYPISTWIN_WORD_DOCUMENT (the document file it loads), TYPISTWIN_WORD_OUTPUT (where it
 // writes the document after each change), TYPISTWIN_WORD_CONTROL (the control file, see Control.cs).
-using System.Collections;
 using System.Runtime.InteropServices;
 
 namespace WordStandIn;
@@ -74,8 +73,8 @@ public sealed partial class Application
         if ((flags & 4) != 0) { if (!up) Type(((char)scan).ToString()); return; }
         switch (vk)
         {
-            case 0x10 or 0xA0 or 0xA1: _shift = !up; return;
-            case 0x11 or 0xA2 or 0xA3: _ctrl = !up; return;
+            case 0x10: _shift = !up; return;
+            case 0x11: _ctrl = !up; return;
         }
         if (up || _documents.Count == 0) return;
         switch (vk)
@@ -129,13 +128,10 @@ public sealed partial class Application
     }
 }
 
-public sealed partial class Documents : IEnumerable
+public sealed partial class Documents
 {
     internal readonly List<Document> Items = [];
     public int Count => Items.Count;
-    [System.Runtime.CompilerServices.IndexerName("Indexed")] public Document this[int index] => Item(index);
-    public Document Item(int index) => index >= 1 && index <= Items.Count ? Items[index - 1] : throw Tables.Missing();
-    public IEnumerator GetEnumerator() => Items.GetEnumerator();
 }
 
 public sealed partial class Window

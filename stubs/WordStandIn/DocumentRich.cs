@@ -2,8 +2,6 @@
 // of rich typing, preview and import: Saved, Windows, WordOpenXML, Sections[1].PageSetup, Close,
 // and the counted collections (InlineShapes, Shapes, OMaths, Fields, Comments, Revisions,
 // Footnotes, Endnotes, ContentControls) of what an opened file holds.
-using System.Collections;
-
 namespace WordStandIn;
 
 public sealed partial class Document
@@ -15,7 +13,6 @@ public sealed partial class Document
 
     /// <summary>False once the document changes, as Word's dirty flag.</summary>
     public bool Saved { get; set; } = true;
-    public bool ReadOnly { get; internal set; }
 
     /// <summary>The document as a flat-OPC package.</summary>
     public string WordOpenXML
@@ -52,22 +49,20 @@ public sealed partial class Document
 
 /// <summary>A collection the stand-in only counts: what an opened file holds of a kind Word lists
 /// (pictures, fields, comments ...), which the program refuses to import.</summary>
-public sealed class Counted : IEnumerable
+public sealed class Counted
 {
     internal Counted(int count) => Count = count;
     public int Count { get; }
     public object Item(int index) => throw Wd.Missing();
-    public IEnumerator GetEnumerator() => Enumerable.Empty<object>().GetEnumerator();
 }
 
-public sealed class Windows : IEnumerable
+public sealed class Windows
 {
     private readonly Window _window;
     internal Windows(Window window) => _window = window;
     public int Count => 1;
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Window this[int index] => Item(index);
     public Window Item(int index) => index == 1 ? _window : throw Wd.Missing();
-    public IEnumerator GetEnumerator() => new[] { _window }.GetEnumerator();
 }
 
 public sealed partial class Window
@@ -76,14 +71,13 @@ public sealed partial class Window
     internal Document? Shown => _document;
 }
 
-public sealed class Sections : IEnumerable
+public sealed class Sections
 {
     private readonly Document _doc;
     internal Sections(Document doc) => _doc = doc;
     public int Count => 1;
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Section this[int index] => Item(index);
     public Section Item(int index) => index == 1 ? new Section(_doc) : throw Wd.Missing();
-    public IEnumerator GetEnumerator() => new[] { new Section(_doc) }.GetEnumerator();
 }
 
 /// <summary>The document's one section (its body's w:sectPr).</summary>
@@ -92,7 +86,6 @@ public sealed class Section
     private readonly Document _doc;
     internal Section(Document doc) => _doc = doc;
     public PageSetup PageSetup => new(_doc);
-    public Range Range => _doc.Content;
 }
 
 public sealed class PageSetup
@@ -101,29 +94,27 @@ public sealed class PageSetup
     internal PageSetup(Document doc) => _doc = doc;
 
     private object Get(string key) { lock (_doc.App.Gate) return _doc.Page[key]; }
-    private void Set(string key, object value) { lock (_doc.App.Gate) { _doc.Page = _doc.Page.SetItem(key, Wd.Points(value)); _doc.Saved = false; } }
 
-    public object TopMargin { get => Get("top"); set => Set("top", value); }
-    public object BottomMargin { get => Get("bottom"); set => Set("bottom", value); }
-    public object LeftMargin { get => Get("left"); set => Set("left", value); }
-    public object RightMargin { get => Get("right"); set => Set("right", value); }
-    public object HeaderDistance { get => Get("header"); set => Set("header", value); }
-    public object FooterDistance { get => Get("footer"); set => Set("footer", value); }
+    public object TopMargin => Get("top");
+    public object BottomMargin => Get("bottom");
+    public object LeftMargin => Get("left");
+    public object RightMargin => Get("right");
+    public object HeaderDistance => Get("header");
+    public object FooterDistance => Get("footer");
     public TextColumns TextColumns => new(_doc);
 }
 
-/// <summary>PageSetup.TextColumns: the section's newspaper columns, evenly spaced.</summary>
-public sealed class TextColumns : IEnumerable
+/// <summary>PageSetup.TextColumns: the section's text, in one column.</summary>
+public sealed class TextColumns
 {
     private readonly Document _doc;
     internal TextColumns(Document doc) => _doc = doc;
-    public int Count => (int)_doc.Page["cols"];
+    public int Count => 1;
     public int EvenlySpaced => -1;
     public object Spacing => _doc.Page["colSpace"];
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public TextColumn this[int index] => Item(index);
     public TextColumn Item(int index) => index >= 1 && index <= Count ? new TextColumn(this) : throw Wd.Missing();
-    internal float Width => (_doc.TextWidth - (float)_doc.Page["colSpace"] * (Count - 1)) / Count;
-    public IEnumerator GetEnumerator() => Enumerable.Range(1, Count).Select(Item).GetEnumerator();
+    internal float Width => _doc.TextWidth;
 }
 
 public sealed class TextColumn
@@ -131,5 +122,4 @@ public sealed class TextColumn
     private readonly TextColumns _columns;
     internal TextColumn(TextColumns columns) => _columns = columns;
     public object Width => _columns.Width;
-    public object SpaceAfter => _columns.Spacing;
 }

@@ -9,11 +9,6 @@ namespace WordStandIn;
 
 public sealed class Font
 {
-    private static readonly int[] Palette =
-    [
-        Wd.Auto, 0x000000, 0xFF0000, 0xFFFF00, 0x00FF00, 0xFF00FF, 0x0000FF, 0x00FFFF, 0xFFFFFF,
-        0x800000, 0x808000, 0x008000, 0x800080, 0x000080, 0x008080, 0x808080, 0xC0C0C0,
-    ];
     private readonly object _gate;
     private readonly Func<IReadOnlyList<Fmt>> _read;
     private readonly Action<string, object>? _write;
@@ -49,7 +44,7 @@ public sealed class Font
     private void SetOn(string key, int value) => Write(key, Wd.Flag(value, Value(key)));
 
     public string Name { get => FontName("ascii"); set { Write("ascii", value); Write("hAnsi", value); } }
-    public string NameAscii { get => FontName("ascii"); set => Write("ascii", value); }
+    public string NameAscii => FontName("ascii");
     public string NameFarEast { get => FontName("eastAsia"); set => Write("eastAsia", value); }
     public object Size { get => Float("size"); set => Write("size", Wd.HalfPoints(value)); }
     public int Bold { get => On("b"); set => SetOn("b", value); }
@@ -61,18 +56,14 @@ public sealed class Font
     public int AllCaps { get => On("caps"); set => SetOn("caps", value); }
     public int Shadow { get => On("shadow"); set => SetOn("shadow", value); }
     public int Outline { get => On("outline"); set => SetOn("outline", value); }
-    public int Emboss { get => On("emboss"); set => SetOn("emboss", value); }
+    public int Emboss => On("emboss");
     /// <summary>WdUnderline.</summary>
     public int Underline { get => Int("u"); set => Write("u", value); }
     public int UnderlineColor { get => Int("uColor"); set => Write("uColor", value); }
     public int Color { get => Int("color"); set => Write("color", value); }
 
-    /// <summary>WdColorIndex of the colour: wdAuto (0) for automatic or a colour outside the index.</summary>
-    public int ColorIndex
-    {
-        get => Int("color") is var c && c == Wd.Undefined ? c : Math.Max(0, Array.IndexOf(Palette, c));
-        set => Write("color", value >= 0 && value < Palette.Length ? Palette[value] : Wd.Auto);
-    }
+    /// <summary>WdColorIndex: wdUndefined where the colours differ, else wdAuto (0); the stand-in keeps no index.</summary>
+    public int ColorIndex => Int("color") is var c && c == Wd.Undefined ? c : 0;
 
     public int Superscript { get => Int("vert") is var v && v == Wd.Undefined ? v : v == 1 ? -1 : 0; set => Vertical(1, value); }
     public int Subscript { get => Int("vert") is var v && v == Wd.Undefined ? v : v == 2 ? -1 : 0; set => Vertical(2, value); }
@@ -245,7 +236,6 @@ public sealed class ListLevels
 {
     private readonly ListFormat _list;
     internal ListLevels(ListFormat list) => _list = list;
-    public int Count => 9;
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public ListLevel this[int index] => Item(index);
     public ListLevel Item(int index) => _list.LevelObject(index);
 }
@@ -259,14 +249,7 @@ public sealed class ListLevel
 
     private Fmt Para => Ox.ReadPara(_level.Element(Ox.W + "pPr"));
 
-    /// <summary>WdListNumberStyle: arabic 0, upper roman 1, lower roman 2, upper letter 3, lower letter 4, bullet 23.</summary>
-    public int NumberStyle => Ox.LevelNumbering(_level).Format switch
-    {
-        "upperRoman" => 1, "lowerRoman" => 2, "upperLetter" => 3, "lowerLetter" => 4, "bullet" => 23, _ => 0,
-    };
-    public int StartAt => Ox.LevelNumbering(_level).Start;
     public object TextPosition => Para.GetValueOrDefault("left") as float? ?? 0f;
-    public object NumberPosition => (Para.GetValueOrDefault("left") as float? ?? 0f) + (Para.GetValueOrDefault("first") as float? ?? 0f);
     /// <summary>The level's tab stop, wdUndefined where it sets none.</summary>
     public object TabPosition => (float?)_level.Element(Ox.W + "pPr")?.Element(Ox.W + "tabs")?.Elements(Ox.W + "tab")
         .Select(t => int.TryParse((string?)t.Attribute(Ox.W + "pos"), out var p) ? p / 20f : (float?)null).FirstOrDefault() ?? Wd.Undefined;

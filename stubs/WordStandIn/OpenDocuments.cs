@@ -36,7 +36,7 @@ public sealed partial class Documents
         var app = App ?? throw new COMException("Word is not running.", unchecked((int)0x800401E3));
         string path = Path.GetFullPath(Convert.ToString(FileName) ?? "");
         if (!File.Exists(path)) throw new COMException($"Sorry, we couldn't find your file. ({path})", unchecked((int)0x800A1436));
-        var doc = new Document(app, path) { ReadOnly = ReadOnly is not null && Convert.ToBoolean(ReadOnly) };
+        var doc = new Document(app, path);
         lock (app.Gate)
         {
             var bytes = File.ReadAllBytes(path);

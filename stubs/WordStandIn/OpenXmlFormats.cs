@@ -317,14 +317,14 @@ internal static class Ox
     internal static readonly Fmt LetterPage = Fmt.Empty.AddRange(new Dictionary<string, object>
     {
         ["width"] = 612f, ["height"] = 792f, ["top"] = 72f, ["bottom"] = 72f, ["left"] = 72f, ["right"] = 72f,
-        ["header"] = 36f, ["footer"] = 36f, ["colSpace"] = 36f, ["cols"] = 1,
+        ["header"] = 36f, ["footer"] = 36f, ["colSpace"] = 36f,
     });
 
     internal static XElement SectionProps(Fmt page) => new(W + "sectPr",
         new XElement(W + "pgSz", A("w", Twips(page["width"])), A("h", Twips(page["height"]))),
         new XElement(W + "pgMar", A("top", Twips(page["top"])), A("right", Twips(page["right"])), A("bottom", Twips(page["bottom"])),
             A("left", Twips(page["left"])), A("header", Twips(page["header"])), A("footer", Twips(page["footer"])), A("gutter", 0)),
-        new XElement(W + "cols", A("space", Twips(page["colSpace"])), (int)page["cols"] > 1 ? A("num", page["cols"]) : null),
+        new XElement(W + "cols", A("space", Twips(page["colSpace"]))),
         new XElement(W + "docGrid", A("linePitch", 360)));
 
     internal static Fmt ReadSection(XElement? sectPr)
@@ -337,7 +337,6 @@ internal static class Ox
         foreach (var side in new[] { "top", "bottom", "left", "right", "header", "footer" }) Take(margins, side, side);
         var cols = sectPr?.Element(W + "cols");
         Take(cols, "space", "colSpace");
-        if (V(cols, "num") is { } num) f["cols"] = Math.Max(1, Int(num, 1));
         return f.ToImmutable();
     }
 

@@ -1,6 +1,5 @@
 // Stand-in for Microsoft Word (stubs/WordStandIn, see README.md "Stand-ins"): Range, Selection and
 // Paragraphs with the members the program calls. Ranges are live: they move with edits as Word's do.
-using System.Collections;
 using System.Runtime.InteropServices;
 
 namespace WordStandIn;
@@ -74,7 +73,7 @@ public sealed class Information
 }
 
 /// <summary>The paragraphs a range touches; each ends at a paragraph, cell or row mark.</summary>
-public sealed class Paragraphs : IEnumerable
+public sealed class Paragraphs
 {
     private readonly List<Paragraph> _items = [];
 
@@ -101,7 +100,6 @@ public sealed class Paragraphs : IEnumerable
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Paragraph this[int index] => Item(index);
     public Paragraph Item(int index) => index >= 1 && index <= _items.Count ? _items[index - 1]
         : throw new COMException("The requested member of the collection does not exist.", unchecked((int)0x800A1735));
-    public IEnumerator GetEnumerator() => _items.GetEnumerator();
 }
 
 public sealed class Paragraph

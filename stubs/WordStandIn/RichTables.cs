@@ -3,7 +3,6 @@
 // spacing; Rows (Alignment, LeftIndent, HeadingFormat, Rows[r].Cells[c]); a cell's Width and
 // SetWidth, VerticalAlignment, Shading and Borders[-1..-4] (wdBorderTop, Left, Bottom, Right).
 // A table's format is kept per table, a cell's on its end mark, a row's on the row's end mark.
-using System.Collections;
 using System.Runtime.InteropServices;
 
 namespace WordStandIn;
@@ -65,7 +64,7 @@ public sealed partial class Table
     internal Document Doc => _doc;
 }
 
-public sealed partial class Rows : IEnumerable
+public sealed partial class Rows
 {
     internal Table? Owner { get; init; }
     private Table Table => Owner ?? throw new COMException("The stand-in keeps these rows without their table.", unchecked((int)0x80004001));
@@ -108,19 +107,15 @@ public sealed partial class Rows : IEnumerable
             var rows = Table.Doc.RowsOf(Table.Extent);
             if (index < 1 || index > rows.Count) throw Wd.Missing();
             var row = rows[index - 1];
-            return new Row(new Range(Table.Doc, row[0].Start, row[^1].End + 1), index);
+            return new Row(new Range(Table.Doc, row[0].Start, row[^1].End + 1));
         }
     }
-
-    public IEnumerator GetEnumerator() => Enumerable.Range(1, Count).Select(Item).GetEnumerator();
 }
 
 public sealed class Row
 {
     private readonly Range _range;
-    internal Row(Range range, int index) { _range = range; Index = index; }
-    public int Index { get; }
-    public Range Range => _range.Duplicate;
+    internal Row(Range range) => _range = range;
     public Cells Cells => new(_range.Doc, _range.Duplicate);
 }
 
@@ -128,17 +123,6 @@ public sealed partial class Cells
 {
     /// <summary>The nesting level of these cells' table; the stand-in has no nested tables.</summary>
     public int NestingLevel => 1;
-
-    /// <summary>WdRowHeightRule of the rows of these cells: auto 0, at least 1, exactly 2;
-    /// wdUndefined where they differ.</summary>
-    public int HeightRule
-    {
-        get
-        {
-            var values = _items.Select(c => c.RowFormat.GetValueOrDefault("heightRule") as int? ?? 0).Distinct().ToList();
-            return values.Count == 1 ? values[0] : Wd.Undefined;
-        }
-    }
 }
 
 public sealed partial class Cell
@@ -147,20 +131,6 @@ public sealed partial class Cell
     private int Mark => _range.E - 1;
     private Fmt Format { get { lock (Doc.App.Gate) return Doc.At(Mark).Cell; } }
     internal void Set(string key, object value) { lock (Doc.App.Gate) Doc.SetCell(Mark, key, value); }
-
-    /// <summary>The format on the end mark of the cell's row.</summary>
-    internal Fmt RowFormat
-    {
-        get
-        {
-            lock (Doc.App.Gate)
-            {
-                int i = Mark;
-                while (i < Doc.Chars.Length && Doc.Chars[i] != Document.RowMark) i++;
-                return Doc.At(i).Cell;
-            }
-        }
-    }
 
     private Table Owner
     {
@@ -207,7 +177,7 @@ public sealed class Shading
 }
 
 /// <summary>A cell's borders by WdBorderType: top -1, left -2, bottom -3, right -4.</summary>
-public sealed class Borders : IEnumerable
+public sealed class Borders
 {
     private static readonly string[] Sides = ["top", "left", "bottom", "right"];
     private readonly Cell _cell;
@@ -216,7 +186,6 @@ public sealed class Borders : IEnumerable
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Border this[int index] => Item(index);
     public Border Item(int index) => index is >= -4 and <= -1 ? new Border(_cell, Sides[-1 - index])
         : throw new COMException("The stand-in keeps a cell's top, left, bottom and right borders only.", unchecked((int)0x80004001));
-    public IEnumerator GetEnumerator() => Enumerable.Range(1, 4).Select(i => Item(-i)).GetEnumerator();
 
     /// <summary>One side's border. Setting a width or colour on a side without a line gives it a
     /// single line, as Word does.</summary>

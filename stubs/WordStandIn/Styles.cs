@@ -1,10 +1,9 @@
 // Stand-in for Microsoft Word (stubs/WordStandIn, see README.md "Stand-ins"): the document's styles
 // as WordprocessingML keeps them (its styles part, read as written: document defaults, then each
 // style over the one it is based on), what a paragraph inherits from them and from its numbering
-// level, and the Styles collection with Word's built-in indexes (wdStyleNormal -1, the headings
-// -2..-10, wdStyleNormalTable -106 ...), NameLocal, Type and BuiltIn. A document that comes from
+// level, and the Styles collection with Word's built-in indexes (wdStyleNormal -1,
+// wdStyleNormalTable -106), NameLocal, Type and BuiltIn. A document that comes from
 // the document file starts from the styles below, as a new Word document starts from its template.
-using System.Collections;
 using System.Xml.Linq;
 using static WordStandIn.Ox;
 
@@ -76,23 +75,16 @@ public sealed partial class Document
         + """</w:styles>""";
 }
 
-/// <summary>Document.Styles: by WdBuiltinStyle (negative), by position, or by NameLocal.</summary>
-public sealed class Styles : IEnumerable
+/// <summary>Document.Styles: by WdBuiltinStyle (wdStyleNormal -1, wdStyleNormalTable -106) or by NameLocal.</summary>
+public sealed class Styles
 {
-    private static readonly Dictionary<int, string> BuiltIn = new()
-    {
-        [-1] = "Normal", [-2] = "heading 1", [-3] = "heading 2", [-4] = "heading 3", [-5] = "heading 4", [-6] = "heading 5",
-        [-7] = "heading 6", [-8] = "heading 7", [-9] = "heading 8", [-10] = "heading 9", [-66] = "Default Paragraph Font",
-        [-106] = "Normal Table", [-107] = "No List", [-180] = "List Paragraph",
-    };
+    private static readonly Dictionary<int, string> BuiltIn = new() { [-1] = "Normal", [-106] = "Normal Table" };
     private readonly Document _doc;
     internal Styles(Document doc) => _doc = doc;
 
     private List<Style> All() => _doc.StylesRoot.Elements(W + "style").Select(e => new Style(_doc, e)).ToList();
 
-    public int Count => All().Count;
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Style this[object index] => Item(index);
-    public IEnumerator GetEnumerator() => All().GetEnumerator();
 
     public Style Item(object index)
     {
@@ -101,7 +93,6 @@ public sealed class Styles : IEnumerable
         {
             Style style => Item(style.NameLocal),
             int i when i < 0 => all.FirstOrDefault(s => BuiltIn.TryGetValue(i, out var name) && s.XmlName == name),
-            int i => i <= all.Count ? all[i - 1] : null,
             string name => all.FirstOrDefault(s => string.Equals(s.NameLocal, name, StringComparison.OrdinalIgnoreCase)),
             _ => null,
         } ?? throw Wd.Missing();

@@ -68,7 +68,7 @@ public sealed class Columns
 }
 
 /// <summary>The cells a range touches, row by row.</summary>
-public sealed partial class Cells : IEnumerable
+public sealed partial class Cells
 {
     private readonly List<Cell> _items = [];
 
@@ -95,7 +95,6 @@ public sealed partial class Cells : IEnumerable
     public int Count => _items.Count;
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Cell this[int index] => Item(index);
     public Cell Item(int index) => index >= 1 && index <= _items.Count ? _items[index - 1] : throw Tables.Missing();
-    public IEnumerator GetEnumerator() => _items.GetEnumerator();
 }
 
 public sealed partial class Cell
