@@ -1,12 +1,11 @@
 // Stand-in for Microsoft Word (stubs/WordStandIn, see README.md "Stand-ins"): WordOpenXML, a range
 // as Word's flat-OPC package (pkg:package with pkg:part/pkg:xmlData): /_rels/.rels,
 // /word/document.xml, its relationships, /word/styles.xml, /word/settings.xml,
-// /word/fontTable.xml, /word/numbering.xml where the document has lists, and the parts an opened
-// package brought along. The body holds the paragraphs the range touches (a paragraph cut by the
-// range keeps its properties and the range's part of its text) and, where the range takes in a
-// cell's or row's end mark, the rows it touches as a w:tbl with the cells it touches, whole; a
-// body that would end in a table gets the empty paragraph Word writes after one; the section's
-// properties close it.
+// /word/fontTable.xml, and /word/numbering.xml where the document has lists. The body holds the
+// paragraphs the range touches (a paragraph cut by the range keeps its properties and the
+// range's part of its text) and, where the range takes in a cell's or row's end mark, the rows it
+// touches as a w:tbl with the cells it touches, whole; a body that would end in a table gets the
+// empty paragraph Word writes after one; the section's properties close it.
 using System.Xml.Linq;
 using static WordStandIn.Ox;
 
@@ -29,7 +28,6 @@ internal static class FlatOpc
             ("/word/fontTable.xml", Ml + "fontTable+xml", "fontTable", doc.FontTable),
         };
         if (doc.Numbering is { } numbering) parts.Add(("/word/numbering.xml", Ml + "numbering+xml", "numbering", numbering));
-        parts.AddRange(doc.OtherParts);
         var package = new XElement(Pkg + "package", new XAttribute(XNamespace.Xmlns + "pkg", Pkg),
             Part("/_rels/.rels", RelsType, Rels([("officeDocument", "word/document.xml")])),
             Part("/word/document.xml", Ml + "document.main+xml",
@@ -45,7 +43,7 @@ internal static class FlatOpc
 
     private static XElement Rels(IEnumerable<(string Type, string Target)> relationships)
         => new(Rel + "Relationships", relationships.Select((r, i) => new XElement(Rel + "Relationship",
-            new XAttribute("Id", "rId" + (i + 1)), new XAttribute("Type", r.Type.Contains(':') ? r.Type : Relationships + r.Type), new XAttribute("Target", r.Target))));
+            new XAttribute("Id", "rId" + (i + 1)), new XAttribute("Type", Relationships + r.Type), new XAttribute("Target", r.Target))));
 
     private static XElement Body(Document doc, int start, int end)
     {

@@ -1,8 +1,7 @@
 // Stand-in for Microsoft Word (stubs/WordStandIn, see README.md "Stand-ins"): Documents.Open of a
 // flat-OPC package (what WordOpenXML gives, as the program writes it to a .xml file): the body's
 // paragraphs, runs and tables with their formats, the styles, settings, font table and numbering
-// parts, other parts kept as they came, the section's page setup, and counts of what Word lists in
-// its collections (pictures, shapes, equations, fields, comments, revisions, notes, content controls).
+// parts, and the section's page setup.
 using System.Runtime.InteropServices;
 using System.Xml.Linq;
 using static WordStandIn.Ox;
@@ -11,9 +10,6 @@ namespace WordStandIn;
 
 internal static class FlatOpcReader
 {
-    private static readonly XNamespace Wp = "http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing";
-    private static readonly XNamespace M = "http://schemas.openxmlformats.org/officeDocument/2006/math";
-    private static readonly string[] Revisions = ["ins", "del", "moveFrom", "moveTo", "rPrChange", "pPrChange", "tblPrChange", "trPrChange", "tcPrChange", "sectPrChange", "cellIns", "cellDel"];
     private static readonly string[] NotText = ["del", "moveFrom", "drawing", "pict", "object", "txbxContent", "fldChar", "instrText"];
 
     internal static void Read(Document doc, XDocument package)
@@ -26,36 +22,11 @@ internal static class FlatOpcReader
         if (Root("/word/settings.xml") is { } settings) doc.Settings = new XElement(settings);
         if (Root("/word/fontTable.xml") is { } fonts) doc.FontTable = new XElement(fonts);
         if (Root("/word/numbering.xml") is { } numbering) doc.Numbering = new XElement(numbering);
-        var relationships = Root("/word/_rels/document.xml.rels")?.Elements(FlatOpc.Rel + "Relationship").ToList() ?? [];
-        foreach (var (name, part) in parts)
-        {
-            if (name.EndsWith(".rels", StringComparison.OrdinalIgnoreCase) || !name.StartsWith("/word/", StringComparison.OrdinalIgnoreCase)
-                || name is "/word/document.xml" or "/word/styles.xml" or "/word/settings.xml" or "/word/fontTable.xml" or "/word/numbering.xml"
-                || part.Element(FlatOpc.Pkg + "xmlData")?.Elements().FirstOrDefault() is not { } root) continue;
-            var type = (string?)relationships.FirstOrDefault(r => "/word/" + (string?)r.Attribute("Target") == name || (string?)r.Attribute("Target") == name)?.Attribute("Type");
-            if (type is not null) doc.OtherParts.Add((name, (string?)part.Attribute(FlatOpc.Pkg + "contentType") ?? "", type, new XElement(root)));
-        }
-        Count(doc, body, Root("/word/comments.xml"));
         doc.Page = ReadSection(body.Element(W + "sectPr"));
         Blocks.Build(doc, ReadBlocks(body));
     }
 
     private static COMException Corrupt() => new("Word found unreadable content in the file.", unchecked((int)0x800A1066));
-
-    private static void Count(Document doc, XElement body, XElement? comments)
-    {
-        void Add(string what, int n) { if (n > 0) doc.Counts[what] = doc.Counts.GetValueOrDefault(what) + n; }
-        var all = body.Descendants().ToList();
-        Add("InlineShapes", all.Count(e => e.Name == Wp + "inline" || e.Name == W + "pict" && e.Parent?.Name == W + "r"));
-        Add("Shapes", all.Count(e => e.Name == Wp + "anchor"));
-        Add("OMaths", all.Count(e => e.Name == M + "oMath"));
-        Add("Fields", all.Count(e => e.Name == W + "fldSimple" || e.Name == W + "fldChar" && (string?)e.Attribute(W + "fldCharType") == "begin"));
-        Add("Comments", comments?.Elements(W + "comment").Count() ?? all.Count(e => e.Name == W + "commentReference"));
-        Add("Revisions", all.Count(e => e.Name.Namespace == W && Revisions.Contains(e.Name.LocalName)));
-        Add("Footnotes", all.Count(e => e.Name == W + "footnoteReference"));
-        Add("Endnotes", all.Count(e => e.Name == W + "endnoteReference"));
-        Add("ContentControls", all.Count(e => e.Name == W + "sdt"));
-    }
 
     private static IEnumerable<object> ReadBlocks(XElement container)
     {

@@ -1,8 +1,9 @@
 // Stand-in for Microsoft Word (stubs/WordStandIn, see README.md "Stand-ins"): Documents.Open, with
-// Word's named optional arguments, of a flat-OPC .xml package (FlatOpcReader.cs), an .rtf or .html file
-// (HtmlReader.cs) or plain text, recognised by content as Word does; and the application settings
-// that opening honours: AutomationSecurity, DisplayAlerts, Options.UpdateLinksAtOpen. A document
-// opened with Visible false gets a hidden window and leaves the active document as it was.
+// the named optional arguments the program passes (taken, not acted on), of an .rtf file
+// (HtmlReader.cs) or else a flat-OPC .xml package (FlatOpcReader.cs), told apart by content. The
+// opened document joins Documents and is not shown: the active document stays as it was. The
+// settings the program sets around opening (AutomationSecurity, DisplayAlerts,
+// Options.UpdateLinksAtOpen) are kept as set.
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml;
@@ -30,8 +31,8 @@ public sealed partial class Documents
 
     public Document Open(object FileName, object? ConfirmConversions = null, object? ReadOnly = null, object? AddToRecentFiles = null,
         object? PasswordDocument = null, object? PasswordTemplate = null, object? Revert = null, object? WritePasswordDocument = null,
-        object? WritePasswordTemplate = null, object? Format = null, object? Encoding = null, object? Visible = null,
-        object? OpenAndRepair = null, object? DocumentDirection = null, object? NoEncodingDialog = null, object? XMLTransform = null)
+        object? WritePasswordTemplate = null, object? Format = null, object? Visible = null,
+        object? OpenAndRepair = null, object? DocumentDirection = null, object? NoEncodingDialog = null)
     {
         var app = App ?? throw new COMException("Word is not running.", unchecked((int)0x800401E3));
         string path = Path.GetFullPath(Convert.ToString(FileName) ?? "");
@@ -42,13 +43,7 @@ public sealed partial class Documents
             var bytes = File.ReadAllBytes(path);
             var latin1 = System.Text.Encoding.Latin1.GetString(bytes);
             if (latin1.TrimStart().StartsWith("{\\rtf", StringComparison.Ordinal)) HtmlReader.ReadRtf(doc, latin1);
-            else
-            {
-                string text = Decode(bytes);
-                if (text.Contains("http://schemas.microsoft.com/office/2006/xmlPackage", StringComparison.Ordinal)) FlatOpcReader.Read(doc, Xml(text));
-                else if (text.TrimStart().StartsWith('<')) HtmlReader.ReadHtml(doc, text);
-                else Blocks.Build(doc, text.Replace("\r\n", "\n").Split('\n').Select(line => new PBlock { Runs = { (line, Fmt.Empty) } }));
-            }
+            else FlatOpcReader.Read(doc, Xml(Decode(bytes)));
             doc.Saved = true;
             Items.Add(doc);
             if (app.ResetsSelectionOnOpen) app.Selection.SetRange(0, 0);

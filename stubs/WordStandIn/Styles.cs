@@ -24,8 +24,6 @@ public sealed partial class Document
     internal XElement Settings { get; set; } = XElement.Parse(DefaultSettings);
     internal XElement FontTable { get; set; } = XElement.Parse(DefaultFontTable);
     internal XElement? Numbering { get; set; }
-    /// <summary>Parts of an opened package kept as they came: name, content type, relationship type, root.</summary>
-    internal List<(string Name, string ContentType, string Relationship, XElement Root)> OtherParts { get; } = [];
 
     internal string DefaultStyleId(string type)
         => (string?)StylesRoot.Elements(W + "style").FirstOrDefault(s => (string?)s.Attribute(W + "type") == type
