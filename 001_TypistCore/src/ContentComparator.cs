@@ -26,6 +26,7 @@ public static class ContentComparator
             && e[e.Length - 1 - suffix] == a[a.Length - 1 - suffix]) { suffix++; }
         // 不要把一个代理对从中间劈开：
         while (prefix > 0 && prefix < e.Length && char.IsLowSurrogate(e[Math.Min(prefix, e.Length - 1)])) { prefix--; }
+        while (suffix > 0 && char.IsLowSurrogate(e[e.Length - suffix])) { suffix--; }
         var expMiddle = e[prefix..(e.Length - suffix)];
         var actMiddle = a[prefix..(a.Length - suffix)];
 

@@ -12,7 +12,7 @@ public static class RichClipboardPreflight
         if ((rtf?.Length ?? 0) + (html?.Length ?? 0) > 12_000_000)
             throw new FormatException(Loc.T("剪贴板内容太大，请分段复制。"));
         // An HTML-only clipboard cannot preserve formatting safely.
-        if (rtf == null)
+        if (string.IsNullOrWhiteSpace(rtf))
             throw new FormatException(Loc.T("这次剪贴板只有 HTML，无法安全保留格式。请从 Word 重新复制，确保带有 RTF 格式。"));
         try
         {

@@ -127,7 +127,7 @@ public sealed record RichCompatibilityContext(
             sanitizedBody.Add(oldEmpty);
             if (inExistingTable) sanitizedBody.Add(new XElement(W + "p"));
             XElement? section = body.Element(W + "sectPr");
-            if (section is not null) sanitizedBody.Add(new XElement(section));
+            if (section is not null) sanitizedBody.Add(SafeProperties(section));
         }
         // Relationship identifiers are transient ownership tokens. If a
         // reference survives without its relationship part, the cached
