@@ -59,7 +59,7 @@ public sealed class AppUpdater
             bytes = await res.Content.ReadAsByteArrayAsync(token);
         }
         catch (UpdateException) { throw; }
-        catch (Exception e)
+        catch (Exception e) when (!token.IsCancellationRequested)
         {
             throw new UpdateException(Loc.F("连不上更新服务：{0}", e.Message));
         }

@@ -83,9 +83,9 @@ static internal partial class WordRichCompatibilityPreflight
         {
             Exception? restoreError = null;
             void Restore(Action action) { try { action(); } catch (Exception e) { restoreError ??= e; } }
-            Restore(() => Run(() => options.GetType().InvokeMember("UpdateLinksAtOpen", System.Reflection.BindingFlags.SetProperty, null, options, [links], CultureInfo.InvariantCulture)));
-            Restore(() => Run(() => application.GetType().InvokeMember("AutomationSecurity", System.Reflection.BindingFlags.SetProperty, null, application, [security], CultureInfo.InvariantCulture)));
-            Restore(() => Run(() => application.GetType().InvokeMember("DisplayAlerts", System.Reflection.BindingFlags.SetProperty, null, application, [alerts], CultureInfo.InvariantCulture)));
+            Restore(() => options.GetType().InvokeMember("UpdateLinksAtOpen", System.Reflection.BindingFlags.SetProperty, null, options, [links], CultureInfo.InvariantCulture));
+            Restore(() => application.GetType().InvokeMember("AutomationSecurity", System.Reflection.BindingFlags.SetProperty, null, application, [security], CultureInfo.InvariantCulture));
+            Restore(() => application.GetType().InvokeMember("DisplayAlerts", System.Reflection.BindingFlags.SetProperty, null, application, [alerts], CultureInfo.InvariantCulture));
             try { File.Delete(file); } catch (Exception) { }
             if (primary == null && restoreError != null) throw restoreError;
         }

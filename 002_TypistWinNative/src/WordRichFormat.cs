@@ -58,7 +58,7 @@ public static partial class WordRichFormat
 
         var noParagraphMark = Body(Read<string>(check, () => (string)textRange.WordOpenXML)).Descendants(W + "p").ToArray();
         check?.Invoke();
-        if (noParagraphMark.Length != 1 || XmlText(noParagraphMark[0]) != includedText) Fail();
+        if (noParagraphMark.Length != 1 || XmlText(noParagraphMark[0]) != croppedXmlText) Fail();
 
         int lastStart = Read<int>(check, () => (int)range.Start);
         int lastEnd = Read<int>(check, () => (int)range.End);
@@ -101,7 +101,8 @@ public static partial class WordRichFormat
             || Read<int>(check, () => (int)obj.Scaling) != 100)
             throw new FormatException(T("暂不支持删除线、上下标、隐藏文字、特殊字形或字符间距，请先调整这些格式。"));
         int boldValue = Read<int>(check, () => (int)obj.Bold);
-        if (boldValue is not (-1 or 0) || Read<int>(check, () => (int)obj.Italic) is not (-1 or 0) || Read<int>(check, () => (int)obj.ColorIndex) == 9999999)
+        if (boldValue is not (-1 or 0) || Read<int>(check, () => (int)obj.Italic) is not (-1 or 0) || Read<int>(check, () => (int)obj.ColorIndex) == 9999999
+            || Read<double>(check, () => (double)obj.Size) == 9999999 || Read<int>(check, () => (int)obj.Underline) == 9999999)
             throw new FormatException(T("文字片段的格式边界不明确，请重新从 Word 复制。"));
         var name = ReadOptionalFontName(() => (string)obj.Name, check);
         if (string.IsNullOrWhiteSpace(name)) name = ReadOptionalFontName(() => (string)obj.NameAscii, check);

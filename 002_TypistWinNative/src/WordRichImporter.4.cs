@@ -118,7 +118,7 @@ public static partial class WordRichImporter
                                     if (!overrides.ContainsKey(lvl))
                                         overrides[lvl] = cnt;
                                         
-                                    // Catch-all de-duplication of text matching the list marker prefix
+                                    // De-duplication: a paragraph whose own text repeats its list marker loses the automatic one
                                     if (!string.IsNullOrEmpty(txt) && txt.Length > 0)
                                     {
                                         string plainCellTxt = string.Concat(p.Range.Text.Trim());
@@ -129,7 +129,7 @@ public static partial class WordRichImporter
                                         bool shouldStrip = false;
 
                                         // 1. If it's a bullet list and text starts exactly with any known bullet character
-                                        if (trimmedMarker.Length == 1)
+                                        if (trimmedMarker.Length == 1 && plainCellTxt.StartsWith(trimmedMarker))
                                         {
                                             char firstChar = trimmedMarker[0];
                                             if (firstChar == '\uF0B7' || firstChar == '\uF0A7' || firstChar == '\uF09D' || firstChar == '\uF0A8' ||
@@ -148,7 +148,7 @@ public static partial class WordRichImporter
                                             if (plainCellTxt.StartsWith(trimmedMarker + ".") ||
                                                 plainCellTxt.StartsWith(trimmedMarker + ")") ||
                                                 plainCellTxt.StartsWith(trimmedMarker + " ") ||
-                                                plainCellTxt.StartsWith(trimmedMarker))
+                                                plainCellTxt == trimmedMarker)
                                             {
                                                 shouldStrip = true;
                                             }
@@ -171,6 +171,8 @@ public static partial class WordRichImporter
             }
 
             ExtractListsFromNative(document);
+            foreach (var (abstractId, levelIndex, listType) in lvlDefs)
+                doc.ListAbstractDefs.Add(new ListAbstractDefDto { AbstractNumId = abstractId, LevelIndex = levelIndex, ListType = listType });
 
             var listDefs = new Dictionary<(int absId, int lvl), (string listType, dynamic nativeLvl)>();
             var absNums = new List<(int absId, int levelIndex, dynamic nativeLvl)>();
@@ -208,7 +210,8 @@ public static partial class WordRichImporter
 
             // 2. TABLES are handled inside ExtractTablesFromNative
 
-            // 3. PARAGRAPHS (Word body fallback)
+            // 3. PARAGRAPHS (Word body fallback), each placed among the tables by its position
+            int paragraphBlocks = 0;
             foreach (dynamic para in document.Paragraphs)
             {
                 try
@@ -216,7 +219,7 @@ public static partial class WordRichImporter
                     dynamic r = para.Range;
                     dynamic tables = document.Tables;
                     bool inTable = false;
-                    int tCount = (int)tables.Count;
+                    int tCount = (int)tables.Count, tablesBefore = 0;
                     for (int ti = 1; ti <= tCount; ti++)
                     {
                         dynamic t = tables[ti];
@@ -225,19 +228,20 @@ public static partial class WordRichImporter
                             inTable = true;
                             break;
                         }
+                        if (t.Range.End <= r.Start) tablesBefore++;
                     }
                     if (inTable) continue;
 
                     var block = ExtractParagraphBlock(r, PartType.Body, dTemplate, doc, listDefs, para.ListFormat);
-                    doc.Blocks.Add(block);
+                    doc.Blocks.Insert(Math.Min(doc.Blocks.Count, paragraphBlocks++ + tablesBefore), block);
                 }
                 catch { }
             }
 
             // --- CAPTURE NATIVE PACKAGE PARTS (Raw mirroring for Home tab & Sectr Rail) ---
+            string tempExtractPath = Path.Combine(Path.GetTempPath(), $"TypistNative_{Guid.NewGuid():N}");
             try
             {
-                string tempExtractPath = Path.Combine(Path.GetTempPath(), $"TypistNative_{Guid.NewGuid():N}");
                 Directory.CreateDirectory(tempExtractPath);
                 System.IO.Compression.ZipFile.ExtractToDirectory(filePath, tempExtractPath);
 
@@ -264,14 +268,15 @@ public static partial class WordRichImporter
                 ReadAndAdd("word/footer3.xml", PackagePartType.Footer, "footer3.xml", "footer3.xml.rels");
                 ReadAndAdd("word/footnotes.xml", PackagePartType.Body, "footnotes.xml", "footnotes.xml.rels");
                 ReadAndAdd("word/endnotes.xml", PackagePartType.Body, "endnotes.xml", "endnotes.xml.rels");
-
-                Directory.Delete(tempExtractPath, true);
             }
             catch { }
+            finally { try { Directory.Delete(tempExtractPath, true); } catch { } }
 
             // Flush the loop-level sequential counters to the DTO snapshot table
             foreach (var kvp in doc.AbstractStartValues)
             {
+                var stored = doc.ListAbstractDefs.FirstOrDefault(x => x.AbstractNumId == kvp.absId && x.LevelIndex == kvp.levelIndex);
+                if (stored != null) { stored.StartValue = kvp.startValue; continue; }
                 doc.ListAbstractDefs.Add(new ListAbstractDefDto
                 {
                     AbstractNumId = kvp.absId,
@@ -344,7 +349,7 @@ public static partial class WordRichImporter
                         {
                             dynamic col = columns.Item(c);
                             double widthPt = (double)col.Width;
-                            colWidths.Add((int)Math.Round(widthPt * 72.0));
+                            colWidths.Add((int)Math.Round(widthPt * 20.0));
                         }
                         catch { }
                     }
@@ -353,7 +358,6 @@ public static partial class WordRichImporter
 
                 for (int r = 1; r <= nativeRowCount; r++)
                 {
-                    var nativeRow = nativeRows[r];
                     var migratedRow = new TableRowDto();
                     
                     try
@@ -378,12 +382,17 @@ public static partial class WordRichImporter
                     }
                     catch { }
 
-                    int nativeCellCount = (int)nativeRow.Cells.Count;
+                    // A table with vertically merged cells refuses row access: its cells are taken by
+                    // column, and a cell merged into the one above is left out.
+                    int nativeCellCount;
+                    try { nativeCellCount = (int)nativeRows[r].Cells.Count; }
+                    catch { nativeCellCount = (int)table.Columns.Count; }
                     for (int c = 1; c <= nativeCellCount; c++)
                     {
-                        dynamic cell = table.Cell(r, c);
+                        dynamic? cell = null;
                         try
                         {
+                            cell = table.Cell(r, c);
                             dynamic cellRange = cell.Range;
                             var migratedCell = new TableCellDto();
 
@@ -671,8 +680,8 @@ public static partial class WordRichImporter
                     block.Style.ListStart = (int)nativeLvl.StartAt;
                     try
                     {
-                        block.Style.ListIndentMm = (double)nativeLvl.NumberPosition;
-                        block.Style.ListContentIndentMm = (double)nativeLvl.TextPosition;
+                        block.Style.ListIndentMm = (double)nativeLvl.NumberPosition * 25.4 / 72;
+                        block.Style.ListContentIndentMm = (double)nativeLvl.TextPosition * 25.4 / 72;
                         block.Style.ListTrailingCharacter = (int)nativeLvl.TrailingCharacter switch
                         {
                             0 => "tab",

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Xml.Linq;
 using TypistCore;
 using TypistWin.Native;
 
@@ -97,6 +98,7 @@ public sealed class RichTypingTests : IDisposable
         Assert.Equal(1, (int)Doc.Tables[1].Cell(2, 2).Borders[-3].LineStyle);
 
         Doc.Range(0, 5).Font.Size = 20d; // the person changes a font; the read-back of reverify reports it
+        Assert.Throws<FormatException>(() => WordRichFormat.ReadFont(Doc.Range(0, 6).Font)); // two sizes: no font
         await _loop.ExecuteAsync(["reverify"]);
         s = await Quiet();
         Assert.Equal(EngineState.Finished, s.State);
@@ -180,7 +182,7 @@ public sealed class RichTypingTests : IDisposable
     }
 
     [Fact]
-    public void Target_PreflightCancelledWhileItsCopyIsOpen_PutsWordsOpenSettingsBack()
+    public void Target_PreflightCancelledOrOutOfTimeWhileItsCopyIsOpen_PutsWordsOpenSettingsBack()
     {
         Open("|\n");
         var draft = new RichDocumentDraft([new RichParagraphBlock(new RichParagraph([new RichRun("Hello", Font)], Plain, Font))]);
@@ -188,6 +190,25 @@ public sealed class RichTypingTests : IDisposable
         // The person cancels once the preflight has opened its copy with macros force-disabled.
         Assert.Throws<OperationCanceledException>(() => target.PreflightCompatibility(() => _word.AutomationSecurity != 3));
         Assert.Equal((1, -1, true, 1), (_word.AutomationSecurity, _word.DisplayAlerts, _word.Options.UpdateLinksAtOpen, _word.Documents.Count));
+        // Or Word takes the whole 30 s budget while the copy is open.
+        var slow = true;
+        Assert.Throws<TimeoutException>(() => target.PreflightCompatibility(() =>
+        {
+            if (_word.AutomationSecurity == 3 && slow) { slow = false; Thread.Sleep(TimeSpan.FromSeconds(30)); }
+            return true;
+        }));
+        Assert.Equal((1, -1, true, 1), (_word.AutomationSecurity, _word.DisplayAlerts, _word.Options.UpdateLinksAtOpen, _word.Documents.Count));
+    }
+
+    [Fact]
+    public void AContextWithoutBodyStructure_LeavesOutTheSectionsHeaderReference()
+    {
+        Open("|\n");
+        XNamespace w = "http://schemas.openxmlformats.org/wordprocessingml/2006/main", r = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+        var full = XDocument.Parse((string)Doc.WordOpenXML);
+        full.Descendants(w + "sectPr").Single().AddFirst(new XElement(w + "headerReference", new XAttribute(w + "type", "default"), new XAttribute(r + "id", "rId9")));
+        var context = RichCompatibilityContext.Create(full.ToString(), (string)Doc.Paragraphs[1].Range.WordOpenXML, false);
+        Assert.DoesNotContain("headerReference", context.Package);
     }
 
     private sealed class Guard : ITargetGuard
