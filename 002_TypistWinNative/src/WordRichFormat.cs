@@ -101,16 +101,17 @@ public static partial class WordRichFormat
             || Read<int>(check, () => (int)obj.Scaling) != 100)
             throw new FormatException(T("暂不支持删除线、上下标、隐藏文字、特殊字形或字符间距，请先调整这些格式。"));
         int boldValue = Read<int>(check, () => (int)obj.Bold);
+        double size = Read<double>(check, () => (double)obj.Size); int underline = Read<int>(check, () => (int)obj.Underline);
         if (boldValue is not (-1 or 0) || Read<int>(check, () => (int)obj.Italic) is not (-1 or 0) || Read<int>(check, () => (int)obj.ColorIndex) == 9999999
-            || Read<double>(check, () => (double)obj.Size) == 9999999 || Read<int>(check, () => (int)obj.Underline) == 9999999)
+            || size == 9999999 || underline == 9999999)
             throw new FormatException(T("文字片段的格式边界不明确，请重新从 Word 复制。"));
         var name = ReadOptionalFontName(() => (string)obj.Name, check);
         if (string.IsNullOrWhiteSpace(name)) name = ReadOptionalFontName(() => (string)obj.NameAscii, check);
         if (fontNamesAreAdvisory && string.IsNullOrWhiteSpace(name)) name = "Calibri";
         var eastAsian = ReadOptionalFontName(() => (string)obj.NameFarEast, check) ?? "";
         return new(name ?? "", eastAsian,
-            Read<double>(check, () => (double)obj.Size), Read<int>(check, () => (int)obj.Bold) == -1,
-            Read<int>(check, () => (int)obj.Italic) == -1, Read<int>(check, () => (int)obj.Underline),
+            size, Read<int>(check, () => (int)obj.Bold) == -1,
+            Read<int>(check, () => (int)obj.Italic) == -1, underline,
             Read<int>(check, () => (int)obj.Color)) { FontNamesAreAdvisory = fontNamesAreAdvisory };
     }
     private static string? ReadOptionalFontName(Func<string> read, Action? check)
