@@ -2,7 +2,7 @@ using System.Text;
 
 namespace TypistWin.Native;
 
-// The result of WordRichImporter.ImportWithOffice (WordRichImporter.4.cs): what it reads of a
+// The result of WordRichImporter.ImportWithOffice: what it reads of a
 // .docx through its own hidden Word, with the members it sets and reads.
 
 public sealed class ShadowMigrationDocument

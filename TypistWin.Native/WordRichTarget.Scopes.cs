@@ -138,7 +138,7 @@ public sealed partial class WordRichTarget
         public object p;
     }
 
-    // WordRichTarget.9.cs reads through the scope classes above.
+    // WordRichTarget.BlockLocation.cs and WordRichTarget.Preparation.cs read through the scope classes above.
     private SegmentScope? _scope;
 
     private SegmentScope Scope => _scope ??= new SegmentScope { owner = this };

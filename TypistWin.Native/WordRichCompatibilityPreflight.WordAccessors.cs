@@ -3,9 +3,10 @@ using TypistCore;
 
 namespace TypistWin.Native;
 
-// The read wrappers and Word accessors the preview (.2-.4, .8) calls. Each accessor is one Word
-// call on an object of the opened copy (`scratch`); where a scope class of .7, .10 or .11 already
-// makes that call, the accessor goes through it.
+// The read wrappers and Word accessors the preview (NativeScope, TableStyle, Preview, ParagraphProbe)
+// calls. Each accessor is one Word call on an object of the opened copy (`scratch`); where a scope
+// class of StrictPreview, TableScopes or StyleScopes already makes that call, the accessor goes
+// through it.
 internal static partial class WordRichCompatibilityPreflight
 {
     private sealed class ReadScope
