@@ -30,7 +30,7 @@ public static class ContentComparator
         var expMiddle = e[prefix..(e.Length - suffix)];
         var actMiddle = a[prefix..(a.Length - suffix)];
 
-        var middleMatches = false;
+        var truncated = false;
         // 内存/算力闸门：差量足够大时退化为整段替换，绝不对数万字长文做二次方路径表
         List<(int Off1, int Len1, int Off2, int Len2)> offsets;
         // Middles over 40,000 code units combined, or with more than 400 edits, become one
@@ -47,13 +47,13 @@ public static class ContentComparator
             else
             {
                 offsets = [(prefix, expMiddle.Length, prefix, actMiddle.Length)];
-                middleMatches = true;
+                truncated = true;
             }
         }
         else
         {
             offsets = [(prefix, expMiddle.Length, prefix, actMiddle.Length)];
-            middleMatches = true;
+            truncated = true;
         }
 
         // 同时含引号替换与大小写变化的等长替换，拆成相邻的小 hunk 分别判定
@@ -63,18 +63,18 @@ public static class ContentComparator
         if (offsets.Count > maxHunks)
         {
             offsets = [.. offsets.Take(maxHunks)];
-            middleMatches = true;
+            truncated = true;
         }
 
         var hunks = offsets
             .Select(t =>
             {
                 var (expOff, expLen, actOff, actLen) = t;
-                var expected2 = new string(e, expOff, expLen);
-                var actual2 = new string(a, actOff, actLen);
+                var expectedText = new string(e, expOff, expLen);
+                var actualText = new string(a, actOff, actLen);
                 // 差异是否从段落开头开始（文首或紧跟 \r）
                 var atParagraphStart = expOff == 0 || e[expOff - 1] == '\r';
-                var kind = Classify(expected2, actual2, atParagraphStart);
+                var kind = Classify(expectedText, actualText, atParagraphStart);
                 var outside = false;
                 if (insertion is { } range)
                 {
@@ -106,7 +106,7 @@ public static class ContentComparator
             ExpectedLength = e.Length,
             ActualLength = a.Length,
             Hunks = hunks,
-            Truncated = middleMatches,
+            Truncated = truncated,
         };
     }
 
@@ -149,7 +149,7 @@ public static class ContentComparator
             // A lone high surrogate counts as one unit. Its value is in none of the emoji-like
             // ranges, so it must match exactly.
             var len = char.IsHighSurrogate(e[i]) && i + 1 < e.Length && char.IsLowSurrogate(e[i + 1]) ? 2 : 1;
-            var cp = len == 2 ? char.ConvertToUtf32(e[i], e[i + 1]) : (int)e[i];
+            var cp = len == 2 ? char.ConvertToUtf32(e[i], e[i + 1]) : e[i];
             var ph = cp > 0xFFFF || (cp > 127 && IsEmojiLikeBmp(cp));
             for (var k = 0; k < len && i + k < isPh.Length; k++) { isPh[i + k] = ph; }
             i += len;

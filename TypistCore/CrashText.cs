@@ -44,17 +44,17 @@ public static class CrashText
     public static bool IsOwn(Exception e)
     {
         var name = e.GetType().Name;
-        foreach (var suffix in OwnExceptionSuffixes)
+        foreach (var ownName in OwnExceptionNames)
         {
             // Matches the short type name exactly, so the namespace plays no part.
-            if (name == suffix) { return true; }
+            if (name == ownName) { return true; }
         }
         return false;
     }
 
     /// <summary>把消息里的用户目录、用户名、电脑名以及 X:\Users\… 路径换成占位文字，
     /// 换行改为空格，超过长度上限时截断。</summary>
-    public static string Sanitize(string? message, int maxLength = 300)
+    public static string Sanitize(string? message, int maxLength = MaxMessageLength)
     {
         if (string.IsNullOrEmpty(message)) { return ""; }
         var text = message;
@@ -95,7 +95,7 @@ public static class CrashText
         }
     }
 
-    private static readonly string[] OwnExceptionSuffixes = [
+    private static readonly string[] OwnExceptionNames = [
         "PreparationException", "UpdateException", "LicenseException", "ServiceException", "ReadError",
     ];
 }

@@ -120,7 +120,7 @@ public static class ParagraphSnapshotReader
         bool freshPresent, (int Start, int End) fresh, bool freshAccepted, string documentId)
     {
         var exception = new InvalidOperationException(Loc.T("光标离开当前段落或文档不可编辑，已停止。"));
-        exception.Data["WordTypist.ParagraphSnapshotFailure"] = new ParagraphSnapshotFailureDiagnostic(
+        exception.Data[ParagraphSnapshotFailureDiagnostic.DataKey] = new ParagraphSnapshotFailureDiagnostic(
             stage, attempts, timer.ElapsedMilliseconds, presence,
             before.Start, before.End, first?.SelectionStart ?? 0, first?.SelectionEnd ?? 0, DocumentFlags(first, documentId),
             after.Start, after.End, second?.SelectionStart ?? 0, second?.SelectionEnd ?? 0, DocumentFlags(second, documentId),

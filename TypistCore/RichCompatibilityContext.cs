@@ -108,8 +108,8 @@ public sealed record RichCompatibilityContext(
                     relationship.Remove();
                     continue;
                 }
-                string id = (string?)relationship.Attribute("Target") ?? throw Unknown();
-                string target = id.StartsWith('/') ? id : (owner == "/_rels/.rels" ? "/" : "/word/") + id;
+                string rawTarget = (string?)relationship.Attribute("Target") ?? throw Unknown();
+                string target = rawTarget.StartsWith('/') ? rawTarget : (owner == "/_rels/.rels" ? "/" : "/word/") + rawTarget;
                 if (!keptParts.Contains(target)) relationship.Remove();
             }
         }
@@ -198,9 +198,9 @@ public sealed record RichCompatibilityContext(
                     (string?)e.Attribute("Id") == relationshipId) != 1)
                 throw Unknown();
             // Only Word's automatic empty separator paragraphs are accepted.
-            XElement types = Sole(part, P + "xmlData");
-            if (!HasOnlyAttributes(types)) throw Unknown();
-            XElement root = Sole(types, W + $"{kind}s");
+            XElement xmlData = Sole(part, P + "xmlData");
+            if (!HasOnlyAttributes(xmlData)) throw Unknown();
+            XElement root = Sole(xmlData, W + $"{kind}s");
             XNamespace compatibility = "http://schemas.openxmlformats.org/markup-compatibility/2006";
             if (!HasOnlyAttributes(root, compatibility + "Ignorable") || !NoOtherNodes(root)) throw Unknown();
             XElement sanitizedRoot = new(W + $"{kind}s");
@@ -254,9 +254,9 @@ public sealed record RichCompatibilityContext(
         XElement[] blocks = body.Elements().Where(e => e.Name != W + "sectPr").ToArray();
         if (blocks.Length == 1 && blocks[0] == table) return;
         XElement[] children = body.Elements().ToArray();
-        bool bodyShape = blocks.Length != 2 || blocks[0] != table ||
+        bool unexpectedShape = blocks.Length != 2 || blocks[0] != table ||
                          blocks[1].Name != W + "p" || children.Length is < 2 or > 3;
-        if (bodyShape || children[0] != table || children[1] != blocks[1] ||
+        if (unexpectedShape || children[0] != table || children[1] != blocks[1] ||
             (children.Length == 3 && children[2].Name != W + "sectPr")) throw Unknown();
         XElement afterMark = blocks[1];
         if (afterMark.Nodes().Any() || afterMark.Attributes().Any(
@@ -425,10 +425,10 @@ public sealed record RichCompatibilityContext(
             properties.Elements().ToArray() is [{ } bold] && bold.Name == W + "b" &&
             bold.Attributes().All(a => a.IsNamespaceDeclaration) &&
             !bold.Nodes().Any();
-        XElement[] protectedProperties = paragraph.Elements(W + "pPr").ToArray();
-        if (protectedProperties.Length != 1) return false;
-        XElement[] protectedRunProperties = protectedProperties[0].Elements(W + "rPr").ToArray();
-        return protectedRunProperties.Length == 1 && ExactBold(runProperties) && ExactBold(protectedRunProperties[0]);
+        XElement[] paragraphProperties = paragraph.Elements(W + "pPr").ToArray();
+        if (paragraphProperties.Length != 1) return false;
+        XElement[] markRunProperties = paragraphProperties[0].Elements(W + "rPr").ToArray();
+        return markRunProperties.Length == 1 && ExactBold(runProperties) && ExactBold(markRunProperties[0]);
     }
 
     static string FingerprintOf(XElement package, ISet<string> separatorParts)
@@ -524,12 +524,12 @@ public sealed record RichCompatibilityContext(
             string target = (string?)rel.Attribute("Target") ?? "";
             if (separatorParts.Contains(target.StartsWith('/') ? target : "/word/" + target)) rel.Remove();
         }
-        foreach (XElement settings in copy.Descendants(W + "settings").Elements()
+        foreach (XElement noteProperties in copy.Descendants(W + "settings").Elements()
                      .Where(e => e.Name == W + "footnotePr" || e.Name == W + "endnotePr").ToArray())
         {
-            settings.Elements().Where(e => (e.Name == W + "footnote" || e.Name == W + "endnote") &&
+            noteProperties.Elements().Where(e => (e.Name == W + "footnote" || e.Name == W + "endnote") &&
                 (string?)e.Attribute(W + "id") is "-1" or "0").Remove();
-            if (!settings.Elements().Any() && !settings.Attributes().Any(a => !a.IsNamespaceDeclaration)) settings.Remove();
+            if (!noteProperties.Elements().Any() && !noteProperties.Attributes().Any(a => !a.IsNamespaceDeclaration)) noteProperties.Remove();
         }
 
         foreach (XElement styles in copy.Descendants(W + "styles").ToArray())

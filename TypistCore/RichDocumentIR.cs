@@ -13,7 +13,7 @@ public sealed record RichFont(
 };
 
 // Adapter-neutral projection of the OOXML DOM. Rich formatting is visible here;
-// only MsWordDocuments translates the runs into Word's Range.Font properties.
+// only WordRichFormat translates the runs into Word's Range.Font properties.
 public sealed record RichRun(string Text, RichFont Font)
 {
     public RichAsciiFontEvidence? AsciiFontEvidence { get; init; }

@@ -71,11 +71,11 @@ public static class RichTerminalBoundary
         bool finalCell)
     {
         var length = (long)rangeEnd - rangeStart;
-        var range = paragraphStart >= 0 && paragraphStart <= glyphEnd && glyphEnd == rangeStart
+        var positionProven = paragraphStart >= 0 && paragraphStart <= glyphEnd && glyphEnd == rangeStart
             && rangeStart < rangeEnd && rangeEnd == paragraphEnd;
-        var body = (length == 1 && nativeText == "\r")
+        var contentProven = (length == 1 && nativeText == "\r")
             || (finalCell && nativeText == "\r\a" && length is 1 or 2);
-        if (!range || !body)
+        if (!positionProven || !contentProven)
             throw new FormatException(Loc.T("段落结束符的位置或内容无法可靠证明，请重新从 Word 复制。"));
         return new(paragraphStart, paragraphEnd, rangeStart, rangeEnd, nativeText, finalCell);
     }

@@ -138,8 +138,8 @@ public static class RichPresentationPreflight
 
         foreach (XElement paragraph in body.Descendants(W + "p"))
         {
-            XElement? itsCell = paragraph.Ancestors(W + "tbl").FirstOrDefault();
-            IReadOnlyList<XElement> layers = itsCell == null ? [] : TableLayers(itsCell,
+            XElement? enclosingTable = paragraph.Ancestors(W + "tbl").FirstOrDefault();
+            IReadOnlyList<XElement> layers = enclosingTable == null ? [] : TableLayers(enclosingTable,
                 paragraph.Ancestors(W + "tr").FirstOrDefault(),
                 paragraph.Ancestors(W + "tc").FirstOrDefault(), resolver, limitations);
             IReadOnlyList<XElement> styleLayers = resolver.Resolve(
@@ -539,13 +539,13 @@ public static class RichPresentationPreflight
             throw Unsupported(Loc.T("无法确认的表格条件样式"));
         HashSet<string> selected = ["wholeTable"];
         XElement[] rows = [.. table.Elements(W + "tr")];
-        XElement?[] itsCells = row == null ? [] : [.. row.Elements(W + "tc")];
+        XElement?[] rowCells = row == null ? [] : [.. row.Elements(W + "tc")];
         int rowIndex = row == null ? -1 : Array.IndexOf(rows, row);
-        int cellIndex = cell == null ? -1 : Array.IndexOf(itsCells, cell);
+        int cellIndex = cell == null ? -1 : Array.IndexOf(rowCells, cell);
         bool isFirstRow = rowIndex == 0 && Flag("firstRow", 0x20);
         bool isLastRow = rowIndex >= 0 && rowIndex == rows.Length - 1 && Flag("lastRow", 0x40);
         bool isFirstCol = cellIndex == 0 && Flag("firstColumn", 0x80);
-        bool isLastCol = cellIndex >= 0 && cellIndex == itsCells.Length - 1
+        bool isLastCol = cellIndex >= 0 && cellIndex == rowCells.Length - 1
             && Flag("lastColumn", 0x100);
         if (rowIndex >= 0 && !isFirstRow && !isLastRow && !Flag("noHBand", 0x200))
             selected.Add((rowIndex - (Flag("firstRow", 0x20) ? 1 : 0))

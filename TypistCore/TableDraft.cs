@@ -120,7 +120,7 @@ public sealed class TableDraft
     {
         var rows = new List<List<string>>(); List<string>? row = null;
         StringBuilder? cell = null;
-        int tableDepth = 0, tableCount = 0; int conditional = 0;
+        int tableDepth = 0, tableCount = 0; int officeParagraphDepth = 0;
         bool skipping = false;
         // 段落或 div 结束时补上的换行；若它落在单元格末尾则去掉。
         bool trailingLayoutSpace = false;
@@ -140,7 +140,7 @@ public sealed class TableDraft
             }
             if (!token.StartsWith('<'))
             {
-                if (cell is not null && !skipping && conditional == 0)
+                if (cell is not null && !skipping && officeParagraphDepth == 0)
                 {
                     var decodedToken = WebUtility.HtmlDecode(token);
                     if (whitespaceModes.Any(t => t.LayoutSpace))
@@ -164,7 +164,7 @@ public sealed class TableDraft
             string name = m.Groups[2].Value.ToLowerInvariant();
             if (name is "script" or "style") { skipping = !closing; continue; }
             if (skipping) continue;
-            if (name == "o:p") { conditional += closing ? -1 : 1; continue; }
+            if (name == "o:p") { officeParagraphDepth += closing ? -1 : 1; continue; }
             if (name == "table")
             {
                 if (!closing) { if (++tableDepth > 1 || ++tableCount > 1) throw new FormatException(Loc.T("请一次导入一个普通表格，不支持嵌套表格。")); }

@@ -11,7 +11,7 @@ public sealed partial class TypingEngine
     private int _segment, _unit, _entered = -1;
     private IDocumentReader? _reader;
     private DocumentAnchor _anchor;
-    private string _pending = "";
+    private string _pendingTypo = "";
     private bool _mutated;
     private readonly FastProgressAccumulator _progress = new();
     private int _generation;
@@ -76,7 +76,7 @@ public sealed partial class TypingEngine
             int caret = Read(r => r.StateForResume()).SelectionStart;
             if (caret < 0 || caret > content.Length) throw new Halt(new StopReason.CaretMoved());
             _anchor = new DocumentAnchor(content[..caret], content[caret..], _unit, Math.Min(_anchor.RegionStart, caret));
-            _pending = "";
+            _pendingTypo = "";
         }
         NewChild();
         TypeRemaining();
@@ -96,7 +96,7 @@ public sealed partial class TypingEngine
                 throw new Halt(new StopReason.CaretNotOnUnit());
             _anchor = new DocumentAnchor(content[..caret], content[caret..], u, Math.Min(_anchor.RegionStart, caret));
             _unit = u;
-            _pending = "";
+            _pendingTypo = "";
         }
         NewChild();
         TypeRemaining();
@@ -131,7 +131,7 @@ public sealed partial class TypingEngine
         _anchor = DocumentAnchor.Initial(_reader.ReadAll(), _reader.State().SelectionStart);
         _entered = _segment;
         _unit = 0;
-        _pending = "";
+        _pendingTypo = "";
     }
 
     /// <summary>一串单位：至多 BlockUnits 个，遇到段落结束就收住。快速模式整串连发，之后按整串的时长等待。</summary>
@@ -161,7 +161,7 @@ public sealed partial class TypingEngine
         {
             Progress(EngineActivity.Checking);
             string content = Read(r => r.ReadAll());
-            if (!Same(_anchor.ExpectedDocument(text, _unit, _pending), content))
+            if (!Same(_anchor.ExpectedDocument(text, _unit, _pendingTypo), content))
                 throw new Halt(new StopReason.ContentMismatch(Mismatch(text, content)));
         }
     }
@@ -182,7 +182,7 @@ public sealed partial class TypingEngine
         BeforeStep(text);
         Progress(EngineActivity.TypoTyped);
         Send(KeyStroke.OfText(typo.ToString()));
-        _pending = typo.ToString();
+        _pendingTypo = typo.ToString();
         Pace(_clock.Now(), interval * (1.5 + _random.NextDouble()));
         FixTypo(text);
         Pace(_clock.Now(), interval);
@@ -194,7 +194,7 @@ public sealed partial class TypingEngine
         BeforeStep(text);
         Progress(EngineActivity.TypoFixing);
         Send(KeyStroke.Backspace);
-        _pending = "";
+        _pendingTypo = "";
         Progress(EngineActivity.Typing);
     }
 
@@ -215,7 +215,7 @@ public sealed partial class TypingEngine
 
     private void BeforeStep(PreparedText text)
     {
-        int typed = text.Offsets[_unit] - text.Offsets[_anchor.BaseUnit] + _pending.Length;
+        int typed = text.Offsets[_unit] - text.Offsets[_anchor.BaseUnit] + _pendingTypo.Length;
         int caret = _anchor.Before.Length + typed, length = caret + _anchor.After.Length;
         Allowed(new TargetExpectation { DocumentLength = (length, length), Cursor = (caret, caret) });
     }
@@ -232,10 +232,10 @@ public sealed partial class TypingEngine
         DocState state = Read(r => r.State());
         if (state.DocumentId != _documentId || !state.InMainStory || state.Protected || state.TrackRevisions)
             throw new Halt(new StopReason.TargetChanged(""));
-        if (!At(state, _anchor.CursorOffset(text, _unit) + _pending.Length)) throw new Halt(new StopReason.CaretMoved());
+        if (!IsCaretAt(state, _anchor.CursorOffset(text, _unit) + _pendingTypo.Length)) throw new Halt(new StopReason.CaretMoved());
     }
 
-    private static bool At(DocState? state, int caret) => state is not null && state.SelectionStart == caret && state.SelectionEnd == caret;
+    private static bool IsCaretAt(DocState? state, int caret) => state is not null && state.SelectionStart == caret && state.SelectionEnd == caret;
 
     private void Send(KeyStroke stroke)
     {
@@ -283,12 +283,12 @@ public sealed partial class TypingEngine
 
     private ResumeCandidate? Match(PreparedText text, string content)
     {
-        ResumeCandidate[] candidates = _pending.Length > 0 ? [new(_unit, _pending), new(_unit)] : [new(_unit)];
+        ResumeCandidate[] candidates = _pendingTypo.Length > 0 ? [new(_unit, _pendingTypo), new(_unit)] : [new(_unit)];
         return candidates.FirstOrDefault(c => Same(_anchor.ExpectedDocument(text, c.Units, c.PendingTypo), content));
     }
 
     private ComparisonReport Mismatch(PreparedText text, string content)
-        => ContentComparator.Compare(_anchor.ExpectedDocument(text, _unit, _pending), content, _anchor.InsertionRange(text, _unit));
+        => ContentComparator.Compare(_anchor.ExpectedDocument(text, _unit, _pendingTypo), content, _anchor.InsertionRange(text, _unit));
 
     /// <summary>继续前：文档须与暂停时的某个保存位置一致，光标须在该处（可用 MoveCaret 放回），挂起的错字先删掉。</summary>
     private void Realign()
@@ -296,20 +296,20 @@ public sealed partial class TypingEngine
         var text = _texts[_segment];
         string content = Read(r => r.ReadAllForResume());
         if (Match(text, content) is not { } match) throw new Halt(new StopReason.ContentMismatch(Mismatch(text, content)));
-        _pending = match.PendingTypo;
-        int caret = _anchor.CursorOffset(text, _unit) + _pending.Length;
+        _pendingTypo = match.PendingTypo;
+        int caret = _anchor.CursorOffset(text, _unit) + _pendingTypo.Length;
         DocState? state;
         try { state = Read(r => r.StateForResume()); }
         catch (InvalidOperationException) { state = null; }
-        if (!At(state, caret))
+        if (!IsCaretAt(state, caret))
         {
             if (MoveCaret is null) throw new Halt(new StopReason.CaretMoved());
             Check();
             MoveCaret(_table is not null ? _table.AbsoluteCursor(_segment, caret)
                 : _rich is not null ? _rich.AbsoluteCursor(_segment, caret) : caret);
-            if (!At(Read(r => r.State()), caret)) throw new Halt(new StopReason.CaretMoved());
+            if (!IsCaretAt(Read(r => r.State()), caret)) throw new Halt(new StopReason.CaretMoved());
         }
-        if (_pending.Length > 0)
+        if (_pendingTypo.Length > 0)
         {
             SetTableContext();
             FixTypo(text);

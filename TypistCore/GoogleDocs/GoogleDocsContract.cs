@@ -58,7 +58,7 @@ public sealed partial class GoogleDocsLoopbackBridge : IDisposable
     public int Port { get; }
 
     public Uri ConnectUri(bool run = false) =>
-        new($"http://127.0.0.1:{Port}{'/'}connect#port={Port}&token={_token}{(run ? "&action=run" : null)}");
+        new($"http://127.0.0.1:{Port}/connect#port={Port}&token={_token}{(run ? "&action=run" : null)}");
 
     public GoogleDocsLoopbackBridge(GoogleDocsSession session)
     {

@@ -35,7 +35,7 @@ public sealed record GoogleDocsDiagnosticSample(
         double.IsFinite(AtMs) && AtMs is >= 0 and <= 600_000 &&
         double.IsFinite(DurationMs) && DurationMs is >= 0 and <= 600_000 &&
         Errors.Contains(ErrorCode) && (HttpStatus == 0 || HttpStatus is >= 100 and <= 599) &&
-        Sent is >= 0 and <= 500_000 && Total is >= 0 and <= 500_000;
+        Sent is >= 0 and <= GoogleDocsSession.MaximumTextScalars && Total is >= 0 and <= GoogleDocsSession.MaximumTextScalars;
 }
 
 /// <summary>Versioned diagnostic batch.</summary>

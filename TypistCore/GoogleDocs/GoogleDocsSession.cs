@@ -104,13 +104,12 @@ public sealed class GoogleDocsSession : IDisposable
         ExpireVerification();
         lock (_sync)
         {
-            var state = new GoogleDocsVerificationState(1,
+            return new GoogleDocsVerificationState(1,
                 _disposed || _pending?.Owner != clientId ? "idle" : "verify",
                 _disposed || _pending?.Owner != clientId ? null : _pending.Metadata.Id)
             {
                 DiagnosticsEnabled = DiagnosticsEnabled ? true : null
             };
-            return state;
         }
     }
 
