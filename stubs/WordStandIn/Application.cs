@@ -93,11 +93,11 @@ public sealed partial class Application
         var here = Selection.Here;
         lock (Gate)
         {
-            if (here.E > here.S) doc.Delete(here.S, here.E);
-            int at = here.S;
+            if (here.EndPosition > here.StartPosition) doc.Delete(here.StartPosition, here.EndPosition);
+            int at = here.StartPosition;
             if (doc.Chars[at] == Document.RowMark) return; // the stand-in keeps text out of a row's end mark
             doc.Insert(at, text);
-            here.S = here.E = at + text.Length;
+            here.StartPosition = here.EndPosition = at + text.Length;
         }
         Changed(doc);
     }
@@ -108,9 +108,9 @@ public sealed partial class Application
         var here = Selection.Here;
         lock (Gate)
         {
-            if (here.E > here.S) doc.Delete(here.S, here.E);
-            else if (doc.TableAt(here.S) is not { } table || (here.S != table.S && !Document.IsMark(doc.Chars[here.S - 1])))
-                doc.Delete(here.S - 1, here.S);
+            if (here.EndPosition > here.StartPosition) doc.Delete(here.StartPosition, here.EndPosition);
+            else if (doc.TableAt(here.StartPosition) is not { } table || (here.StartPosition != table.StartPosition && !Document.IsMark(doc.Chars[here.StartPosition - 1])))
+                doc.Delete(here.StartPosition - 1, here.StartPosition);
         }
         Changed(doc);
     }

@@ -83,26 +83,26 @@ public sealed partial class Document
     }
 
     internal bool CanDelete(int i)
-        => i >= 0 && i < Chars.Length - 1 && !IsMark(Chars[i]) && !(Chars[i] == '\r' && TableAt(i + 1)?.S == i + 1);
+        => i >= 0 && i < Chars.Length - 1 && !IsMark(Chars[i]) && !(Chars[i] == '\r' && TableAt(i + 1)?.StartPosition == i + 1);
 
     private void Adjust(Func<int, int> move)
     {
         _live.RemoveAll(w => !w.TryGetTarget(out _));
         foreach (var w in _live)
-            if (w.TryGetTarget(out var r)) { r.S = move(r.S); r.E = move(r.E); }
+            if (w.TryGetTarget(out var r)) { r.StartPosition = move(r.StartPosition); r.EndPosition = move(r.EndPosition); }
     }
 
     /// <summary>The table whose range holds the position (a row's end mark is inside its table).</summary>
     internal Range? TableAt(int position)
-        => TableRanges.FirstOrDefault(t => t.S <= position && position < t.E);
+        => TableRanges.FirstOrDefault(t => t.StartPosition <= position && position < t.EndPosition);
 
     /// <summary>The rows of a table, each a list of its cells' [start, end) with end past the cell mark.</summary>
     internal List<List<(int Start, int End)>> RowsOf(Range table)
     {
         var rows = new List<List<(int, int)>>();
         var row = new List<(int, int)>();
-        int cellStart = table.S;
-        for (int i = table.S; i < table.E; i++)
+        int cellStart = table.StartPosition;
+        for (int i = table.StartPosition; i < table.EndPosition; i++)
         {
             if (Chars[i] == CellMark) { row.Add((cellStart, i + 1)); cellStart = i + 1; }
             else if (Chars[i] == RowMark) { rows.Add(row); row = []; cellStart = i + 1; }
@@ -116,10 +116,10 @@ public sealed partial class Document
         {
             if (rows < 1 || columns < 1 || columns > 63)
                 throw new COMException("The number must be between 1 and 63.", unchecked((int)0x800A1200));
-            if (TableAt(range.S) is not null)
+            if (TableAt(range.StartPosition) is not null)
                 throw new COMException("The stand-in keeps no nested tables.", unchecked((int)0x80004001));
-            if (range.E > range.S) Delete(range.S, range.E);
-            int at = range.S;
+            if (range.EndPosition > range.StartPosition) Delete(range.StartPosition, range.EndPosition);
+            int at = range.StartPosition;
             if (at > 0 && Chars[at - 1] != '\r' && Chars[at - 1] != RowMark) Insert(at++, "\r");
             var marks = new StringBuilder();
             for (int r = 0; r < rows; r++) marks.Append(CellMark, columns).Append(RowMark);

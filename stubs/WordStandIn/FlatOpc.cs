@@ -68,7 +68,7 @@ internal static class FlatOpc
                             doc.ParagraphEnds(c.Start, c.End).Select(pe => Paragraph(doc, doc.ParaStart(pe), pe, c.Start, c.End))))));
                 }
                 body.Add(tbl);
-                at = table.E;
+                at = table.EndPosition;
                 endsInTable = true;
                 continue;
             }
@@ -85,7 +85,7 @@ internal static class FlatOpc
     /// <summary>Whether the range takes in one of the table's cell or row end marks.</summary>
     private static bool CoversMark(Document doc, Range table, int start, int end)
     {
-        for (int i = Math.Max(start, table.S); i < Math.Min(end, table.E); i++)
+        for (int i = Math.Max(start, table.StartPosition); i < Math.Min(end, table.EndPosition); i++)
             if (Document.IsMark(doc.Chars[i])) return true;
         return false;
     }

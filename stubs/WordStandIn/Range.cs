@@ -7,20 +7,20 @@ namespace WordStandIn;
 public sealed partial class Range
 {
     internal readonly Document Doc;
-    internal int S, E;
+    internal int StartPosition, EndPosition;
 
     internal Range(Document doc, int start, int end)
     {
-        Doc = doc; S = start; E = end;
+        Doc = doc; StartPosition = start; EndPosition = end;
         lock (doc.App.Gate) doc.Track(this);
     }
 
-    public int Start => S;
-    public int End => E;
-    public string Text => Doc.TextOf(S, E);
+    public int Start => StartPosition;
+    public int End => EndPosition;
+    public string Text => Doc.TextOf(StartPosition, EndPosition);
     public int StoryType => 1; // wdMainTextStory
     public Document Document => Doc;
-    public Range Duplicate => new(Doc, S, E);
+    public Range Duplicate => new(Doc, StartPosition, EndPosition);
     public Paragraphs Paragraphs => new(this);
     public Tables Tables => new(Doc, this);
     public Cells Cells => new(Doc, this);
@@ -29,8 +29,8 @@ public sealed partial class Range
     {
         lock (Doc.App.Gate)
         {
-            S = Math.Clamp(Start, 0, Doc.Chars.Length);
-            E = Math.Clamp(End, S, Doc.Chars.Length);
+            StartPosition = Math.Clamp(Start, 0, Doc.Chars.Length);
+            EndPosition = Math.Clamp(End, StartPosition, Doc.Chars.Length);
         }
     }
 }
@@ -40,8 +40,8 @@ public sealed class Selection
     internal readonly Range Here;
     internal Selection(Range here) => Here = here;
 
-    public int Start => Here.S;
-    public int End => Here.E;
+    public int Start => Here.StartPosition;
+    public int End => Here.EndPosition;
     public int StoryType => 1;
     public Range Range => Here.Duplicate;
     public Tables Tables => Here.Tables;
@@ -55,7 +55,7 @@ public sealed class Selection
         lock (Here.Doc.App.Gate)
         {
             Here.SetRange(Start, End);
-            if (Here.S == Here.Doc.Chars.Length) Here.S = Here.E = Here.S - 1;
+            if (Here.StartPosition == Here.Doc.Chars.Length) Here.StartPosition = Here.EndPosition = Here.StartPosition - 1;
         }
         Here.Doc.App.Changed(Here.Doc);
     }
@@ -82,9 +82,9 @@ public sealed class Paragraphs
         var doc = range.Doc;
         lock (doc.App.Gate)
         {
-            int start = range.S;
+            int start = range.StartPosition;
             while (start > 0 && !IsEnd(doc.Chars[start - 1])) start--;
-            int last = Math.Max(range.S, range.E - 1);
+            int last = Math.Max(range.StartPosition, range.EndPosition - 1);
             for (int i = start; i < doc.Chars.Length; i++)
             {
                 if (!IsEnd(doc.Chars[i])) continue;

@@ -7,7 +7,7 @@ public sealed partial class Range
 {
     /// <summary>The positions whose formatting the range reads: its characters, or where it is
     /// collapsed, the one whose format typing there would take.</summary>
-    private List<int> Reads() => E > S ? Enumerable.Range(S, E - S).ToList() : [Doc.InsertionSource(S)];
+    private List<int> Reads() => EndPosition > StartPosition ? Enumerable.Range(StartPosition, EndPosition - StartPosition).ToList() : [Doc.InsertionSource(StartPosition)];
 
     public Font Font
     {
@@ -16,7 +16,7 @@ public sealed partial class Range
             var r = Duplicate;
             return new Font(Doc.App.Gate, () => r.Reads().Select(Doc.EffectiveRun).ToList(), (key, value) =>
             {
-                for (int p = r.S; p < r.E; p++) Doc.SetRun(p, key, value);
+                for (int p = r.StartPosition; p < r.EndPosition; p++) Doc.SetRun(p, key, value);
             });
         }
     }
@@ -26,16 +26,16 @@ public sealed partial class Range
         get
         {
             var r = Duplicate;
-            return new ParagraphFormat(Doc.App.Gate, () => Doc.ParagraphEnds(r.S, r.E).Select(Doc.EffectivePara).ToList(), (key, value) =>
+            return new ParagraphFormat(Doc.App.Gate, () => Doc.ParagraphEnds(r.StartPosition, r.EndPosition).Select(Doc.EffectivePara).ToList(), (key, value) =>
             {
-                foreach (var end in Doc.ParagraphEnds(r.S, r.E)) Doc.SetPara(end, key, value);
+                foreach (var end in Doc.ParagraphEnds(r.StartPosition, r.EndPosition)) Doc.SetPara(end, key, value);
             });
         }
     }
 
     public ListFormat ListFormat
     {
-        get { lock (Doc.App.Gate) return new ListFormat(Doc, Doc.ParaEnd(S)); }
+        get { lock (Doc.App.Gate) return new ListFormat(Doc, Doc.ParaEnd(StartPosition)); }
     }
 
     /// <summary>The paragraph style of the range's first paragraph; set, a paragraph style (a Style,
@@ -43,14 +43,14 @@ public sealed partial class Range
     /// paragraph formatting of its own, as Word does.</summary>
     public object Style
     {
-        get { lock (Doc.App.Gate) return Doc.StyleElement(Doc.StyleOf(Doc.ParaEnd(S))) is { } e ? new Style(Doc, e) : Doc.Styles.Item(-1); }
+        get { lock (Doc.App.Gate) return Doc.StyleElement(Doc.StyleOf(Doc.ParaEnd(StartPosition))) is { } e ? new Style(Doc, e) : Doc.Styles.Item(-1); }
         set
         {
             lock (Doc.App.Gate)
             {
                 var style = Doc.Styles.Item(value);
                 if (style.Type != 1) throw new System.Runtime.InteropServices.COMException("The stand-in applies paragraph styles to ranges only.", unchecked((int)0x80004001));
-                foreach (var end in Doc.ParagraphEnds(S, E))
+                foreach (var end in Doc.ParagraphEnds(StartPosition, EndPosition))
                 {
                     var cp = Doc.At(end);
                     var keep = cp.Para.GetValueOrDefault("emptyRuns");
@@ -72,11 +72,11 @@ public sealed partial class Range
     {
         lock (Doc.App.Gate)
         {
-            int at = E;
+            int at = EndPosition;
             if (Doc.TableAt(at) is { } table && Doc.Chars[at] == Document.RowMark)
                 throw new System.Runtime.InteropServices.COMException("The stand-in keeps text out of a row's end mark.", unchecked((int)0x80004001));
             Doc.Insert(at, Text);
-            E = at + Text.Length;
+            EndPosition = at + Text.Length;
         }
     }
 
@@ -84,10 +84,10 @@ public sealed partial class Range
     {
         lock (Doc.App.Gate)
         {
-            int at = S, end = E;
+            int at = StartPosition, end = EndPosition;
             Doc.Insert(at, Text);
-            S = at;
-            E = end + Text.Length;
+            StartPosition = at;
+            EndPosition = end + Text.Length;
         }
     }
 
@@ -96,7 +96,7 @@ public sealed partial class Range
     {
         if (!ReferenceEquals(Doc.App.MainWindow?.Shown, Doc))
             throw new System.Runtime.InteropServices.COMException("The stand-in selects in the shown document only.", unchecked((int)0x80004001));
-        Doc.App.Selection.SetRange(S, E);
+        Doc.App.Selection.SetRange(StartPosition, EndPosition);
     }
 
     /// <summary>The rows of the table the range starts in.</summary>
@@ -106,7 +106,7 @@ public sealed partial class Range
         {
             lock (Doc.App.Gate)
             {
-                var extent = Doc.TableAt(S) ?? throw new System.Runtime.InteropServices.COMException("This is not a valid action outside a table.", unchecked((int)0x800A1713));
+                var extent = Doc.TableAt(StartPosition) ?? throw new System.Runtime.InteropServices.COMException("This is not a valid action outside a table.", unchecked((int)0x800A1713));
                 return new Rows(Doc.RowsOf(extent).Count) { Owner = new Table(Doc, extent) };
             }
         }
@@ -115,6 +115,6 @@ public sealed partial class Range
     /// <summary>The range as a flat-OPC package (FlatOpc.cs).</summary>
     public string WordOpenXML
     {
-        get { lock (Doc.App.Gate) return FlatOpc.Write(Doc, S, E); }
+        get { lock (Doc.App.Gate) return FlatOpc.Write(Doc, StartPosition, EndPosition); }
     }
 }

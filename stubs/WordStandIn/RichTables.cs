@@ -77,7 +77,7 @@ public sealed partial class Rows
     {
         var doc = Table.Doc;
         lock (doc.App.Gate)
-            return Enumerable.Range(Table.Extent.S, Table.Extent.E - Table.Extent.S).Where(i => doc.Chars[i] == Document.RowMark).ToList();
+            return Enumerable.Range(Table.Extent.StartPosition, Table.Extent.EndPosition - Table.Extent.StartPosition).Where(i => doc.Chars[i] == Document.RowMark).ToList();
     }
 
     /// <summary>Whether the rows repeat as heading rows: -1 all, 0 none, wdUndefined mixed.</summary>
@@ -128,7 +128,7 @@ public sealed partial class Cells
 public sealed partial class Cell
 {
     private Document Doc => _range.Doc;
-    private int Mark => _range.E - 1;
+    private int Mark => _range.EndPosition - 1;
     private Fmt Format { get { lock (Doc.App.Gate) return Doc.At(Mark).Cell; } }
     internal void Set(string key, object value) { lock (Doc.App.Gate) Doc.SetCell(Mark, key, value); }
 

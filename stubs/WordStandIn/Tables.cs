@@ -14,8 +14,8 @@ public sealed partial class Tables : IEnumerable
     {
         _doc = doc;
         lock (doc.App.Gate)
-            _items = doc.TableRanges.Where(t => range.E > range.S ? t.S < range.E && range.S < t.E : t.S <= range.S && range.S < t.E)
-                .OrderBy(t => t.S).Select(t => new Table(doc, t)).ToList();
+            _items = doc.TableRanges.Where(t => range.EndPosition > range.StartPosition ? t.StartPosition < range.EndPosition && range.StartPosition < t.EndPosition : t.StartPosition <= range.StartPosition && range.StartPosition < t.EndPosition)
+                .OrderBy(t => t.StartPosition).Select(t => new Table(doc, t)).ToList();
     }
 
     public int Count => _items.Count;
@@ -85,7 +85,7 @@ public sealed partial class Cells
                     for (int c = 0; c < rows[r].Count; c++)
                     {
                         var (start, end) = rows[r][c];
-                        bool touches = range.E > range.S ? start < range.E && range.S < end : start <= range.S && range.S < end;
+                        bool touches = range.EndPosition > range.StartPosition ? start < range.EndPosition && range.StartPosition < end : start <= range.StartPosition && range.StartPosition < end;
                         if (touches) _items.Add(new Cell(new Range(doc, start, end), r + 1, c + 1));
                     }
             }
