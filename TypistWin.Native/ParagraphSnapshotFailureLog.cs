@@ -65,7 +65,7 @@ internal static class ParagraphSnapshotFailureLog
         string version)
     {
         string? temporary = null;
-        bool completed = false;
+        bool temporaryLeft = false;
         try
         {
             byte[] bytes = Encoding.ASCII.GetBytes(Payload(diagnostic, utc, pid, version));
@@ -85,14 +85,14 @@ internal static class ParagraphSnapshotFailureLog
             {
                 // From this point until the move, finally deletes the temporary file on every exit
                 // path.
-                completed = true;
+                temporaryLeft = true;
                 stream.Write(bytes);
                 stream.Flush();
             }
             if (!RegularAncestors(directory) || Directory.Exists(destination) || File.Exists(destination)
                 && (File.GetAttributes(destination) & FileAttributes.ReparsePoint) != 0) return false;
             File.Move(temporary, destination, overwrite: true);
-            completed = false;
+            temporaryLeft = false;
             return true;
         }
         catch (Exception)
@@ -101,7 +101,7 @@ internal static class ParagraphSnapshotFailureLog
         }
         finally
         {
-            if (completed && temporary is not null)
+            if (temporaryLeft && temporary is not null)
             {
                 try
                 {

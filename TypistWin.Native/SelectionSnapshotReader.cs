@@ -14,7 +14,7 @@ public static class SelectionSnapshotReader
             var end1 = readEnd();
             var start2 = readStart();
             var end2 = readEnd();
-            // Part of the `start-end-start-end` selection-endpoint contract.
+            // Start and end are read twice; the pair is returned only when both reads agree.
             if (start1 == start2 && end1 == end2)
                 return (start1, end1);
         }

@@ -29,7 +29,7 @@ public sealed class WordCursorMover
             if ((int)_word.Documents.Count == 0) throw ReadError.NoDocument();
             Check();
             dynamic doc = _word.ActiveDocument;
-            // Re-resolve at the moment of acting (the single-object rule): the
+            // Re-resolve at the moment of acting: the
             // document that went foreground, not a stale one.
             if ((string)doc.Name != documentName) return -1;
             Check();
