@@ -493,7 +493,7 @@ if (Test-Path -LiteralPath $NewDir) { try { Remove-Item -LiteralPath $NewDir -Re
         {
             // 脚本没起来就没有替换者：把脚本删掉，免得留下一份永远不跑的脚本
             try { File.Delete(scriptPath); } catch (Exception) { }
-            throw new UpdateException(Loc.F("没能启动替换程序文件的脚本：{0}", CrashText.Sanitize(e.Message, 300)));
+            throw new UpdateException(Loc.F("没能启动替换程序文件的脚本：{0}", CrashText.Sanitize(e.Message, CrashText.MaxMessageLength)));
         }
     }
 }

@@ -22,7 +22,7 @@ internal sealed class Win32KeyboardInputBackend : IKeyboardInputBackend
         if (NativeMethods.SendInput(1u, [input], Marshal.SizeOf<NativeMethods.INPUT>()) != 1u)
         {
             var error = Marshal.GetLastWin32Error();
-            throw new InvalidOperationException(TypistCore.Loc.F(
+            throw new InvalidOperationException(Loc.F(
                 "SendInput 失败（GetLastError={0}）",
                 error));
         }

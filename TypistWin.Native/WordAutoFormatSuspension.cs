@@ -448,8 +448,7 @@ public sealed class WordAutoFormatSuspension
     }
     private static void Quarantine(string path)
     {
-        var tmp = path;
-        var quarantine = Path.ChangeExtension(tmp, $"unreadable-{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}.json");
+        var quarantine = Path.ChangeExtension(path, $"unreadable-{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}.json");
         try { File.Move(path, quarantine, true); }
         catch (Exception)
         {

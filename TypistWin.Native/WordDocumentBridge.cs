@@ -105,8 +105,7 @@ public sealed class WordDocumentBridge : IDocumentReader
         try
         {
             dynamic doc = ActiveDocumentOrThrow();
-            string raw = doc.Content.Text;
-            return raw;
+            return doc.Content.Text;
         }
         catch (ReadError)
         {
@@ -190,8 +189,8 @@ public sealed class WordDocumentBridge : IDocumentReader
 
     private dynamic ActiveDocumentOrThrow(Action? check = null)
     {
-        var documents = WordRichFormat.Read(check, () => (dynamic)_word.Documents);
+        var documents = WordRichFormat.Read(check, () => _word.Documents);
         if (WordRichFormat.Read(check, () => (int)documents.Count) == 0) throw ReadError.NoDocument();
-        return WordRichFormat.Read(check, () => (dynamic)_word.ActiveDocument);
+        return WordRichFormat.Read(check, () => _word.ActiveDocument);
     }
 }

@@ -8,24 +8,22 @@ namespace TypistWin.Native;
 internal static class WordRichStructureFormat
 {
     internal static void ApplyCellPresentation(
-        dynamic value,
+        dynamic cell,
         RichCell model,
         Func<bool> proceed,
         Action? beforeMutation = null)
     {
-        dynamic cell = value;
         WordRichFormat.Mutate(proceed, () => cell.Shading.Texture = 0, beforeMutation);
         WordRichFormat.Mutate(proceed, () => cell.Shading.BackgroundPatternColor = model.Shading, beforeMutation);
         WordRichFormat.Mutate(proceed, () => cell.VerticalAlignment = model.VerticalAlignment, beforeMutation);
     }
 
     internal static void ApplyTable(
-        dynamic value,
+        dynamic table,
         RichTableBlock model,
         Func<bool> proceed,
         Action? beforeMutation = null)
     {
-        dynamic table = value;
         WordRichFormat.Mutate(proceed, () => table.AllowAutoFit = false, beforeMutation);
         WordRichFormat.Mutate(proceed, () => table.Rows.Alignment = model.Alignment, beforeMutation);
         WordRichFormat.Mutate(proceed, () => table.TopPadding = model.TopPadding, beforeMutation);

@@ -16,7 +16,7 @@ public static class WordRichTerminalFont
         int end = WordRichFormat.Read(check, () => (int)whole.End);
         int glyphEnd = checked(paragraphStart + glyphText.Length);
         dynamic mark = WordRichFormat.Read(check,
-            () => doc.Range((int)glyphEnd, (int)end));
+            () => doc.Range(glyphEnd, end));
         var proof = RichTerminalBoundary.Prove(paragraphStart, end, glyphEnd,
             WordRichFormat.Read(check, () => (int)mark.Start),
             WordRichFormat.Read(check, () => (int)mark.End),

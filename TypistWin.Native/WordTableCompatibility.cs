@@ -7,5 +7,5 @@ internal static class WordTableCompatibility
     /// reads back as the original content (Content.WordOpenXML).
     /// </summary>
     internal static string BodyXml(object document, bool existingTable, object? unused1, object? unused2) =>
-        (string)((dynamic)document).Content.WordOpenXML;
+        ((dynamic)document).Content.WordOpenXML;
 }
