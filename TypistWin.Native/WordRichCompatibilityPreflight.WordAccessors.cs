@@ -17,10 +17,6 @@ internal static partial class WordRichCompatibilityPreflight
         internal T Read<T>(Func<T> read) => WordRichFormat.Read(check, read);
     }
 
-    private static T VOperation<T>(Func<T> read) => read();
-
-    private static T Retain<T>(Func<T> read) => read();
-
     // A read whose failure in Word counts as "nothing there"; the callers turn null into Unknown.
     private static T Try<T>(Func<T> read)
     {

@@ -33,26 +33,26 @@ public sealed partial class WordRichTarget : IRichTypingTarget
                 {
                     if (block >= _nextBlock) PrepareTable(block, cursor, model, shouldProceed);
                     object table = _tables[block];
-                    cursor = O(() => (int)((dynamic)table).Range.End);
+                    cursor = (int)((dynamic)table).Range.End;
                 }
                 else
                 {
                     if (block >= _nextBlock && block != _draft.Blocks.Count - 1) InsertParagraph(cursor, shouldProceed);
-                    dynamic paragraph = Paragraph(O(() => Range(cursor, cursor + 1)), 1);
-                    cursor = O(() => (int)paragraph.Range.End);
+                    dynamic paragraph = Paragraph(Range(cursor, cursor + 1), 1);
+                    cursor = (int)paragraph.Range.End;
                 }
                 _nextBlock = Math.Max(_nextBlock, block + 1);
             }
         }
-        _expectedParagraphCount = O(() => (int)Document.Paragraphs.Count);
+        _expectedParagraphCount = (int)_doc.Paragraphs.Count;
         _prepared = true;
     }
 
     // A new empty paragraph at `at`, in the style of the paragraph there.
     private void InsertParagraph(int at, Func<bool> shouldProceed)
     {
-        dynamic style = O(() => Range(at, at + 1).Style);
-        dynamic range = O(() => Range(at, at));
+        dynamic style = Range(at, at + 1).Style;
+        dynamic range = Range(at, at);
         WordRichFormat.Mutate(shouldProceed, () => range.InsertParagraphAfter(), BeforeMutation);
         range.SetRange(at, at + 1);
         WordRichFormat.Mutate(shouldProceed, () => range.Style = style, BeforeMutation);
@@ -64,8 +64,8 @@ public sealed partial class WordRichTarget : IRichTypingTarget
             ?? throw new InvalidOperationException(Loc.T("目标格式尚未完成预检，请重新开始。"));
         if (!_tables.ContainsKey(block))
         {
-            dynamic tables = O(() => Document.Tables);
-            dynamic at = O(() => Range(cursor, cursor));
+            dynamic tables = _doc.Tables;
+            dynamic at = Range(cursor, cursor);
             object? created = null;
             WordRichFormat.Mutate(shouldProceed,
                 () => created = tables.Add(at, model.Rows.Count, model.Rows[0].Count), BeforeMutation);
@@ -84,13 +84,13 @@ public sealed partial class WordRichTarget : IRichTypingTarget
             {
                 RichCell source = model.Rows[row][column];
                 int r = row + _firstRow, c = column + _firstColumn;
-                object cell = O(() => (object)((dynamic)table).Cell(r, c));
+                object cell = (object)((dynamic)table).Cell(r, c);
                 if (_existing && !_wholeExisting)
                     WordRichStructureFormat.ApplyCellPresentation(cell, source, shouldProceed, BeforeMutation);
-                while (O(() => (int)((dynamic)cell).Range.Paragraphs.Count) < source.Paragraphs.Count)
+                while ((int)((dynamic)cell).Range.Paragraphs.Count < source.Paragraphs.Count)
                 {
-                    int start = O(() => (int)((dynamic)cell).Range.Start);
-                    dynamic at = O(() => Range(start, start));
+                    int start = (int)((dynamic)cell).Range.Start;
+                    dynamic at = Range(start, start);
                     WordRichFormat.Mutate(shouldProceed, () => at.InsertParagraphBefore(), BeforeMutation);
                 }
             }

@@ -143,10 +143,6 @@ public sealed partial class WordRichTarget
 
     private SegmentScope Scope => _scope ??= new SegmentScope { owner = this };
 
-    private dynamic Document => _doc;
-
-    private T O<T>(Func<T> read) => Scope.Read(read);
-
     private dynamic Range(int start, int end) => ((dynamic)_doc).Range(start, end);
 
     private dynamic Paragraph(object range, int paragraph) => Scope.Para(range, paragraph);
