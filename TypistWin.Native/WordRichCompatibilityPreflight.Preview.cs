@@ -14,7 +14,7 @@ internal static partial class WordRichCompatibilityPreflight
         if (context.InExistingTable)
         {
             var model = (RichTableBlock)draft.Blocks[0];
-            var table = OpenHost(document, context.AnchorParagraphOrdinal, scratch);
+            var table = ExistingTable(document, context.AnchorParagraphOrdinal, scratch);
             if (wholeExisting) WordRichStructureFormat.ApplyTable(table, model, proceed);
             for (var row = 0; row < model.Rows.Count; row++)
             for (var column = 0; column < model.Rows[row].Count; column++)
@@ -22,7 +22,7 @@ internal static partial class WordRichCompatibilityPreflight
                 var cell = WordRichHostOpening.Cell(table, firstRow + row, firstColumn + column, scratch);
                 var source = model.Rows[row][column];
                 if (!wholeExisting) WordRichStructureFormat.ApplyCellPresentation(cell, source, proceed);
-                RetainCellRanges(cell, source.Paragraphs.Count);
+                EnsureParagraphs(cell, source.Paragraphs.Count);
                 for (var index = 1; index <= source.Paragraphs.Count; index++)
                 {
                     paragraphs.Add(WordRichHostOpening.Paragraph(cell, index, scratch));
@@ -40,7 +40,7 @@ internal static partial class WordRichCompatibilityPreflight
                 {
                     if (block != draft.Blocks.Count - 1)
                     {
-                        var insert = WordRichHostInsertion.Safe(document, cursor, false, scratch);
+                        var insert = WordRichHostInsertion.CollapsedRange(document, cursor, false, scratch);
                         WordRichFormat.Mutate(proceed, () => WordRichHostInsertion.Insert(insert, "\r"));
                     }
                     var paragraph = WordRichHostPosition.Paragraph(document, cursor, scratch);
@@ -51,7 +51,7 @@ internal static partial class WordRichCompatibilityPreflight
                 var model = draft.Blocks[block] as RichTableBlock;
                 if (model is null) continue;
                 var nativeTables = WordRichHostTables.Collection(scratch);
-                var insertRange = WordRichHostInsertion.Safe(document, cursor, false, scratch);
+                var insertRange = WordRichHostInsertion.CollapsedRange(document, cursor, false, scratch);
                 object? createdTable = null;
                 WordRichFormat.Mutate(proceed, () => createdTable = WordRichHostTable.Insert(nativeTables, insertRange, model.Rows.Count, model.Rows[0].Count));
                 check();
@@ -60,7 +60,7 @@ internal static partial class WordRichCompatibilityPreflight
                 var normal = WordRichHostStyles.Normal(styles);
                 ApplyNeutralTableStyle(table, normal, proceed);
                 if (style is null) style = ResolveAppliedNewTableStyle(document, table, targetNormalStyle ?? throw Unknown(283), context, draft, check);
-                else if (WordRichHostStyles.NamedLocal(table) != style.NativeName) throw Unknown(284);
+                else if (WordRichHostStyles.StyleNameLocal(table) != style.NativeName) throw Unknown(284);
                 RequireAppliedNewTableStyle(document, table, style.NativeName, check);
                 WordRichStructureFormat.ApplyTable(table, model, proceed);
                 for (var row = 0; row < model.Rows.Count; row++)
@@ -68,7 +68,7 @@ internal static partial class WordRichCompatibilityPreflight
                 {
                     var cell = WordRichHostTable.Cell(table, row + 1, column + 1);
                     var count = model.Rows[row][column].Paragraphs.Count;
-                    RetainCellRanges(cell, count);
+                    EnsureParagraphs(cell, count);
                     for (var index = 1; index <= count; index++)
                     {
                         paragraphs.Add(WordRichHostTableCells.Paragraph(cell, index));
@@ -89,8 +89,8 @@ internal static partial class WordRichCompatibilityPreflight
             var paragraphFormat = WordRichHostParagraphs.Format(paragraph);
             WordRichFormat.ApplyParagraphStyle(paragraphFormat, source.Style, proceed);
             if (!WordRichFormat.SameParagraph(source.Style, WordRichFormat.ReadParagraphStyle(paragraphFormat, check))
-                || WordRichHostParagraphs.SpaceBefore(paragraphFormat) != 0
-                || WordRichHostParagraphs.SpaceAfter(paragraphFormat) != 0) throw Unknown(305);
+                || WordRichHostParagraphs.SpaceBeforeAuto(paragraphFormat) != 0
+                || WordRichHostParagraphs.SpaceAfterAuto(paragraphFormat) != 0) throw Unknown(305);
             var initial = RichInitialTypingFont.Select(source);
             WordRichFormat.ApplyFont(WordRichHostParagraphs.Font(paragraph), initial.Font, proceed, initial.Evidence, initial.SourceText, initial.EmptyParagraph, range, true);
             if (!WordRichFormat.MatchesPreparationFont(range, initial.Font, initial.Evidence, initial.SourceText, initial.EmptyParagraph, check)) throw Unknown(308);
@@ -118,7 +118,7 @@ internal static partial class WordRichCompatibilityPreflight
         check();
         return style;
 
-        void RetainCellRanges(object cell, int count) => RequireCellProofDominance(scratch, cell, count, proceed, check);
+        void EnsureParagraphs(object cell, int count) => EnsureCellParagraphs(scratch, cell, count, proceed, check);
     }
 
     internal static void RequireNewTablePresentation(object document, object value, RichTableBlock model, string expectedStyleName, Action check)
@@ -137,10 +137,10 @@ internal static partial class WordRichCompatibilityPreflight
     {
         var identity = ReadTableStyleIdentity(document, WordRichHostTables.Style(value), check);
         if (!identity.BuiltIn || identity.NameLocal != expectedStyleName
-            || WordRichHostTables.FirstRow(value) || WordRichHostTables.LastRow(value)
+            || WordRichHostTables.HeadingRows(value) || WordRichHostTables.LastRow(value)
             || WordRichHostTables.FirstColumn(value) || WordRichHostTables.LastColumn(value)
-            || WordRichHostTables.Banding(value) || WordRichHostTables.ColumnBanding(value)) throw Unknown(354);
-        RichPresentationPreflight.Validate(WordRichHostStyles.LatentId(value));
+            || WordRichHostTables.RowBands(value) || WordRichHostTables.ColumnBands(value)) throw Unknown(354);
+        RichPresentationPreflight.Validate(WordRichHostStyles.TableXml(value));
         check();
     }
 }

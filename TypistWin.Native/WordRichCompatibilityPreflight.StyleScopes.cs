@@ -32,7 +32,7 @@ internal static partial class WordRichCompatibilityPreflight
     private sealed class FlatPackageScope
     {
         public XDocument xml;
-        public XNamespace P;
+        public XNamespace Pkg;
         public XElement[] properties;
         public XElement[] refs;
         public XElement styleRoot;
@@ -40,7 +40,7 @@ internal static partial class WordRichCompatibilityPreflight
 
         internal XElement GetPartRoot(string path, string root, string mime)
         {
-            if (this.xml.Root?.Name != this.P + "package")
+            if (this.xml.Root?.Name != this.Pkg + "package")
                 throw WordRichCompatibilityPreflight.Unknown(176);
             XElement[] parts = this.xml.Root.Descendants().Where(p =>
             {
@@ -51,10 +51,10 @@ internal static partial class WordRichCompatibilityPreflight
                     return false;
                 });
             }).ToArray();
-            if (parts.Length != 1 || parts[0].Name != this.P + "part" || (object) parts[0].Parent != this.xml.Root || (string) parts[0].Attribute(this.P + "name") != path || (string) parts[0].Attribute(this.P + "contentType") != mime)
+            if (parts.Length != 1 || parts[0].Name != this.Pkg + "part" || (object) parts[0].Parent != this.xml.Root || (string) parts[0].Attribute(this.Pkg + "name") != path || (string) parts[0].Attribute(this.Pkg + "contentType") != mime)
                 throw WordRichCompatibilityPreflight.Unknown(178);
             XElement[] data = parts[0].Elements().Where(e => e.Name.LocalName == "xmlData").ToArray();
-            if (data.Length != 1 || data[0].Name != this.P + "xmlData")
+            if (data.Length != 1 || data[0].Name != this.Pkg + "xmlData")
                 throw WordRichCompatibilityPreflight.Unknown(180);
             XElement[] roots = data[0].Elements().ToArray();
             if (roots.Length != 1 || roots[0].Name != WordRichCompatibilityPreflight.W + root)

@@ -6,9 +6,9 @@ internal static partial class WordRichCompatibilityPreflight
 {
     private static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
 
-    internal static bool LocalBool(string? v) => v is "1" or "true" or "on";
+    internal static bool IsOnOffTrue(string? v) => v is "1" or "true" or "on";
 
-    internal static bool MeasuredBool(string? v) => v is null or "0" or "false" or "off" or "1" or "true" or "on";
+    internal static bool IsOnOffOrAbsent(string? v) => v is null or "0" or "false" or "off" or "1" or "true" or "on";
 
     private static void RequireTablePresentation(
         object? value, TypistCore.RichTableBlock model,
@@ -49,7 +49,7 @@ internal static partial class WordRichCompatibilityPreflight
         }
     }
 
-    private static void RequireCellProofDominance(
+    private static void EnsureCellParagraphs(
         object? scratch, object? cell, int paragraphs, Func<bool> proceed, Action check)
     {
         dynamic? document = scratch;

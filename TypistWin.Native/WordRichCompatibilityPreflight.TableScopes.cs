@@ -33,7 +33,7 @@ internal static partial class WordRichCompatibilityPreflight
         public object Cell() => ((dynamic)owner.owner.table).Cell(owner.owner.region.firstRow + owner.row, owner.owner.region.firstColumn + column);
     }
 
-    private sealed class Styles
+    private sealed class StyleReads
     {
         public Action check;
         public dynamic style;
@@ -49,7 +49,7 @@ internal static partial class WordRichCompatibilityPreflight
     {
         public dynamic doc;
         public dynamic styles;
-        public Styles scope;
+        public StyleReads scope;
 
         public dynamic Styles() => doc.Styles;
         public dynamic Item() => styles[scope.lookupName];

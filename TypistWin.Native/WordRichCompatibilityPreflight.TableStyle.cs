@@ -50,7 +50,7 @@ internal static partial class WordRichCompatibilityPreflight
                 XmlResolver = null,
                 MaxCharactersInDocument = 12_000_000,
             });
-        var scope = new FlatPackageScope { xml = XDocument.Load(xml), P = p };
+        var scope = new FlatPackageScope { xml = XDocument.Load(xml), Pkg = p };
         XElement[] documentParts = scope.GetPartRoot("/word/document.xml", "document",
                 "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml")
             .Elements()
@@ -120,7 +120,7 @@ internal static partial class WordRichCompatibilityPreflight
         else
         {
             XElement[] defaults = styleRoot.Elements(W + "style")
-                .Where(e => (string?)e.Attribute(W + "type") == "table" && LocalBool((string?)e.Attribute(W + "default"))).ToArray();
+                .Where(e => (string?)e.Attribute(W + "type") == "table" && IsOnOffTrue((string?)e.Attribute(W + "default"))).ToArray();
             if (defaults.Length != 1 || !ValidDefinition(defaults[0])) throw Unknown(222);
             id = (string?)defaults[0].Attribute(W + "styleId")!;
         }
@@ -134,8 +134,8 @@ internal static partial class WordRichCompatibilityPreflight
             e.Name == W + "style" &&
             (string?)e.Attribute(W + "type") == "table" &&
             !string.IsNullOrWhiteSpace((string?)e.Attribute(W + "styleId")) &&
-            MeasuredBool((string?)e.Attribute(W + "default")) &&
-            MeasuredBool((string?)e.Attribute(W + "customStyle")) &&
+            IsOnOffOrAbsent((string?)e.Attribute(W + "default")) &&
+            IsOnOffOrAbsent((string?)e.Attribute(W + "customStyle")) &&
             e.Attributes().All(a => a.IsNamespaceDeclaration || a.Name == W + "type" || a.Name == W + "styleId" || a.Name == W + "default" || a.Name == W + "customStyle");
     }
 

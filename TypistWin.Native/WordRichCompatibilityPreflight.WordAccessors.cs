@@ -25,7 +25,7 @@ internal static partial class WordRichCompatibilityPreflight
     }
 
     // The existing table of the copy, at the anchor paragraph.
-    private static object OpenHost(object document, int ordinal, object scratch) =>
+    private static object ExistingTable(object document, int ordinal, object scratch) =>
         ((dynamic)scratch).Paragraphs[ordinal].Range.Tables[1];
 
     private static class WordRichHostOpening
@@ -43,7 +43,7 @@ internal static partial class WordRichCompatibilityPreflight
 
     private static class WordRichHostInsertion
     {
-        internal static object Safe(object document, int cursor, bool unused, object scratch) => ((dynamic)document).Range(cursor, cursor);
+        internal static object CollapsedRange(object document, int cursor, bool unused, object scratch) => ((dynamic)document).Range(cursor, cursor);
         internal static void Insert(object range, string text) => ((dynamic)range).InsertAfter(text);
     }
 
@@ -51,12 +51,12 @@ internal static partial class WordRichCompatibilityPreflight
     {
         internal static object Collection(object scratch) => ((dynamic)scratch).Tables;
         internal static object Style(object table) => ((dynamic)table).Style;
-        internal static bool FirstRow(object table) => (bool)((dynamic)table).ApplyStyleHeadingRows;
+        internal static bool HeadingRows(object table) => (bool)((dynamic)table).ApplyStyleHeadingRows;
         internal static bool LastRow(object table) => (bool)((dynamic)table).ApplyStyleLastRow;
         internal static bool FirstColumn(object table) => (bool)((dynamic)table).ApplyStyleFirstColumn;
         internal static bool LastColumn(object table) => (bool)((dynamic)table).ApplyStyleLastColumn;
-        internal static bool Banding(object table) => (bool)((dynamic)table).ApplyStyleRowBands;
-        internal static bool ColumnBanding(object table) => (bool)((dynamic)table).ApplyStyleColumnBands;
+        internal static bool RowBands(object table) => (bool)((dynamic)table).ApplyStyleRowBands;
+        internal static bool ColumnBands(object table) => (bool)((dynamic)table).ApplyStyleColumnBands;
     }
 
     private static class WordRichHostTable
@@ -69,8 +69,8 @@ internal static partial class WordRichCompatibilityPreflight
     {
         internal static object Collection(object scratch) => new WordTableScope { doc = scratch }.GetStyles();
         internal static object Normal(object styles) => new WordTableScope { styles = styles }.GetNormalTableStyle();
-        internal static string NamedLocal(object table) => new Styles { style = ((dynamic)table).Style }.NameLocal();
-        internal static string LatentId(object table) => new WordTableScope { table = table }.GetTableXml();
+        internal static string StyleNameLocal(object table) => new StyleReads { style = ((dynamic)table).Style }.NameLocal();
+        internal static string TableXml(object table) => new WordTableScope { table = table }.GetTableXml();
     }
 
     private static class WordRichHostTableCells
@@ -82,8 +82,8 @@ internal static partial class WordRichCompatibilityPreflight
     {
         internal static object Range(object paragraph) => ((dynamic)paragraph).Range;
         internal static object Format(object paragraph) => ((dynamic)paragraph).Range.ParagraphFormat;
-        internal static int SpaceBefore(object format) => (int)((dynamic)format).SpaceBeforeAuto;
-        internal static int SpaceAfter(object format) => (int)((dynamic)format).SpaceAfterAuto;
+        internal static int SpaceBeforeAuto(object format) => (int)((dynamic)format).SpaceBeforeAuto;
+        internal static int SpaceAfterAuto(object format) => (int)((dynamic)format).SpaceAfterAuto;
         internal static object? Font(object paragraph) => ((dynamic)paragraph).Range.Font;
     }
 

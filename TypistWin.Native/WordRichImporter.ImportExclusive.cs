@@ -77,7 +77,7 @@ public static partial class WordRichImporter
                     imported = documents.Open(FileName: file, ConfirmConversions: false, ReadOnly: true, AddToRecentFiles: false,
                         Visible: false, Revert: true);
                     return imported;
-                }, Close);
+                }, TakeOwnership);
                 var source = imported ?? throw new InvalidOperationException(Loc.T("Word 未提供可读取的正文结构。"));
                 if (HasAny(() => source.InlineShapes) || HasAny(() => source.Shapes) ||
                     HasAny(() => source.OMaths) || HasAny(() => source.Fields) ||
@@ -234,7 +234,7 @@ public static partial class WordRichImporter
 
             // Ownership of the opened copy, published the moment Word hands it over, so the
             // finally below closes it whatever happens next.
-            void Close(object document) => imported = document;
+            void TakeOwnership(object document) => imported = document;
 
             bool SelectionStillOwned()
             {

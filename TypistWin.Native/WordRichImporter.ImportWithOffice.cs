@@ -47,8 +47,8 @@ public static partial class WordRichImporter
                     {
                         try
                         {
-                            dynamic lnf = list.ListTemplate;
-                            int absId = (int)lnf.ListMacroID; // Abstract List ID
+                            dynamic listTemplate = list.ListTemplate;
+                            int absId = (int)listTemplate.ListMacroID; // Abstract List ID
                             if (!abstractIds.Contains(absId))
                             {
                                 abstractIds.Add(absId);
@@ -56,7 +56,7 @@ public static partial class WordRichImporter
                                 {
                                     for (int i = 1; i <= 9; i++)
                                     {
-                                        dynamic levelObj = lnf.ListLevels.Item(i);
+                                        dynamic levelObj = listTemplate.ListLevels.Item(i);
                                         int nStyle = (int)levelObj.NumberStyle;
                                         string lvlText = (string)levelObj.NumberText;
 
@@ -183,8 +183,8 @@ public static partial class WordRichImporter
                 {
                     try
                     {
-                        dynamic lnf = list.ListTemplate;
-                        int absId = (int)lnf.ListMacroID;
+                        dynamic listTemplate = list.ListTemplate;
+                        int absId = (int)listTemplate.ListMacroID;
 
                         var dtoDef = doc.ListAbstractDefs.FirstOrDefault(x => x.AbstractNumId == absId);
                         if (dtoDef == null)
@@ -194,7 +194,7 @@ public static partial class WordRichImporter
                         {
                             try
                             {
-                                dynamic levelObj = lnf.ListLevels.Item(i);
+                                dynamic levelObj = listTemplate.ListLevels.Item(i);
                                 absNums.Add((absId, i, levelObj));
                                 listDefs[(absId, i)] = (dtoDef.ListType, levelObj);
                             }
@@ -322,11 +322,11 @@ public static partial class WordRichImporter
                 if (isNested)
                 {
                     // Keep the raw Word XML as fallback for deep nested structures
-                    string rawOmml = tableRange.WordOpenXML;
+                    string tableXml = tableRange.WordOpenXML;
                     var fallbackBlock = new BlockDto
                     {
                         Kind = AnchorKind.TopLevelBlock,
-                        FallbackOmml = rawOmml,
+                        FallbackOmml = tableXml,
                         PreservationMarker = "nested-table-fallback  38a1",
                         IsTableBlock = false
                     };
@@ -725,7 +725,7 @@ public static partial class WordRichImporter
         try
         {
             bool allLinesTogether = (int)pFormat.KeepTogether == -1;
-            bool noInternalPageBreak = (int)pFormat.KeepWithNext == -1;
+            bool keepWithNext = (int)pFormat.KeepWithNext == -1;
             block.Style.NewPageBeforeBlock = (int)pFormat.PageBreakBefore == -1;
 
             if (allLinesTogether)
@@ -739,7 +739,7 @@ public static partial class WordRichImporter
                     Kind = InlineSegmentKind.DiagnosticIsland
                 });
             }
-            if (noInternalPageBreak)
+            if (keepWithNext)
             {
                 block.Segments.Add(new InlineSegmentDto
                 {

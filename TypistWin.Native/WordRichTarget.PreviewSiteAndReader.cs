@@ -14,26 +14,26 @@ public sealed partial class WordRichTarget : IRichTypingTarget
         {
             dynamic range = value;
             return new WordPreviewRetainedRange(
-                R<object>(() => range.Document),
-                R<int>(() => (int)range.Start),
-                R<int>(() => (int)range.End),
-                R<int>(() => (int)range.StoryType));
+                Read<object>(() => range.Document),
+                Read<int>(() => (int)range.Start),
+                Read<int>(() => (int)range.End),
+                Read<int>(() => (int)range.StoryType));
         }
 
         public WordPreviewOriginalContent ReadOriginalContent()
         {
             owner.CheckDocument(check);
-            dynamic content = R<object>(() => owner._doc.Content);
+            dynamic content = Read<object>(() => owner._doc.Content);
             return new WordPreviewOriginalContent(
-                R<string>(() => (string)content.WordOpenXML),
-                R<string>(() => (string)content.Text));
+                Read<string>(() => (string)content.WordOpenXML),
+                Read<string>(() => (string)content.Text));
         }
 
         public string ReadOriginalMainStoryText()
         {
             owner.CheckDocument(check);
-            dynamic content = R<object>(() => owner._doc.Content);
-            return R<string>(() => (string)content.Text);
+            dynamic content = Read<object>(() => owner._doc.Content);
+            return Read<string>(() => (string)content.Text);
         }
 
         public RichCompatibilityContext ReadContextAtOriginalAnchor()
@@ -63,13 +63,13 @@ public sealed partial class WordRichTarget : IRichTypingTarget
             int end)
         {
             owner.CheckDocument(check);
-            if (R<object>(() => owner._word.ActiveWindow) != originalWindow)
+            if (Read<object>(() => owner._word.ActiveWindow) != originalWindow)
             {
                 throw new InvalidOperationException(
                     Loc.T("Word 不在前台或活动文档已改变，已停止。"));
             }
             dynamic window = originalWindow;
-            dynamic selection = R<object>(() => window.Selection);
+            dynamic selection = Read<object>(() => window.Selection);
             check();
             selection.SetRange(start, end);
             check();

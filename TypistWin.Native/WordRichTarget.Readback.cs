@@ -121,19 +121,19 @@ public sealed partial class WordRichTarget : IRichTypingTarget {
 		public PreviewSelectionSite(WordRichTarget owner, Action check)
 			=> (this.owner, this.check) = (owner, check);
 
-		private T R<T>(Func<T> read) => WordRichFormat.Read(check, read);
+		private T Read<T>(Func<T> read) => WordRichFormat.Read(check, read);
 
 		public WordPreviewSelectionState ReadState() {
 			owner.CheckDocument(check);
-			var native = R<object>(() => ((dynamic)owner._word).ActiveDocument);
-			var window = R<object>(() => ((dynamic)owner._word).ActiveWindow);
-			var document = R<object>(() => ((dynamic)window).Document);
-			long hwnd = R(() => (int)((dynamic)window).Hwnd);
-			var pid = checked((int)R(() => WindowsInterop.GetWindowProcessId(checked((IntPtr)hwnd))));
-			using var process = R(() => Process.GetProcessById(pid));
-			var processStart = R(() => process.StartTime.ToUniversalTime().Ticks);
+			var native = Read<object>(() => ((dynamic)owner._word).ActiveDocument);
+			var window = Read<object>(() => ((dynamic)owner._word).ActiveWindow);
+			var document = Read<object>(() => ((dynamic)window).Document);
+			long hwnd = Read(() => (int)((dynamic)window).Hwnd);
+			var pid = checked((int)Read(() => WindowsInterop.GetWindowProcessId(checked((IntPtr)hwnd))));
+			using var process = Read(() => Process.GetProcessById(pid));
+			var processStart = Read(() => process.StartTime.ToUniversalTime().Ticks);
 			var baseline = owner._bridge.State(check);
-			var saved = R(() => (bool)((dynamic)owner._doc).Saved);
+			var saved = Read(() => (bool)((dynamic)owner._doc).Saved);
 			return new WordPreviewSelectionState(
 				native, window, document, hwnd, pid, processStart,
 				baseline.DocumentId, baseline.SelectionStart, baseline.SelectionEnd,
@@ -142,9 +142,9 @@ public sealed partial class WordRichTarget : IRichTypingTarget {
 
 		public object DuplicateSelection(object originalWindow) {
 			var window = originalWindow;
-			var selection = R<object>(() => ((dynamic)window).Selection);
-			var range = R<object>(() => ((dynamic)selection).Range);
-			return R<object>(() => ((dynamic)range).Duplicate);
+			var selection = Read<object>(() => ((dynamic)window).Selection);
+			var range = Read<object>(() => ((dynamic)selection).Range);
+			return Read<object>(() => ((dynamic)range).Duplicate);
 		}
 	}
 }

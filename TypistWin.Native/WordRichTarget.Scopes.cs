@@ -33,7 +33,7 @@ public sealed partial class WordRichTarget : IRichTypingTarget
 
         internal object CursorRange() => ((dynamic)owner._doc).Range(cursor, cursor);
 
-        internal bool ZeroWidth(int block, int start)
+        internal bool BlockStartsAt(int block, int start)
         {
             if (owner._draft.Blocks[block] is RichTableBlock)
             {
@@ -147,5 +147,5 @@ public sealed partial class WordRichTarget
 
     private dynamic Paragraph(object range, int paragraph) => Scope.Para(range, paragraph);
 
-    private bool SameAnchor(int block, int start) => Scope.ZeroWidth(block, start);
+    private bool SameAnchor(int block, int start) => Scope.BlockStartsAt(block, start);
 }
