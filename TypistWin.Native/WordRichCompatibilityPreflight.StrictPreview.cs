@@ -30,7 +30,6 @@ internal static partial class WordRichCompatibilityPreflight
             return true;
         }
         T Read<T>(Func<T> read) => WordRichFormat.Read(Check, read);
-        WordCompatibilityStyle mapped;
         Check();
         object scratch = owned!;
         var ordinal = context.AnchorParagraphOrdinal;
@@ -46,7 +45,6 @@ internal static partial class WordRichCompatibilityPreflight
             RequireNativeScope(nativeScope, CaptureNativeScope(scratch, context, draft, firstRow, firstColumn, Check));
         }
         Check();
-        mapped = Preview(scratch, context, draft, firstRow, firstColumn, wholeExisting, targetNormalStyle, Check, CheckedTrue);
-        return mapped;
+        return Preview(scratch, context, draft, firstRow, firstColumn, wholeExisting, targetNormalStyle, Check, CheckedTrue);
     }
 }

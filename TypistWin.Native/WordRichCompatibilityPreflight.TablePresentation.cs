@@ -41,7 +41,7 @@ internal static partial class WordRichCompatibilityPreflight
                 var border = WordRichFormat.Read<dynamic?>(check, () => borders![which]);
                 var expectedBorder = expected.Borders[-1 - which];
                 if (WordRichFormat.Read<int>(check, () => (int)border!.LineStyle) != expectedBorder.Style ||
-                    expectedBorder.Style != 0 && (
+                    expectedBorder.Style != RichBorderStyle.None && (
                         WordRichFormat.Read<int>(check, () => (int)border!.LineWidth) != expectedBorder.Width ||
                         WordRichFormat.Read<int>(check, () => (int)border!.Color) != expectedBorder.Color))
                     throw Unknown(373);

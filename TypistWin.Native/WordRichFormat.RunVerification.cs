@@ -7,8 +7,8 @@ namespace TypistWin.Native;
 /// <summary>Lossless Word Flat OPC package import/export plus exact Win32/TOM run formatting.</summary>
 public static partial class WordRichFormat
 {
-    static readonly XNamespace W = (XNamespace)"http://schemas.openxmlformats.org/wordprocessingml/2006/main";
-    static readonly XNamespace Pkg = (XNamespace)"http://schemas.microsoft.com/office/2006/xmlPackage";
+    static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+    static readonly XNamespace Pkg = "http://schemas.microsoft.com/office/2006/xmlPackage";
 
     internal static string NonEmptyOr(string? value, string fallback)
     {

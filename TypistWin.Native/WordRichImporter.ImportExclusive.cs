@@ -154,14 +154,14 @@ public static partial class WordRichImporter
                                     var border = Safely(() => nativeBorders.Item(side));
                                     int style = Safely(() => (int)border.LineStyle);
                                     borders.Add(new RichBorder(style,
-                                        style == 0 ? 0 : Safely(() => (int)border.LineWidth),
-                                        style == 0 ? 0 : Safely(() => unchecked((int)(uint)(int)border.Color))));
+                                        style == RichBorderStyle.None ? 0 : Safely(() => (int)border.LineWidth),
+                                        style == RichBorderStyle.None ? 0 : Safely(() => unchecked((int)border.Color))));
                                 }
                                 if (Safely(() => (int)shading.Texture) != 0)
                                     warnings.Add(Loc.T("表格纹理填充不会复制；将保留可读取的纯色底纹。"));
                                 cellsInRow.Add(new RichCell(paragraphs,
                                     Safely(() => (double)cell.Width),
-                                    Safely(() => unchecked((int)(uint)(int)shading.BackgroundPatternColor)),
+                                    Safely(() => unchecked((int)shading.BackgroundPatternColor)),
                                     Safely(() => (int)cell.VerticalAlignment), borders));
                             }
                             tableRows.Add(cellsInRow);

@@ -41,13 +41,13 @@ public sealed partial class WordRichTarget : IRichTypingTarget
         originalFullXml = originalXml;
         object? paragraphs = WordRichFormat.Read(check, () => Word.GetRequired<object>(range!, "Paragraphs")!);
         object? anchorParagraph = WordRichFormat.Read(check, () => Word.CallRequired<object>(Word.GetRequired<object>(Word.CallRequired<object>(_doc, "Range", _anchor, _anchor)!, "Paragraphs")!, "Item", WordRichFormat.IndexArgument(1)));
-        int anchorStart = WordRichFormat.Read(check, () => (int)Word.GetRequired<int>(Word.GetRequired<object>(anchorParagraph!, "Range"), "Start")!);
-        int total = WordRichFormat.Read(check, () => (int)Word.GetRequired<int>(paragraphs!, "Count")!);
+        int anchorStart = WordRichFormat.Read(check, () => Word.GetRequired<int>(Word.GetRequired<object>(anchorParagraph!, "Range"), "Start"));
+        int total = WordRichFormat.Read(check, () => Word.GetRequired<int>(paragraphs!, "Count"));
         int lo = 1, hi = total, paragraphIndex = 0;
         while (lo <= hi)
         {
             int n = lo + ((hi - lo) / 2);
-            int start = WordRichFormat.Read(check, () => (int)Word.GetRequired<int>(Word.GetRequired<object>(Word.CallRequired<object>(paragraphs!, "Item", WordRichFormat.IndexArgument(n))!, "Range"), "Start")!);
+            int start = WordRichFormat.Read(check, () => Word.GetRequired<int>(Word.GetRequired<object>(Word.CallRequired<object>(paragraphs!, "Item", WordRichFormat.IndexArgument(n))!, "Range"), "Start"));
             if (start == anchorStart)
             {
                 paragraphIndex = n;

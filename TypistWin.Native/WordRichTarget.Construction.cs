@@ -72,7 +72,7 @@ public sealed partial class WordRichTarget : IRichTypingTarget
                           var to = cell.Borders[-1 - edge];
                           var from = cellData.Borders[edge];
                           var styleOnlyMatch = (int)to.LineStyle == from.Style
-                              && (from.Style == 0 || ((int)to.LineWidth == from.Width
+                              && (from.Style == RichBorderStyle.None || ((int)to.LineWidth == from.Width
                                   && (int)to.Color == from.Color));
                           widthMatch &= styleOnlyMatch;
                       }

@@ -12,7 +12,7 @@ namespace TypistWin.Native
                 owner.InvalidateBlockStarts();
                 try { return State(); }
                 catch (InvalidOperationException ex) when (
-                    ex.Data["WordTypist.ParagraphSnapshotFailure"] is ParagraphSnapshotFailureDiagnostic diagnostic &&
+                    ex.Data[ParagraphSnapshotFailureDiagnostic.DataKey] is ParagraphSnapshotFailureDiagnostic diagnostic &&
                     diagnostic.Stage == ParagraphSnapshotFailureDiagnostic.RelocationAnchorUnavailable)
                 {
                     owner.CheckDocument();
@@ -47,7 +47,7 @@ namespace TypistWin.Native
                 owner.InvalidateBlockStarts();
                 try { return ReadAll(); }
                 catch (InvalidOperationException ex) when (
-                    ex.Data["WordTypist.ParagraphSnapshotFailure"] is ParagraphSnapshotFailureDiagnostic diagnostic &&
+                    ex.Data[ParagraphSnapshotFailureDiagnostic.DataKey] is ParagraphSnapshotFailureDiagnostic diagnostic &&
                     diagnostic.Stage == ParagraphSnapshotFailureDiagnostic.RelocationAnchorUnavailable)
                 {
                     owner.CheckDocument();

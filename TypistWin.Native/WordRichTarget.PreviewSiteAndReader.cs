@@ -38,10 +38,9 @@ public sealed partial class WordRichTarget : IRichTypingTarget
 
         public RichCompatibilityContext ReadContextAtOriginalAnchor()
         {
-            string rejection;
             return owner.CaptureCompatibilityContextAtOriginalAnchor(
                 check,
-                out rejection);
+                out _);
         }
 
         public IReadOnlyList<string> ReadNativeScope(
@@ -119,7 +118,7 @@ public sealed partial class WordRichTarget : IRichTypingTarget
             catch (InvalidOperationException ex)
             {
                 ParagraphSnapshotFailureDiagnostic diagnostic =
-                    ex.Data["WordTypist.ParagraphSnapshotFailure"]
+                    ex.Data[ParagraphSnapshotFailureDiagnostic.DataKey]
                         as ParagraphSnapshotFailureDiagnostic;
                 if (diagnostic != null &&
                     Interlocked.CompareExchange(ref _failureLogged, 1, 0) == 0)

@@ -84,7 +84,7 @@ public sealed partial class WordRichTarget : IRichTypingTarget {
 						dynamic border = WordRichFormat.Read<object>(budget.Observe, () => borders[-1 - side]);
 						var expected = modelCell.Borders[side];
 						matches &= WordRichFormat.Read<int>(budget.Observe, () => Convert.ToInt32(border.LineStyle)) == expected.Style
-						&& (expected.Style == 0
+						&& (expected.Style == RichBorderStyle.None
 							|| (WordRichFormat.Read<int>(budget.Observe, () => Convert.ToInt32(border.LineWidth)) == expected.Width
 							&& WordRichFormat.Read<int>(budget.Observe, () => Convert.ToInt32(border.Color)) == expected.Color));
 					}
@@ -141,8 +141,7 @@ public sealed partial class WordRichTarget : IRichTypingTarget {
 		}
 
 		public object DuplicateSelection(object originalWindow) {
-			var window = originalWindow;
-			var selection = Read<object>(() => ((dynamic)window).Selection);
+			var selection = Read<object>(() => ((dynamic)originalWindow).Selection);
 			var range = Read<object>(() => ((dynamic)selection).Range);
 			return Read<object>(() => ((dynamic)range).Duplicate);
 		}

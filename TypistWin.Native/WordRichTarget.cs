@@ -6,7 +6,7 @@ public sealed partial class WordRichTarget:IRichTypingTarget {
  public void UseReadGuard(ITargetGuard guard){_readGuard=guard;}
  public Action BeforeMutation{get;set;} public Action BeforeSelection{get;set;}
  public RichDocumentDraft Draft=>_draft;public string DocumentId{get;}
- public static string Precheck(dynamic word,IntPtr hwnd,string documentId,RichDocumentDraft draft,int anchor){try{dynamic a=word;if((int)a.ActiveWindow.Hwnd!=hwnd||new WordDocumentBridge(word,hwnd,documentId).State().DocumentId!=documentId)return null;}catch{return null;}try{new WordRichTarget(word,hwnd,documentId,draft,anchor,true);return null;}catch(InvalidOperationException ex)when(ex.Message!=Loc.T("Word 不在前台或活动文档已改变，已停止。"))
+ public static string Precheck(dynamic word,IntPtr hwnd,string documentId,RichDocumentDraft draft,int anchor){try{if((int)word.ActiveWindow.Hwnd!=hwnd||new WordDocumentBridge(word,hwnd,documentId).State().DocumentId!=documentId)return null;}catch{return null;}try{new WordRichTarget(word,hwnd,documentId,draft,anchor,true);return null;}catch(InvalidOperationException ex)when(ex.Message!=Loc.T("Word 不在前台或活动文档已改变，已停止。"))
  {return ex.Message;}catch(FormatException ex){return ex.Message;}catch{return null;}}
  public WordRichTarget(dynamic word,IntPtr hwnd,string documentId,RichDocumentDraft draft,int anchor):this((object)word,hwnd,documentId,draft,anchor,false){}
 }
