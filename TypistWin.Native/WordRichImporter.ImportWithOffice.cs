@@ -205,12 +205,12 @@ public static partial class WordRichImporter
                 }
             }
 
-            // 1. Analyze Document Body
+            // Analyze Document Body
             ExtractTablesFromNative(document, dTemplate, doc, listDefs, absNums, null);
 
-            // 2. TABLES are handled inside ExtractTablesFromNative
+            // TABLES are handled inside ExtractTablesFromNative
 
-            // 3. PARAGRAPHS (Word body fallback), each placed among the tables by its position
+            // PARAGRAPHS (Word body fallback), each placed among the tables by its position
             int paragraphBlocks = 0;
             foreach (dynamic para in document.Paragraphs)
             {
@@ -238,7 +238,7 @@ public static partial class WordRichImporter
                 catch { }
             }
 
-            // --- CAPTURE NATIVE PACKAGE PARTS (Raw mirroring for Home tab & Sectr Rail) ---
+            // --- CAPTURE NATIVE PACKAGE PARTS (Raw mirroring for Home tab) ---
             string tempExtractPath = Path.Combine(Path.GetTempPath(), $"TypistNative_{Guid.NewGuid():N}");
             try
             {
