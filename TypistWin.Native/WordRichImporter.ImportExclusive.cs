@@ -77,7 +77,7 @@ public static partial class WordRichImporter
                     imported = documents.Open(FileName: file, ConfirmConversions: false, ReadOnly: true, AddToRecentFiles: false,
                         Visible: false, Revert: true);
                     return imported;
-                }, Close);
+                }, TakeOwnership);
                 var source = imported ?? throw new InvalidOperationException(Loc.T("Word 未提供可读取的正文结构。"));
                 if (HasAny(() => source.InlineShapes) || HasAny(() => source.Shapes) ||
                     HasAny(() => source.OMaths) || HasAny(() => source.Fields) ||
@@ -154,14 +154,14 @@ public static partial class WordRichImporter
                                     var border = Safely(() => nativeBorders.Item(side));
                                     int style = Safely(() => (int)border.LineStyle);
                                     borders.Add(new RichBorder(style,
-                                        style == 0 ? 0 : Safely(() => (int)border.LineWidth),
-                                        style == 0 ? 0 : Safely(() => unchecked((int)(uint)(int)border.Color))));
+                                        style == RichBorderStyle.None ? 0 : Safely(() => (int)border.LineWidth),
+                                        style == RichBorderStyle.None ? 0 : Safely(() => unchecked((int)border.Color))));
                                 }
                                 if (Safely(() => (int)shading.Texture) != 0)
                                     warnings.Add(Loc.T("表格纹理填充不会复制；将保留可读取的纯色底纹。"));
                                 cellsInRow.Add(new RichCell(paragraphs,
                                     Safely(() => (double)cell.Width),
-                                    Safely(() => unchecked((int)(uint)(int)shading.BackgroundPatternColor)),
+                                    Safely(() => unchecked((int)shading.BackgroundPatternColor)),
                                     Safely(() => (int)cell.VerticalAlignment), borders));
                             }
                             tableRows.Add(cellsInRow);
@@ -234,7 +234,7 @@ public static partial class WordRichImporter
 
             // Ownership of the opened copy, published the moment Word hands it over, so the
             // finally below closes it whatever happens next.
-            void Close(object document) => imported = document;
+            void TakeOwnership(object document) => imported = document;
 
             bool SelectionStillOwned()
             {

@@ -33,7 +33,7 @@ public sealed partial class WordRichTarget : IRichTypingTarget
 
         internal object CursorRange() => ((dynamic)owner._doc).Range(cursor, cursor);
 
-        internal bool ZeroWidth(int block, int start)
+        internal bool BlockStartsAt(int block, int start)
         {
             if (owner._draft.Blocks[block] is RichTableBlock)
             {
@@ -143,13 +143,9 @@ public sealed partial class WordRichTarget
 
     private SegmentScope Scope => _scope ??= new SegmentScope { owner = this };
 
-    private dynamic Document => _doc;
-
-    private T O<T>(Func<T> read) => Scope.Read(read);
-
     private dynamic Range(int start, int end) => ((dynamic)_doc).Range(start, end);
 
     private dynamic Paragraph(object range, int paragraph) => Scope.Para(range, paragraph);
 
-    private bool SameAnchor(int block, int start) => Scope.ZeroWidth(block, start);
+    private bool SameAnchor(int block, int start) => Scope.BlockStartsAt(block, start);
 }
