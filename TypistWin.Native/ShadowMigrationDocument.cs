@@ -36,7 +36,7 @@ public sealed class BlockDto
     public AnchorKind Kind { get; set; }
     public bool IsTableBlock { get; set; }
     public TableBlockDto? Table { get; set; }
-    public string? FallbackOmml { get; set; }
+    public string? FallbackTableXml { get; set; }
     public string? PreservationMarker { get; set; }
     public List<InlineSegmentDto> Segments { get; } = [];
     public ParagraphStyleDto? Style { get; set; }

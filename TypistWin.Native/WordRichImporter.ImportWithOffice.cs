@@ -18,7 +18,7 @@ public static partial class WordRichImporter
 
         dynamic? wordApp = null;
         dynamic? document = null;
-        dynamic? dTemplate = null;
+        dynamic? spareWordApp = null;
 
         try
         {
@@ -30,8 +30,8 @@ public static partial class WordRichImporter
             wordApp.DisplayAlerts = 0; // wdAlertsNone
 
             document = wordApp.Documents.Open(filePath, ReadOnly: true);
-            dTemplate = Activator.CreateInstance(wordType);
-            dTemplate.Visible = false;
+            spareWordApp = Activator.CreateInstance(wordType);
+            spareWordApp.Visible = false;
 
             // --- ANALYZE GLOBAL STORAGES ---
             var numIds = new HashSet<int>();
@@ -206,7 +206,7 @@ public static partial class WordRichImporter
             }
 
             // Analyze Document Body
-            ExtractTablesFromNative(document, dTemplate, doc, listDefs, absNums, null);
+            ExtractTablesFromNative(document, spareWordApp, doc, listDefs, absNums, null);
 
             // TABLES are handled inside ExtractTablesFromNative
 
@@ -232,7 +232,7 @@ public static partial class WordRichImporter
                     }
                     if (inTable) continue;
 
-                    var block = ExtractParagraphBlock(r, PartType.Body, dTemplate, doc, listDefs, para.ListFormat);
+                    var block = ExtractParagraphBlock(r, PartType.Body, spareWordApp, doc, listDefs, para.ListFormat);
                     doc.Blocks.Insert(Math.Min(doc.Blocks.Count, paragraphBlocks++ + tablesBefore), block);
                 }
                 catch { }
@@ -295,12 +295,12 @@ public static partial class WordRichImporter
         finally
         {
             if (document != null) { document.Close(false); Marshal.ReleaseComObject(document); }
-            if (dTemplate != null) { dTemplate.Quit(); Marshal.ReleaseComObject(dTemplate); }
+            if (spareWordApp != null) { spareWordApp.Quit(); Marshal.ReleaseComObject(spareWordApp); }
             if (wordApp != null) { wordApp.Quit(); Marshal.ReleaseComObject(wordApp); }
         }
     }
 
-    private static void ExtractTablesFromNative(dynamic container, dynamic dTemplate, ShadowMigrationDocument doc, Dictionary<(int absId, int lvl), (string listType, dynamic nativeLvl)> listDefs, List<(int absId, int levelIndex, dynamic nativeLvl)> absNums, PartType? partType)
+    private static void ExtractTablesFromNative(dynamic container, dynamic spareWordApp, ShadowMigrationDocument doc, Dictionary<(int absId, int lvl), (string listType, dynamic nativeLvl)> listDefs, List<(int absId, int levelIndex, dynamic nativeLvl)> absNums, PartType? partType)
     {
         try
         {
@@ -326,7 +326,7 @@ public static partial class WordRichImporter
                     var fallbackBlock = new BlockDto
                     {
                         Kind = AnchorKind.TopLevelBlock,
-                        FallbackOmml = tableXml,
+                        FallbackTableXml = tableXml,
                         PreservationMarker = "nested-table-fallback  38a1",
                         IsTableBlock = false
                     };
@@ -405,7 +405,7 @@ public static partial class WordRichImporter
                                 string cPara = string.Concat(pRange.Text.Trim());
                                 if (cPara == "\a") continue;
 
-                                var block = ExtractParagraphBlock(pRange, PartType.Table, dTemplate, doc, listDefs, para.ListFormat);
+                                var block = ExtractParagraphBlock(pRange, PartType.Table, spareWordApp, doc, listDefs, para.ListFormat);
                                 migratedCell.Blocks.Add(block);
                             }
 
@@ -452,7 +452,7 @@ public static partial class WordRichImporter
         catch { }
     }
 
-    private static BlockDto ExtractParagraphBlock(dynamic pRange, PartType partType, dynamic dTemplate, ShadowMigrationDocument doc, Dictionary<(int absId, int lvl), (string listType, dynamic nativeLvl)> listDefs, dynamic listFormat)
+    private static BlockDto ExtractParagraphBlock(dynamic pRange, PartType partType, dynamic spareWordApp, ShadowMigrationDocument doc, Dictionary<(int absId, int lvl), (string listType, dynamic nativeLvl)> listDefs, dynamic listFormat)
     {
         var block = new BlockDto
         {
@@ -626,7 +626,7 @@ public static partial class WordRichImporter
         }
 
         ComputeStyleFlags(block, pRange, listFormat, listDefs);
-        ExtractDrawingsFromRange(pRange, partType, dTemplate, doc, block);
+        ExtractDrawingsFromRange(pRange, partType, spareWordApp, doc, block);
         return block;
     }
 
@@ -754,7 +754,7 @@ public static partial class WordRichImporter
         catch { }
     }
 
-    private static void ExtractDrawingsFromRange(dynamic range, PartType partType, dynamic dTemplate, ShadowMigrationDocument doc, BlockDto block)
+    private static void ExtractDrawingsFromRange(dynamic range, PartType partType, dynamic spareWordApp, ShadowMigrationDocument doc, BlockDto block)
     {
         try
         {
