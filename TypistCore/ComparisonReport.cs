@@ -42,7 +42,7 @@ public sealed record ComparisonReport
             // Kinds are sorted by their description with ordinal comparison, so the same set of
             // kinds always yields the same text.
             var kinds = Hunks.Select(h => h.Kind).Distinct().OrderBy(k => k.Description(), StringComparer.Ordinal);
-            if (kinds.Any()) { parts.Add(string.Join("；", kinds.Select(k => k.Description()))); }
+            if (Hunks.Count > 0) { parts.Add(string.Join("；", kinds.Select(k => k.Description()))); }
             if (Truncated) { parts.Add("差异较多，仅列出前若干处"); }
             return string.Join("。", parts) + "。";
         }
