@@ -215,8 +215,7 @@ public sealed partial class TypingEngine
 
     private void BeforeStep(PreparedText text)
     {
-        int typed = text.Offsets[_unit] - text.Offsets[_anchor.BaseUnit] + _pendingTypo.Length;
-        int caret = _anchor.Before.Length + typed, length = caret + _anchor.After.Length;
+        int caret = _anchor.CursorOffset(text, _unit) + _pendingTypo.Length, length = caret + _anchor.After.Length;
         Allowed(new TargetExpectation { DocumentLength = (length, length), Cursor = (caret, caret) });
     }
 
