@@ -121,15 +121,15 @@ public sealed partial class TypingEngine : ITypingSession
         lock (_lock) return _quiet.Task;
     }
 
-    public void Start() => Launch(s => s == EngineState.Idle, StartBody);
+    public void Start() => Launch(s => s.State == EngineState.Idle, StartBody);
 
-    public void Resume() => Launch(s => s == EngineState.Paused, ResumeBody);
+    public void Resume() => Launch(s => s.CanResume, ResumeBody);
 
-    public void Reverify() => Launch(s => s is EngineState.Paused or EngineState.Finished, ReverifyBody);
+    public void Reverify() => Launch(s => s.CanReverify, ReverifyBody);
 
-    public void ContinueFromCursor(int? fromUnit) => Launch(s => s == EngineState.Paused, () => ContinueBody(fromUnit));
+    public void ContinueFromCursor(int? fromUnit) => Launch(s => s.CanResume, () => ContinueBody(fromUnit));
 
-    public void AcceptDifferencesAndContinue() => Launch(s => s == EngineState.Paused, AcceptBody);
+    public void AcceptDifferencesAndContinue() => Launch(s => s.State == EngineState.Paused, AcceptBody);
 
     public void RequestPause(StopReason? reason = null)
     {
@@ -154,14 +154,14 @@ public sealed partial class TypingEngine : ITypingSession
         Update(s => s with { State = EngineState.Cancelled, Activity = EngineActivity.Idle, Reason = new StopReason.UserCancel(), CanRestart = !_emergency });
     }
 
-    private void Launch(Func<EngineState, bool> allowed, Action body)
+    private void Launch(Func<EngineSnapshot, bool> allowed, Action body)
     {
         lock (_publishLock)
         {
             TaskCompletionSource quiet;
             lock (_lock)
             {
-                if (_worker is not null || _cancel || !allowed(_snapshot.State)) return;
+                if (_worker is not null || _cancel || !allowed(_snapshot)) return;
                 _pauseRequest = null;
                 _wake.Reset();
                 quiet = _quiet = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
