@@ -100,9 +100,9 @@ public static partial class WordRichFormat
             || Math.Abs(Read<double>(check, () => (double)obj.Spacing)) > 0.01 || Math.Abs(Read<double>(check, () => (double)obj.Position)) > 0.01
             || Read<int>(check, () => (int)obj.Scaling) != 100)
             throw new FormatException(T("暂不支持删除线、上下标、隐藏文字、特殊字形或字符间距，请先调整这些格式。"));
-        int boldValue = Read<int>(check, () => (int)obj.Bold);
+        int boldValue = Read<int>(check, () => (int)obj.Bold), italicValue = Read<int>(check, () => (int)obj.Italic);
         double size = Read<double>(check, () => (double)obj.Size); int underline = Read<int>(check, () => (int)obj.Underline);
-        if (boldValue is not (-1 or 0) || Read<int>(check, () => (int)obj.Italic) is not (-1 or 0) || Read<int>(check, () => (int)obj.ColorIndex) == 9999999
+        if (boldValue is not (-1 or 0) || italicValue is not (-1 or 0) || Read<int>(check, () => (int)obj.ColorIndex) == 9999999
             || size == 9999999 || underline == 9999999)
             throw new FormatException(T("文字片段的格式边界不明确，请重新从 Word 复制。"));
         var name = ReadOptionalFontName(() => (string)obj.Name, check);
@@ -110,8 +110,7 @@ public static partial class WordRichFormat
         if (fontNamesAreAdvisory && string.IsNullOrWhiteSpace(name)) name = "Calibri";
         var eastAsian = ReadOptionalFontName(() => (string)obj.NameFarEast, check) ?? "";
         return new(name ?? "", eastAsian,
-            size, Read<int>(check, () => (int)obj.Bold) == -1,
-            Read<int>(check, () => (int)obj.Italic) == -1, underline,
+            size, boldValue == -1, italicValue == -1, underline,
             Read<int>(check, () => (int)obj.Color)) { FontNamesAreAdvisory = fontNamesAreAdvisory };
     }
     private static string? ReadOptionalFontName(Func<string> read, Action? check)
