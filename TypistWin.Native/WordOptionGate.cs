@@ -56,10 +56,7 @@ internal sealed class ReadOperationBudget
         {
             throw new OperationCanceledException();
         }
-        if (_elapsed() >= _budget)
-        {
-            throw new TimeoutException(Loc.T("本次格式读取超时，暂未取得完整核对结果，可稍后重试。"));
-        }
+        ThrowIfExpired();
     }
 
     internal void Observe() => Check();
