@@ -107,7 +107,7 @@ public sealed partial class Range
             lock (Doc.App.Gate)
             {
                 var extent = Doc.TableAt(StartPosition) ?? throw new System.Runtime.InteropServices.COMException("This is not a valid action outside a table.", unchecked((int)0x800A1713));
-                return new Rows(Doc.RowsOf(extent).Count) { Owner = new Table(Doc, extent) };
+                return new Table(Doc, extent).Rows;
             }
         }
     }

@@ -66,9 +66,6 @@ public sealed partial class Table
 
 public sealed partial class Rows
 {
-    internal Table? Owner { get; init; }
-    private Table Table => Owner ?? throw new COMException("The stand-in keeps these rows without their table.", unchecked((int)0x80004001));
-
     /// <summary>WdRowAlignment: left 0, center 1, right 2 (the table's w:jc).</summary>
     public int Alignment { get => Table.Alignment; set => Table.Alignment = value; }
     public object LeftIndent { get => Table.Indent; set => Table.Indent = value; }

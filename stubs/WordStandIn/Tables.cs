@@ -38,7 +38,7 @@ public sealed partial class Table
     internal Table(Document doc, Range extent) { _doc = doc; Extent = extent; }
 
     public Range Range => Extent.Duplicate;
-    public Rows Rows => new(_doc.RowsOf(Extent).Count) { Owner = this };
+    public Rows Rows => new(this);
     public Columns Columns => new(_doc.RowsOf(Extent).Max(r => r.Count));
     public int NestingLevel => 1;
     public bool Uniform => _doc.RowsOf(Extent).Select(r => r.Count).Distinct().Count() == 1;
@@ -57,7 +57,8 @@ public sealed partial class Table
 
 public sealed partial class Rows
 {
-    internal Rows(int count) => Count = count;
+    internal Rows(Table table) { Table = table; Count = table.Doc.RowsOf(table.Extent).Count; }
+    private Table Table { get; }
     public int Count { get; }
 }
 
