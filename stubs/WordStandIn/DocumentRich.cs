@@ -45,6 +45,10 @@ public sealed partial class Document
 
     /// <summary>The width between the page margins, which a new table's columns share.</summary>
     internal float TextWidth => (float)Page["width"] - (float)Page["left"] - (float)Page["right"];
+
+    /// <summary>The width of the cell whose end mark is at <paramref name="mark"/>: its own, else its
+    /// share of <see cref="TextWidth"/> among the cells of its row.</summary>
+    internal float CellWidth(int mark, int cellsInRow) => At(mark).Cell.GetValueOrDefault("width") as float? ?? TextWidth / cellsInRow;
 }
 
 /// <summary>A collection the stand-in only counts: what an opened file holds of a kind Word lists

@@ -56,7 +56,7 @@ internal static class FlatOpc
             {
                 var rows = doc.RowsOf(table);
                 var tbl = new XElement(W + "tbl", TableProps(doc.TableDirect(table)),
-                    new XElement(W + "tblGrid", rows[0].Select(c => new XElement(W + "gridCol", new XAttribute(W + "w", (int)MathF.Round(Width(doc, table, c) * 20))))));
+                    new XElement(W + "tblGrid", rows[0].Select(c => new XElement(W + "gridCol", new XAttribute(W + "w", (int)MathF.Round(doc.CellWidth(c.End - 1, rows[0].Count) * 20))))));
                 foreach (var row in rows)
                 {
                     int rowEnd = row[^1].End;
@@ -64,7 +64,7 @@ internal static class FlatOpc
                     var cells = row.Where(c => end > start ? c.Start < end && start < c.End : c.Start <= start && start < c.End).ToList();
                     if (cells.Count == 0) continue;
                     tbl.Add(new XElement(W + "tr", RowProps(doc.At(rowEnd).Cell),
-                        cells.Select(c => new XElement(W + "tc", CellProps(doc.At(c.End - 1).Cell, Width(doc, table, c)),
+                        cells.Select(c => new XElement(W + "tc", CellProps(doc.At(c.End - 1).Cell, doc.CellWidth(c.End - 1, row.Count)),
                             doc.ParagraphEnds(c.Start, c.End).Select(pe => Paragraph(doc, doc.ParaStart(pe), pe, c.Start, c.End))))));
                 }
                 body.Add(tbl);
@@ -89,10 +89,6 @@ internal static class FlatOpc
             if (Document.IsMark(doc.Chars[i])) return true;
         return false;
     }
-
-    private static float Width(Document doc, Range table, (int Start, int End) cell)
-        => doc.At(cell.End - 1).Cell.GetValueOrDefault("width") as float?
-           ?? doc.TextWidth / doc.RowsOf(table).First(r => r.Contains(cell)).Count;
 
     private static XElement Paragraph(Document doc, int paragraphStart, int paragraphEnd, int start, int end)
     {

@@ -137,12 +137,7 @@ public sealed partial class Cell
     /// <summary>The cell's width; a new table's cells share the width between the margins.</summary>
     public object Width
     {
-        get
-        {
-            if (Format.GetValueOrDefault("width") is float width) return width;
-            lock (Doc.App.Gate)
-                return Doc.TextWidth / Doc.RowsOf(Doc.TableAt(Mark)!).First(r => r.Any(c => c.End - 1 == Mark)).Count;
-        }
+        get { lock (Doc.App.Gate) return Doc.CellWidth(Mark, Doc.RowsOf(Doc.TableAt(Mark)!).First(r => r.Any(c => c.End - 1 == Mark)).Count); }
         set => Set("width", Wd.Points(value));
     }
 
