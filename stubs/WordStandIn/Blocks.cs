@@ -4,7 +4,6 @@
 // text and mark, a cell's last paragraph ended by the cell's end mark, each row by its end mark, an
 // empty paragraph between two tables and after a closing table, as Word keeps them.
 using System.Collections.Immutable;
-using System.Runtime.InteropServices;
 
 namespace WordStandIn;
 
@@ -81,7 +80,4 @@ internal static class Blocks
         doc.Chars.Append(end);
         doc.Props.Add(new Cp(paragraph.Mark, para, end == Document.CellMark ? cell : Fmt.Empty));
     }
-
-    internal static COMException Nested()
-        => new("The stand-in keeps no nested tables.", unchecked((int)0x80004001));
 }

@@ -117,7 +117,7 @@ public sealed partial class Document
             if (rows < 1 || columns < 1 || columns > 63)
                 throw new COMException("The number must be between 1 and 63.", unchecked((int)0x800A1200));
             if (TableAt(range.StartPosition) is not null)
-                throw new COMException("The stand-in keeps no nested tables.", unchecked((int)0x80004001));
+                throw Wd.Nested();
             if (range.EndPosition > range.StartPosition) Delete(range.StartPosition, range.EndPosition);
             int at = range.StartPosition;
             if (at > 0 && Chars[at - 1] != '\r' && Chars[at - 1] != RowMark) Insert(at++, "\r");

@@ -64,7 +64,7 @@ internal static class FlatOpcReader
             var cells = new List<CBlock>();
             foreach (var tc in tr.Elements(W + "tc"))
             {
-                if (tc.Descendants(W + "tbl").Any()) throw Blocks.Nested();
+                if (tc.Descendants(W + "tbl").Any()) throw Wd.Nested();
                 var cell = new CBlock { Cell = ReadCell(tc.Element(W + "tcPr")) };
                 cell.Paragraphs.AddRange(ReadBlocks(tc).OfType<PBlock>());
                 cells.Add(cell);

@@ -54,7 +54,7 @@ internal static class Wd
     {
         try { return Convert.ToSingle(value, CultureInfo.InvariantCulture); }
         catch (Exception e) when (e is InvalidCastException or FormatException or OverflowException)
-        { throw new COMException("Type mismatch.", unchecked((int)0x80020005)); }
+        { throw TypeMismatch(); }
     }
 
     /// <summary>A Word boolean as it is stored: -1 true, 0 false.</summary>
@@ -62,6 +62,10 @@ internal static class Wd
 
     internal static COMException Missing()
         => new("The requested member of the collection does not exist.", unchecked((int)0x800A1735));
+
+    internal static COMException TypeMismatch() => new("Type mismatch.", unchecked((int)0x80020005));
+
+    internal static COMException Nested() => new("The stand-in keeps no nested tables.", unchecked((int)0x80004001));
 }
 
 public sealed partial class Document

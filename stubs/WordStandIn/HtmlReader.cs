@@ -305,7 +305,7 @@ internal sealed partial class HtmlReader
     private void Table(HtmlNode node, Fmt run, Fmt para)
     {
         EndParagraph(false);
-        if (!ReferenceEquals(_container, _body)) throw Blocks.Nested();
+        if (!ReferenceEquals(_container, _body)) throw Wd.Nested();
         var css = Css(node.GetAttributeValue("style", ""));
         var table = new TBlock { Table = Fmt.Empty.Add("fixed", 0).Add("look", 0x04A0).Add("borders", new Border(0, 4, Wd.Auto)) };
         if (css.GetValueOrDefault("border") is { } border && BorderValue(border) is { } all) table.Table = table.Table.SetItem("borders", all);
@@ -353,7 +353,7 @@ internal sealed partial class HtmlReader
         Walk(td, _blockRun, cellPara);
         EndParagraph(false);
         _blockRun = outerRun;
-        if (_container.OfType<TBlock>().Any()) throw Blocks.Nested();
+        if (_container.OfType<TBlock>().Any()) throw Wd.Nested();
         cell.Paragraphs.AddRange(_container.OfType<PBlock>());
         _container = outer;
         return cell;

@@ -98,8 +98,7 @@ public sealed class Paragraphs
     private static bool IsEnd(char c) => c == '\r' || Document.IsMark(c);
     public int Count => _items.Count;
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Paragraph this[int index] => Item(index);
-    public Paragraph Item(int index) => index >= 1 && index <= _items.Count ? _items[index - 1]
-        : throw new COMException("The requested member of the collection does not exist.", unchecked((int)0x800A1735));
+    public Paragraph Item(int index) => index >= 1 && index <= _items.Count ? _items[index - 1] : throw Wd.Missing();
 }
 
 public sealed class Paragraph

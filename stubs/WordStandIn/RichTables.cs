@@ -11,7 +11,7 @@ public sealed partial class Tables
 {
     /// <summary>Add as through IDispatch, where the range comes as a VARIANT.</summary>
     public Table Add(object Range, int NumRows, int NumColumns, object? DefaultTableBehavior = null, object? AutoFitBehavior = null)
-        => Add(Range as Range ?? throw new COMException("Type mismatch.", unchecked((int)0x80020005)), NumRows, NumColumns, DefaultTableBehavior, AutoFitBehavior);
+        => Add(Range as Range ?? throw Wd.TypeMismatch(), NumRows, NumColumns, DefaultTableBehavior, AutoFitBehavior);
 }
 
 public sealed partial class Table

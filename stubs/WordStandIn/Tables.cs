@@ -20,14 +20,11 @@ public sealed partial class Tables : IEnumerable
 
     public int Count => _items.Count;
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Table this[int index] => Item(index);
-    public Table Item(int index) => index >= 1 && index <= _items.Count ? _items[index - 1] : throw Missing();
+    public Table Item(int index) => index >= 1 && index <= _items.Count ? _items[index - 1] : throw Wd.Missing();
     public IEnumerator GetEnumerator() => _items.GetEnumerator();
 
     public Table Add(Range Range, int NumRows, int NumColumns, object? DefaultTableBehavior = null, object? AutoFitBehavior = null)
         => _doc.AddTable(Range, NumRows, NumColumns);
-
-    internal static COMException Missing()
-        => new("The requested member of the collection does not exist.", unchecked((int)0x800A1735));
 }
 
 public sealed partial class Table
@@ -48,7 +45,7 @@ public sealed partial class Table
         lock (_doc.App.Gate)
         {
             var rows = _doc.RowsOf(Extent);
-            if (Row < 1 || Row > rows.Count || Column < 1 || Column > rows[Row - 1].Count) throw Tables.Missing();
+            if (Row < 1 || Row > rows.Count || Column < 1 || Column > rows[Row - 1].Count) throw Wd.Missing();
             var (start, end) = rows[Row - 1][Column - 1];
             return new Cell(new Range(_doc, start, end), Row, Column);
         }
@@ -95,7 +92,7 @@ public sealed partial class Cells
 
     public int Count => _items.Count;
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Cell this[int index] => Item(index);
-    public Cell Item(int index) => index >= 1 && index <= _items.Count ? _items[index - 1] : throw Tables.Missing();
+    public Cell Item(int index) => index >= 1 && index <= _items.Count ? _items[index - 1] : throw Wd.Missing();
 }
 
 public sealed partial class Cell
