@@ -82,12 +82,11 @@ public sealed class Paragraphs
         var doc = range.Doc;
         lock (doc.App.Gate)
         {
-            int start = range.StartPosition;
-            while (start > 0 && !IsEnd(doc.Chars[start - 1])) start--;
+            int start = doc.ParaStart(range.StartPosition);
             int last = Math.Max(range.StartPosition, range.EndPosition - 1);
             for (int i = start; i < doc.Chars.Length; i++)
             {
-                if (!IsEnd(doc.Chars[i])) continue;
+                if (!Document.EndsParagraph(doc.Chars[i])) continue;
                 _items.Add(new Paragraph(new Range(doc, start, i + 1)));
                 start = i + 1;
                 if (i >= last) break;
@@ -95,7 +94,6 @@ public sealed class Paragraphs
         }
     }
 
-    private static bool IsEnd(char c) => c == '\r' || Document.IsMark(c);
     public int Count => _items.Count;
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Paragraph this[int index] => Item(index);
     public Paragraph Item(int index) => index >= 1 && index <= _items.Count ? _items[index - 1] : throw Wd.Missing();
