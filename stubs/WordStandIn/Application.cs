@@ -62,7 +62,7 @@ public sealed partial class Application
     /// <summary>Writes the document, with '|' at the selection, to the output file.</summary>
     internal void Changed(Document doc)
     {
-        if (_output is null || _window?.Selection is not { } selection || !ReferenceEquals(doc, _window.Shown)) return;
+        if (_output is null || _window?.Selection is not { } selection || !doc.IsShown) return;
         lock (Gate) File.WriteAllText(_output, doc.Render(selection.Start, selection.End));
     }
 

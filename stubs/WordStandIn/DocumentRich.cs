@@ -20,8 +20,11 @@ public sealed partial class Document
         get { lock (App.Gate) return FlatOpc.Write(this, 0, Chars.Length); }
     }
 
+    /// <summary>Whether it is the document Word's window shows.</summary>
+    internal bool IsShown => ReferenceEquals(App.ActiveWindow.Shown, this);
+
     /// <summary>The document's window: Word's own for the shown document, a hidden one otherwise.</summary>
-    public Windows Windows => new(ReferenceEquals(App.MainWindow?.Shown, this) ? App.MainWindow! : _hiddenWindow ??= new Window(0, this, 0));
+    public Windows Windows => new(IsShown ? App.ActiveWindow : _hiddenWindow ??= new Window(0, this, 0));
 
     public Sections Sections => new(this);
 

@@ -17,7 +17,6 @@ public sealed partial class Application
     public int AutomationSecurity { get; set; } = 1;
     /// <summary>WdAlertLevel: all -1, messages -2, none 0.</summary>
     public int DisplayAlerts { get; set; } = -1;
-    internal Window? MainWindow => _window;
 }
 
 public sealed partial class Options

@@ -94,7 +94,7 @@ public sealed partial class Range
     /// <summary>Makes the range the selection of the document's window.</summary>
     public void Select()
     {
-        if (!ReferenceEquals(Doc.App.MainWindow?.Shown, Doc))
+        if (!Doc.IsShown)
             throw new System.Runtime.InteropServices.COMException("The stand-in selects in the shown document only.", unchecked((int)0x80004001));
         Doc.App.Selection.SetRange(StartPosition, EndPosition);
     }
