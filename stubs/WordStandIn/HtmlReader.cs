@@ -340,8 +340,8 @@ internal sealed partial class HtmlReader
         if (css.GetValueOrDefault("vertical-align") is { } vAlign)
             cell.Cell = cell.Cell.SetItem("vAlign", vAlign.ToLowerInvariant() switch { "middle" => 1, "bottom" => 3, _ => 0 });
         if (css.TryGetValue("border", out var all) && BorderValue(all) is { } every)
-            foreach (var side in new[] { "top", "left", "bottom", "right" }) cell.Cell = cell.Cell.SetItem("b" + side, every);
-        foreach (var side in new[] { "top", "left", "bottom", "right" })
+            foreach (var side in Sides) cell.Cell = cell.Cell.SetItem("b" + side, every);
+        foreach (var side in Sides)
             if (css.TryGetValue("border-" + side, out var one) && BorderValue(one) is { } border) cell.Cell = cell.Cell.SetItem("b" + side, border);
         if (td.GetAttributeValue("colspan", 1) is var span and > 1) cell.Cell = cell.Cell.SetItem("gridSpan", span);
         var outer = _container;

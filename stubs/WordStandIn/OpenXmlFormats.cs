@@ -28,7 +28,13 @@ internal static class Ox
         "doubleWave", "dashDotStroked", "threeDEmboss", "threeDEngrave", "outset", "inset",
     ];
     private static readonly string[] Alignments = ["left", "center", "right", "both", "distribute"];
-    private static readonly string[] Sides = ["top", "left", "bottom", "right"];
+    /// <summary>A cell's border sides, in WdBorderType's order (wdBorderTop -1 ... wdBorderRight -4).</summary>
+    internal static readonly string[] Sides = ["top", "left", "bottom", "right"];
+    /// <summary>The table cell margins (tblCellMar): format key and side.</summary>
+    private static readonly (string Key, string Side)[] CellMargins = [("top", "top"), ("leftPad", "left"), ("bottom", "bottom"), ("rightPad", "right")];
+    /// <summary>The tblLook switches and their bits in the look value.</summary>
+    private static readonly (string Name, int Mask)[] LookBits =
+        [("firstRow", 0x20), ("lastRow", 0x40), ("firstColumn", 0x80), ("lastColumn", 0x100), ("noHBand", 0x200), ("noVBand", 0x400)];
 
     private static string Str(object value) => Convert.ToString(value, CultureInfo.InvariantCulture)!;
     private static int Twips(object points) => (int)MathF.Round((float)points * 20);
@@ -36,7 +42,9 @@ internal static class Ox
     private static string? V(XElement? e, string name = "val") => (string?)e?.Attribute(W + name);
     private static int Int(string? s, int fallback = 0) => int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : fallback;
     private static float FromTwips(string? s) => Int(s) / 20f;
-    private static bool On(XElement e) => V(e) is null or "1" or "true" or "on";
+    /// <summary>Whether an on/off value (ST_OnOff) is on.</summary>
+    internal static bool IsOn(string? value) => value is "1" or "true" or "on";
+    private static bool On(XElement e) => V(e) is not { } value || IsOn(value);
 
     internal static string Hex(int color) => color == Wd.Auto ? "auto" : $"{color & 0xFF:X2}{(color >> 8) & 0xFF:X2}{(color >> 16) & 0xFF:X2}";
 
@@ -156,9 +164,9 @@ internal static class Ox
                     break;
                 case "spacing":
                     if (V(e, "before") is { } before) f["before"] = FromTwips(before);
-                    if (V(e, "beforeAutospacing") is { } beforeAuto) f["beforeAuto"] = beforeAuto is "1" or "true" or "on" ? -1 : 0;
+                    if (V(e, "beforeAutospacing") is { } beforeAuto) f["beforeAuto"] = IsOn(beforeAuto) ? -1 : 0;
                     if (V(e, "after") is { } after) f["after"] = FromTwips(after);
-                    if (V(e, "afterAutospacing") is { } afterAuto) f["afterAuto"] = afterAuto is "1" or "true" or "on" ? -1 : 0;
+                    if (V(e, "afterAutospacing") is { } afterAuto) f["afterAuto"] = IsOn(afterAuto) ? -1 : 0;
                     if (V(e, "line") is { } line)
                     {
                         int value = Int(line);
@@ -269,16 +277,13 @@ internal static class Ox
         if (f.TryGetValue("borders", out var borders))
             e.Add(new XElement(W + "tblBorders", new[] { "top", "left", "bottom", "right", "insideH", "insideV" }.Select(s => BorderElement(s, (Border)borders))));
         if (f.TryGetValue("fixed", out var layout)) e.Add(new XElement(W + "tblLayout", A("type", (int)layout == 0 ? "autofit" : "fixed")));
-        var margins = new[] { ("top", "top"), ("leftPad", "left"), ("bottom", "bottom"), ("rightPad", "right") }
-            .Where(m => f.ContainsKey(m.Item1)).Select(m => new XElement(W + m.Item2, A("w", Twips(f[m.Item1])), A("type", "dxa"))).ToArray();
+        var margins = CellMargins.Where(m => f.ContainsKey(m.Key)).Select(m => new XElement(W + m.Side, A("w", Twips(f[m.Key])), A("type", "dxa"))).ToArray();
         if (margins.Length > 0) e.Add(new XElement(W + "tblCellMar", margins));
         if (f.TryGetValue("look", out var look))
         {
             int bits = (int)look;
             e.Add(new XElement(W + "tblLook", A("val", bits.ToString("X4", CultureInfo.InvariantCulture)),
-                A("firstRow", (bits & 0x20) != 0 ? 1 : 0), A("lastRow", (bits & 0x40) != 0 ? 1 : 0),
-                A("firstColumn", (bits & 0x80) != 0 ? 1 : 0), A("lastColumn", (bits & 0x100) != 0 ? 1 : 0),
-                A("noHBand", (bits & 0x200) != 0 ? 1 : 0), A("noVBand", (bits & 0x400) != 0 ? 1 : 0)));
+                LookBits.Select(l => A(l.Name, (bits & l.Mask) != 0 ? 1 : 0))));
         }
         return e;
     }
@@ -297,14 +302,14 @@ internal static class Ox
                 case "tblBorders" when e.Element(W + "top") is { } top: f["borders"] = ReadBorder(top); break;
                 case "tblLayout": f["fixed"] = V(e, "type") == "fixed" ? -1 : 0; break;
                 case "tblCellMar":
-                    foreach (var (key, side) in new[] { ("top", "top"), ("leftPad", "left"), ("bottom", "bottom"), ("rightPad", "right") })
+                    foreach (var (key, side) in CellMargins)
                         if ((e.Element(W + side) ?? e.Element(W + (side == "left" ? "start" : side == "right" ? "end" : side))) is { } margin)
                             f[key] = FromTwips(V(margin, "w"));
                     break;
                 case "tblLook":
                     int bits = int.TryParse(V(e), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var b) ? b : 0;
-                    foreach (var (name, mask) in new[] { ("firstRow", 0x20), ("lastRow", 0x40), ("firstColumn", 0x80), ("lastColumn", 0x100), ("noHBand", 0x200), ("noVBand", 0x400) })
-                        if (V(e, name) is { } flag) bits = flag is "1" or "true" or "on" ? bits | mask : bits & ~mask;
+                    foreach (var (name, mask) in LookBits)
+                        if (V(e, name) is { } flag) bits = IsOn(flag) ? bits | mask : bits & ~mask;
                     f["look"] = bits;
                     break;
             }

@@ -171,12 +171,11 @@ public sealed class Shading
 /// <summary>A cell's borders by WdBorderType: top -1, left -2, bottom -3, right -4.</summary>
 public sealed class Borders
 {
-    private static readonly string[] Sides = ["top", "left", "bottom", "right"];
     private readonly Cell _cell;
     internal Borders(Cell cell) => _cell = cell;
     public int Count => 4;
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Border this[int index] => Item(index);
-    public Border Item(int index) => index is >= -4 and <= -1 ? new Border(_cell, Sides[-1 - index])
+    public Border Item(int index) => index is >= -4 and <= -1 ? new Border(_cell, Ox.Sides[-1 - index])
         : throw new COMException("The stand-in keeps a cell's top, left, bottom and right borders only.", unchecked((int)0x80004001));
 
     /// <summary>One side's border. Setting a width or colour on a side without a line gives it a

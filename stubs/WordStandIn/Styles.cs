@@ -27,7 +27,7 @@ public sealed partial class Document
 
     internal string DefaultStyleId(string type)
         => (string?)StylesRoot.Elements(W + "style").FirstOrDefault(s => (string?)s.Attribute(W + "type") == type
-            && (string?)s.Attribute(W + "default") is "1" or "true" or "on")?.Attribute(W + "styleId") ?? "";
+            && IsOn((string?)s.Attribute(W + "default")))?.Attribute(W + "styleId") ?? "";
 
     internal XElement? StyleElement(string id) => StylesRoot.Elements(W + "style").FirstOrDefault(s => (string?)s.Attribute(W + "styleId") == id);
 
@@ -117,5 +117,5 @@ public sealed class Style
     /// <summary>WdStyleType: paragraph 1, character 2, table 3, list 4.</summary>
     public int Type => (string?)Element.Attribute(W + "type") switch { "character" => 2, "table" => 3, "numbering" => 4, _ => 1 };
 
-    public bool BuiltIn => (string?)Element.Attribute(W + "customStyle") is not ("1" or "true" or "on");
+    public bool BuiltIn => !IsOn((string?)Element.Attribute(W + "customStyle"));
 }
