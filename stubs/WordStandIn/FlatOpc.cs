@@ -61,7 +61,7 @@ internal static class FlatOpc
                 {
                     int rowEnd = row[^1].End;
                     if (row[0].Start >= end && end > start || rowEnd < at) continue;
-                    var cells = row.Where(c => end > start ? c.Start < end && start < c.End : c.Start <= start && start < c.End).ToList();
+                    var cells = row.Where(c => Tables.Touches(start, end, c.Start, c.End)).ToList();
                     if (cells.Count == 0) continue;
                     tbl.Add(new XElement(W + "tr", RowProps(doc.At(rowEnd).Cell),
                         cells.Select(c => new XElement(W + "tc", CellProps(doc.At(c.End - 1).Cell, doc.CellWidth(c.End - 1, row.Count)),

@@ -14,7 +14,7 @@ public sealed partial class Tables : IEnumerable
     {
         _doc = doc;
         lock (doc.App.Gate)
-            _items = doc.TableRanges.Where(t => range.EndPosition > range.StartPosition ? t.StartPosition < range.EndPosition && range.StartPosition < t.EndPosition : t.StartPosition <= range.StartPosition && range.StartPosition < t.EndPosition)
+            _items = doc.TableRanges.Where(t => Touches(range.StartPosition, range.EndPosition, t.StartPosition, t.EndPosition))
                 .OrderBy(t => t.StartPosition).Select(t => new Table(doc, t)).ToList();
     }
 
@@ -25,6 +25,9 @@ public sealed partial class Tables : IEnumerable
 
     public Table Add(Range Range, int NumRows, int NumColumns, object? DefaultTableBehavior = null, object? AutoFitBehavior = null)
         => _doc.AddTable(Range, NumRows, NumColumns);
+
+    /// <summary>Whether the range [start, end) touches [from, to): overlaps it, or collapsed, stands in it.</summary>
+    internal static bool Touches(int start, int end, int from, int to) => end > start ? from < end && start < to : from <= start && start < to;
 }
 
 public sealed partial class Table
@@ -83,8 +86,7 @@ public sealed partial class Cells
                     for (int c = 0; c < rows[r].Count; c++)
                     {
                         var (start, end) = rows[r][c];
-                        bool touches = range.EndPosition > range.StartPosition ? start < range.EndPosition && range.StartPosition < end : start <= range.StartPosition && range.StartPosition < end;
-                        if (touches) _items.Add(new Cell(new Range(doc, start, end), r + 1, c + 1));
+                        if (Tables.Touches(range.StartPosition, range.EndPosition, start, end)) _items.Add(new Cell(new Range(doc, start, end), r + 1, c + 1));
                     }
             }
         }
