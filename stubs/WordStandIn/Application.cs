@@ -11,7 +11,7 @@ namespace WordStandIn;
 public sealed partial class Application
 {
     internal readonly object Gate = new();
-    private readonly Documents _documents = new();
+    private readonly Documents _documents;
     private readonly Window _window;
     private readonly string? _output;
     private readonly Win32.InputSink _sink; // kept alive for the Win32 stand-in
@@ -23,7 +23,7 @@ public sealed partial class Application
     public Application(string? documentFile, string? outputFile = null, string? controlFile = null)
     {
         _output = outputFile;
-        _documents.App = this;
+        _documents = new(this);
         Document? doc = null;
         int caret = 0;
         if (documentFile is not null)

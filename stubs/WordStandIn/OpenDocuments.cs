@@ -26,18 +26,18 @@ public sealed partial class Options
 
 public sealed partial class Documents
 {
-    internal Application? App { get; set; }
+    internal Documents(Application app) => App = app;
+    internal Application App { get; }
 
     public Document Open(object FileName, object? ConfirmConversions = null, object? ReadOnly = null, object? AddToRecentFiles = null,
         object? PasswordDocument = null, object? PasswordTemplate = null, object? Revert = null, object? WritePasswordDocument = null,
         object? WritePasswordTemplate = null, object? Format = null, object? Visible = null,
         object? OpenAndRepair = null, object? DocumentDirection = null, object? NoEncodingDialog = null)
     {
-        var app = App ?? throw new COMException("Word is not running.", unchecked((int)0x800401E3));
         string path = Path.GetFullPath(Convert.ToString(FileName) ?? "");
         if (!File.Exists(path)) throw new COMException($"Sorry, we couldn't find your file. ({path})", unchecked((int)0x800A1436));
-        var doc = new Document(app, path);
-        lock (app.Gate)
+        var doc = new Document(App, path);
+        lock (App.Gate)
         {
             var bytes = File.ReadAllBytes(path);
             var latin1 = System.Text.Encoding.Latin1.GetString(bytes);
@@ -45,7 +45,7 @@ public sealed partial class Documents
             else FlatOpcReader.Read(doc, Xml(Decode(bytes)));
             doc.Saved = true;
             Items.Add(doc);
-            if (app.ResetsSelectionOnOpen) app.Selection.SetRange(0, 0);
+            if (App.ResetsSelectionOnOpen) App.Selection.SetRange(0, 0);
         }
         return doc;
     }
