@@ -43,7 +43,7 @@ public sealed partial class Range
     /// paragraph formatting of its own, as Word does.</summary>
     public object Style
     {
-        get { lock (Doc.App.Gate) return Doc.StyleElement(Doc.StyleOf(Doc.ParaEnd(StartPosition))) is { } e ? new Style(Doc, e) : Doc.Styles.Item(-1); }
+        get { lock (Doc.App.Gate) return Doc.StyleElement(Doc.StyleOf(Doc.ParaEnd(StartPosition))) is { } e ? new Style(e) : Doc.Styles.Item(-1); }
         set
         {
             lock (Doc.App.Gate)

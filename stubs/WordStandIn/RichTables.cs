@@ -28,7 +28,7 @@ public sealed partial class Table
             lock (_doc.App.Gate)
             {
                 var id = _doc.TableDirect(Extent).GetValueOrDefault("style") as string ?? _doc.DefaultStyleId("table");
-                return _doc.StyleElement(id) is { } e ? new Style(_doc, e) : throw Wd.Missing();
+                return _doc.StyleElement(id) is { } e ? new Style(e) : throw Wd.Missing();
             }
         }
         set

@@ -79,7 +79,7 @@ public sealed class Styles
     private readonly Document _doc;
     internal Styles(Document doc) => _doc = doc;
 
-    private List<Style> All() => _doc.StylesRoot.Elements(W + "style").Select(e => new Style(_doc, e)).ToList();
+    private List<Style> All() => _doc.StylesRoot.Elements(W + "style").Select(e => new Style(e)).ToList();
 
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Style this[object index] => Item(index);
 
@@ -98,9 +98,8 @@ public sealed class Styles
 
 public sealed class Style
 {
-    internal readonly Document Doc;
     internal readonly XElement Element;
-    internal Style(Document doc, XElement element) { Doc = doc; Element = element; }
+    internal Style(XElement element) => Element = element;
 
     internal string Id => (string?)Element.Attribute(W + "styleId") ?? "";
     internal string XmlName => (string?)Element.Element(W + "name")?.Attribute(W + "val") ?? Id;
