@@ -353,7 +353,6 @@ internal sealed partial class HtmlReader
         Walk(td, _blockRun, cellPara);
         EndParagraph(false);
         _blockRun = outerRun;
-        if (_container.OfType<TBlock>().Any()) throw Wd.Nested();
         cell.Paragraphs.AddRange(_container.OfType<PBlock>());
         _container = outer;
         return cell;
