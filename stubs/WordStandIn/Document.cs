@@ -133,7 +133,8 @@ public sealed partial class Document
 
     /// <summary>Reads a document file: one paragraph a line; a line ending in '¤' is a table row
     /// ('¤' ends each cell, the last one the row, '¶' is a paragraph mark in a cell); '↵' is a
-    /// manual line break; the first '|' is the caret. Returns the caret.</summary>
+    /// manual line break; the first '|' is the caret. Every position takes the plain format
+    /// (<see cref="Cp.Plain"/>). Returns the caret.</summary>
     internal int Load(string file)
     {
         var text = File.ReadAllText(file).Replace("\r\n", "\n");
@@ -159,6 +160,7 @@ public sealed partial class Document
             if (!row) Chars.Append('\r');
         }
         if (tableStart >= 0) { TableRanges.Add(new Range(this, tableStart, Chars.Length)); Chars.Append('\r'); }
+        Props.AddRange(Enumerable.Repeat(Cp.Plain, Chars.Length));
         return Math.Min(Math.Max(caret, 0), Chars.Length - 1);
     }
 

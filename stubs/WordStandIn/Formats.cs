@@ -79,16 +79,7 @@ public sealed partial class Document
 
     internal static bool EndsParagraph(char c) => c == '\r' || IsMark(c);
 
-    internal Cp At(int i)
-    {
-        Sync();
-        return Props[Math.Clamp(i, 0, Props.Count - 1)];
-    }
-
-    private void Sync()
-    {
-        while (Props.Count < Chars.Length) Props.Add(Cp.Plain);
-    }
+    internal Cp At(int i) => Props[Math.Clamp(i, 0, Props.Count - 1)];
 
     /// <summary>The end of the paragraph holding the position (its mark).</summary>
     internal int ParaEnd(int position)
@@ -125,9 +116,7 @@ public sealed partial class Document
 
     private void OnInsert(int at, string text)
     {
-        Sync();
         Saved = false;
-        if (Chars.Length == 0) { Props.InsertRange(at, text.Select(_ => Cp.Plain)); return; }
         var run = Props[InsertionSource(at)].Run;
         var para = Props[ParaEnd(Math.Min(at, Chars.Length - 1))].Para.Remove("emptyRuns");
         Props.InsertRange(at, text.Select(c => EndsParagraph(c) ? new Cp(run, para, Fmt.Empty) : new Cp(run, Fmt.Empty, Fmt.Empty)));
@@ -135,7 +124,6 @@ public sealed partial class Document
 
     private void OnDelete(int i)
     {
-        Sync();
         Saved = false;
         Props.RemoveAt(i);
     }
