@@ -20,8 +20,11 @@ public sealed partial class Document
         get { lock (App.Gate) return FlatOpc.Write(this, 0, Chars.Length); }
     }
 
+    /// <summary>Whether it is the document Word's window shows.</summary>
+    internal bool IsShown => ReferenceEquals(App.ActiveWindow.Shown, this);
+
     /// <summary>The document's window: Word's own for the shown document, a hidden one otherwise.</summary>
-    public Windows Windows => new(ReferenceEquals(App.MainWindow?.Shown, this) ? App.MainWindow! : _hiddenWindow ??= new Window(0, this, 0));
+    public Windows Windows => new(IsShown ? App.ActiveWindow : _hiddenWindow ??= new Window(0, this, 0));
 
     public Sections Sections => new(this);
 
@@ -45,6 +48,10 @@ public sealed partial class Document
 
     /// <summary>The width between the page margins, which a new table's columns share.</summary>
     internal float TextWidth => (float)Page["width"] - (float)Page["left"] - (float)Page["right"];
+
+    /// <summary>The width of the cell whose end mark is at <paramref name="mark"/>: its own, else its
+    /// share of <see cref="TextWidth"/> among the cells of its row.</summary>
+    internal float CellWidth(int mark, int cellsInRow) => At(mark).Cell.GetValueOrDefault("width") as float? ?? TextWidth / cellsInRow;
 }
 
 /// <summary>A collection the stand-in only counts: what an opened file holds of a kind Word lists

@@ -54,7 +54,7 @@ internal static class Wd
     {
         try { return Convert.ToSingle(value, CultureInfo.InvariantCulture); }
         catch (Exception e) when (e is InvalidCastException or FormatException or OverflowException)
-        { throw new COMException("Type mismatch.", unchecked((int)0x80020005)); }
+        { throw TypeMismatch(); }
     }
 
     /// <summary>A Word boolean as it is stored: -1 true, 0 false.</summary>
@@ -62,6 +62,10 @@ internal static class Wd
 
     internal static COMException Missing()
         => new("The requested member of the collection does not exist.", unchecked((int)0x800A1735));
+
+    internal static COMException TypeMismatch() => new("Type mismatch.", unchecked((int)0x80020005));
+
+    internal static COMException Nested() => new("The stand-in keeps no nested tables.", unchecked((int)0x80004001));
 }
 
 public sealed partial class Document
@@ -75,16 +79,7 @@ public sealed partial class Document
 
     internal static bool EndsParagraph(char c) => c == '\r' || IsMark(c);
 
-    internal Cp At(int i)
-    {
-        Sync();
-        return Props[Math.Clamp(i, 0, Props.Count - 1)];
-    }
-
-    private void Sync()
-    {
-        while (Props.Count < Chars.Length) Props.Add(Cp.Plain);
-    }
+    internal Cp At(int i) => Props[Math.Clamp(i, 0, Props.Count - 1)];
 
     /// <summary>The end of the paragraph holding the position (its mark).</summary>
     internal int ParaEnd(int position)
@@ -121,9 +116,7 @@ public sealed partial class Document
 
     private void OnInsert(int at, string text)
     {
-        Sync();
         Saved = false;
-        if (Chars.Length == 0) { Props.InsertRange(at, text.Select(_ => Cp.Plain)); return; }
         var run = Props[InsertionSource(at)].Run;
         var para = Props[ParaEnd(Math.Min(at, Chars.Length - 1))].Para.Remove("emptyRuns");
         Props.InsertRange(at, text.Select(c => EndsParagraph(c) ? new Cp(run, para, Fmt.Empty) : new Cp(run, Fmt.Empty, Fmt.Empty)));
@@ -131,7 +124,6 @@ public sealed partial class Document
 
     private void OnDelete(int i)
     {
-        Sync();
         Saved = false;
         Props.RemoveAt(i);
     }

@@ -305,7 +305,7 @@ internal sealed partial class HtmlReader
     private void Table(HtmlNode node, Fmt run, Fmt para)
     {
         EndParagraph(false);
-        if (!ReferenceEquals(_container, _body)) throw Blocks.Nested();
+        if (!ReferenceEquals(_container, _body)) throw Wd.Nested();
         var css = Css(node.GetAttributeValue("style", ""));
         var table = new TBlock { Table = Fmt.Empty.Add("fixed", 0).Add("look", 0x04A0).Add("borders", new Border(0, 4, Wd.Auto)) };
         if (css.GetValueOrDefault("border") is { } border && BorderValue(border) is { } all) table.Table = table.Table.SetItem("borders", all);
@@ -340,8 +340,8 @@ internal sealed partial class HtmlReader
         if (css.GetValueOrDefault("vertical-align") is { } vAlign)
             cell.Cell = cell.Cell.SetItem("vAlign", vAlign.ToLowerInvariant() switch { "middle" => 1, "bottom" => 3, _ => 0 });
         if (css.TryGetValue("border", out var all) && BorderValue(all) is { } every)
-            foreach (var side in new[] { "top", "left", "bottom", "right" }) cell.Cell = cell.Cell.SetItem("b" + side, every);
-        foreach (var side in new[] { "top", "left", "bottom", "right" })
+            foreach (var side in Sides) cell.Cell = cell.Cell.SetItem("b" + side, every);
+        foreach (var side in Sides)
             if (css.TryGetValue("border-" + side, out var one) && BorderValue(one) is { } border) cell.Cell = cell.Cell.SetItem("b" + side, border);
         if (td.GetAttributeValue("colspan", 1) is var span and > 1) cell.Cell = cell.Cell.SetItem("gridSpan", span);
         var outer = _container;
@@ -353,7 +353,6 @@ internal sealed partial class HtmlReader
         Walk(td, _blockRun, cellPara);
         EndParagraph(false);
         _blockRun = outerRun;
-        if (_container.OfType<TBlock>().Any()) throw Blocks.Nested();
         cell.Paragraphs.AddRange(_container.OfType<PBlock>());
         _container = outer;
         return cell;

@@ -43,7 +43,7 @@ public sealed partial class Range
     /// paragraph formatting of its own, as Word does.</summary>
     public object Style
     {
-        get { lock (Doc.App.Gate) return Doc.StyleElement(Doc.StyleOf(Doc.ParaEnd(StartPosition))) is { } e ? new Style(Doc, e) : Doc.Styles.Item(-1); }
+        get { lock (Doc.App.Gate) return Doc.StyleElement(Doc.StyleOf(Doc.ParaEnd(StartPosition))) is { } e ? new Style(e) : Doc.Styles.Item(-1); }
         set
         {
             lock (Doc.App.Gate)
@@ -94,7 +94,7 @@ public sealed partial class Range
     /// <summary>Makes the range the selection of the document's window.</summary>
     public void Select()
     {
-        if (!ReferenceEquals(Doc.App.MainWindow?.Shown, Doc))
+        if (!Doc.IsShown)
             throw new System.Runtime.InteropServices.COMException("The stand-in selects in the shown document only.", unchecked((int)0x80004001));
         Doc.App.Selection.SetRange(StartPosition, EndPosition);
     }
@@ -107,7 +107,7 @@ public sealed partial class Range
             lock (Doc.App.Gate)
             {
                 var extent = Doc.TableAt(StartPosition) ?? throw new System.Runtime.InteropServices.COMException("This is not a valid action outside a table.", unchecked((int)0x800A1713));
-                return new Rows(Doc.RowsOf(extent).Count) { Owner = new Table(Doc, extent) };
+                return new Table(Doc, extent).Rows;
             }
         }
     }

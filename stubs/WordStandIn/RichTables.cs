@@ -11,7 +11,7 @@ public sealed partial class Tables
 {
     /// <summary>Add as through IDispatch, where the range comes as a VARIANT.</summary>
     public Table Add(object Range, int NumRows, int NumColumns, object? DefaultTableBehavior = null, object? AutoFitBehavior = null)
-        => Add(Range as Range ?? throw new COMException("Type mismatch.", unchecked((int)0x80020005)), NumRows, NumColumns, DefaultTableBehavior, AutoFitBehavior);
+        => Add(Range as Range ?? throw Wd.TypeMismatch(), NumRows, NumColumns, DefaultTableBehavior, AutoFitBehavior);
 }
 
 public sealed partial class Table
@@ -28,7 +28,7 @@ public sealed partial class Table
             lock (_doc.App.Gate)
             {
                 var id = _doc.TableDirect(Extent).GetValueOrDefault("style") as string ?? _doc.DefaultStyleId("table");
-                return _doc.StyleElement(id) is { } e ? new Style(_doc, e) : throw Wd.Missing();
+                return _doc.StyleElement(id) is { } e ? new Style(e) : throw Wd.Missing();
             }
         }
         set
@@ -66,9 +66,6 @@ public sealed partial class Table
 
 public sealed partial class Rows
 {
-    internal Table? Owner { get; init; }
-    private Table Table => Owner ?? throw new COMException("The stand-in keeps these rows without their table.", unchecked((int)0x80004001));
-
     /// <summary>WdRowAlignment: left 0, center 1, right 2 (the table's w:jc).</summary>
     public int Alignment { get => Table.Alignment; set => Table.Alignment = value; }
     public object LeftIndent { get => Table.Indent; set => Table.Indent = value; }
@@ -140,12 +137,7 @@ public sealed partial class Cell
     /// <summary>The cell's width; a new table's cells share the width between the margins.</summary>
     public object Width
     {
-        get
-        {
-            if (Format.GetValueOrDefault("width") is float width) return width;
-            lock (Doc.App.Gate)
-                return Doc.TextWidth / Doc.RowsOf(Doc.TableAt(Mark)!).First(r => r.Any(c => c.End - 1 == Mark)).Count;
-        }
+        get { lock (Doc.App.Gate) return Doc.CellWidth(Mark, Doc.RowsOf(Doc.TableAt(Mark)!).First(r => r.Any(c => c.End - 1 == Mark)).Count); }
         set => Set("width", Wd.Points(value));
     }
 
@@ -179,12 +171,11 @@ public sealed class Shading
 /// <summary>A cell's borders by WdBorderType: top -1, left -2, bottom -3, right -4.</summary>
 public sealed class Borders
 {
-    private static readonly string[] Sides = ["top", "left", "bottom", "right"];
     private readonly Cell _cell;
     internal Borders(Cell cell) => _cell = cell;
     public int Count => 4;
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Border this[int index] => Item(index);
-    public Border Item(int index) => index is >= -4 and <= -1 ? new Border(_cell, Sides[-1 - index])
+    public Border Item(int index) => index is >= -4 and <= -1 ? new Border(_cell, Ox.Sides[-1 - index])
         : throw new COMException("The stand-in keeps a cell's top, left, bottom and right borders only.", unchecked((int)0x80004001));
 
     /// <summary>One side's border. Setting a width or colour on a side without a line gives it a

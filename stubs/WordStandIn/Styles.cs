@@ -27,7 +27,7 @@ public sealed partial class Document
 
     internal string DefaultStyleId(string type)
         => (string?)StylesRoot.Elements(W + "style").FirstOrDefault(s => (string?)s.Attribute(W + "type") == type
-            && (string?)s.Attribute(W + "default") is "1" or "true" or "on")?.Attribute(W + "styleId") ?? "";
+            && IsOn((string?)s.Attribute(W + "default")))?.Attribute(W + "styleId") ?? "";
 
     internal XElement? StyleElement(string id) => StylesRoot.Elements(W + "style").FirstOrDefault(s => (string?)s.Attribute(W + "styleId") == id);
 
@@ -79,7 +79,7 @@ public sealed class Styles
     private readonly Document _doc;
     internal Styles(Document doc) => _doc = doc;
 
-    private List<Style> All() => _doc.StylesRoot.Elements(W + "style").Select(e => new Style(_doc, e)).ToList();
+    private List<Style> All() => _doc.StylesRoot.Elements(W + "style").Select(e => new Style(e)).ToList();
 
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Style this[object index] => Item(index);
 
@@ -98,9 +98,8 @@ public sealed class Styles
 
 public sealed class Style
 {
-    internal readonly Document Doc;
     internal readonly XElement Element;
-    internal Style(Document doc, XElement element) { Doc = doc; Element = element; }
+    internal Style(XElement element) => Element = element;
 
     internal string Id => (string?)Element.Attribute(W + "styleId") ?? "";
     internal string XmlName => (string?)Element.Element(W + "name")?.Attribute(W + "val") ?? Id;
@@ -117,5 +116,5 @@ public sealed class Style
     /// <summary>WdStyleType: paragraph 1, character 2, table 3, list 4.</summary>
     public int Type => (string?)Element.Attribute(W + "type") switch { "character" => 2, "table" => 3, "numbering" => 4, _ => 1 };
 
-    public bool BuiltIn => (string?)Element.Attribute(W + "customStyle") is not ("1" or "true" or "on");
+    public bool BuiltIn => !IsOn((string?)Element.Attribute(W + "customStyle"));
 }

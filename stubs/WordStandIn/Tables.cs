@@ -14,20 +14,20 @@ public sealed partial class Tables : IEnumerable
     {
         _doc = doc;
         lock (doc.App.Gate)
-            _items = doc.TableRanges.Where(t => range.EndPosition > range.StartPosition ? t.StartPosition < range.EndPosition && range.StartPosition < t.EndPosition : t.StartPosition <= range.StartPosition && range.StartPosition < t.EndPosition)
+            _items = doc.TableRanges.Where(t => Touches(range.StartPosition, range.EndPosition, t.StartPosition, t.EndPosition))
                 .OrderBy(t => t.StartPosition).Select(t => new Table(doc, t)).ToList();
     }
 
     public int Count => _items.Count;
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Table this[int index] => Item(index);
-    public Table Item(int index) => index >= 1 && index <= _items.Count ? _items[index - 1] : throw Missing();
+    public Table Item(int index) => index >= 1 && index <= _items.Count ? _items[index - 1] : throw Wd.Missing();
     public IEnumerator GetEnumerator() => _items.GetEnumerator();
 
     public Table Add(Range Range, int NumRows, int NumColumns, object? DefaultTableBehavior = null, object? AutoFitBehavior = null)
         => _doc.AddTable(Range, NumRows, NumColumns);
 
-    internal static COMException Missing()
-        => new("The requested member of the collection does not exist.", unchecked((int)0x800A1735));
+    /// <summary>Whether the range [start, end) touches [from, to): overlaps it, or collapsed, stands in it.</summary>
+    internal static bool Touches(int start, int end, int from, int to) => end > start ? from < end && start < to : from <= start && start < to;
 }
 
 public sealed partial class Table
@@ -38,7 +38,7 @@ public sealed partial class Table
     internal Table(Document doc, Range extent) { _doc = doc; Extent = extent; }
 
     public Range Range => Extent.Duplicate;
-    public Rows Rows => new(_doc.RowsOf(Extent).Count) { Owner = this };
+    public Rows Rows => new(this);
     public Columns Columns => new(_doc.RowsOf(Extent).Max(r => r.Count));
     public int NestingLevel => 1;
     public bool Uniform => _doc.RowsOf(Extent).Select(r => r.Count).Distinct().Count() == 1;
@@ -48,7 +48,7 @@ public sealed partial class Table
         lock (_doc.App.Gate)
         {
             var rows = _doc.RowsOf(Extent);
-            if (Row < 1 || Row > rows.Count || Column < 1 || Column > rows[Row - 1].Count) throw Tables.Missing();
+            if (Row < 1 || Row > rows.Count || Column < 1 || Column > rows[Row - 1].Count) throw Wd.Missing();
             var (start, end) = rows[Row - 1][Column - 1];
             return new Cell(new Range(_doc, start, end), Row, Column);
         }
@@ -57,7 +57,8 @@ public sealed partial class Table
 
 public sealed partial class Rows
 {
-    internal Rows(int count) => Count = count;
+    internal Rows(Table table) { Table = table; Count = table.Doc.RowsOf(table.Extent).Count; }
+    private Table Table { get; }
     public int Count { get; }
 }
 
@@ -85,8 +86,7 @@ public sealed partial class Cells
                     for (int c = 0; c < rows[r].Count; c++)
                     {
                         var (start, end) = rows[r][c];
-                        bool touches = range.EndPosition > range.StartPosition ? start < range.EndPosition && range.StartPosition < end : start <= range.StartPosition && range.StartPosition < end;
-                        if (touches) _items.Add(new Cell(new Range(doc, start, end), r + 1, c + 1));
+                        if (Tables.Touches(range.StartPosition, range.EndPosition, start, end)) _items.Add(new Cell(new Range(doc, start, end), r + 1, c + 1));
                     }
             }
         }
@@ -94,7 +94,7 @@ public sealed partial class Cells
 
     public int Count => _items.Count;
     [System.Runtime.CompilerServices.IndexerName("Indexed")] public Cell this[int index] => Item(index);
-    public Cell Item(int index) => index >= 1 && index <= _items.Count ? _items[index - 1] : throw Tables.Missing();
+    public Cell Item(int index) => index >= 1 && index <= _items.Count ? _items[index - 1] : throw Wd.Missing();
 }
 
 public sealed partial class Cell
